@@ -1,0 +1,13 @@
+namespace LanraLor.Host.Abstractions;
+
+/// <summary>
+/// Both NoChange and Rejected outcomes map to NoWork.
+/// </summary>
+public enum ToolCompletionClassification
+{
+    CompletedSuccessfully = 0,
+    CompletedWithSkips = 1,
+    Cancelled = 2,
+    NoWork = 3,
+    Failed = 4,
+}

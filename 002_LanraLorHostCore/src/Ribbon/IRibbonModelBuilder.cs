@@ -1,0 +1,9 @@
+using LanraLor.Host.Core.Catalog;
+
+namespace LanraLor.Host.Core.Ribbon
+{
+    public interface IRibbonModelBuilder
+    {
+        RibbonModel Build(ModuleCatalog catalog);
+    }
+}

@@ -1,0 +1,22 @@
+namespace LanraLor.Gardadex.Core.Materials
+{
+    /// <summary>
+    /// Outcome of painting a material onto a face.
+    /// </summary>
+    public enum GardadexMaterialPaintKind
+    {
+        Assigned = 0,
+        Duplicate = 1,
+        ReassignmentRequired = 2,
+        Reassigned = 3
+    }
+
+    /// <summary>
+    /// Whether preview geometry is drawn face by face or grouped into mesh batches.
+    /// </summary>
+    public enum GardadexTransientPreviewRepresentation
+    {
+        IndividualFaces = 0,
+        TriangleMeshBatches = 1
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using LanraLor.Gardadex.Core.Classification;
+
+namespace LanraLor.Gardadex.Core.PaintMap;
+
+/// <summary>
+/// Names the Spike 5 topology and curve limits.
+/// </summary>
+public sealed class GardadexPaintMapPolicy
+{
+  /// <summary>
+  /// Used by Spike5 together with a caller-chosen node tolerance; that tolerance must stay below
+  /// 0.25 or the constructor throws.
+  /// </summary>
+  public const double Spike5GapTolerance = 0.25d;
+  public const double Spike5CurveMaximumSagitta = 0.01d;
+  public const double Spike5CurveMaximumChordSweepDegrees = 10.0d;
+
+  public GardadexPaintMapPolicy(
+    double nodeTolerance,
+    double gapTolerance,
+    double curveMaximumSagitta,
+    double curveMaximumChordSweepDegrees)
+  {
+    if (!GardadexPlanGeometry.IsFinitePositive(nodeTolerance))
+      throw new ArgumentOutOfRangeException(nameof(nodeTolerance));
+
+    // The gap tolerance must be strictly larger than the node tolerance, so a closable gap is
+    // always wider than a merged node.
+    if (!GardadexPlanGeometry.IsFinitePositive(gapTolerance) || gapTolerance <= nodeTolerance)
+      throw new ArgumentOutOfRangeException(nameof(gapTolerance));
+
+    if (!GardadexPlanGeometry.IsFinitePositive(curveMaximumSagitta))
+      throw new ArgumentOutOfRangeException(nameof(curveMaximumSagitta));
+
+    // Sweep is limited to (0, 180] degrees; zero, negative, NaN and infinity are rejected.
+    if (!GardadexPlanGeometry.IsFinitePositive(curveMaximumChordSweepDegrees)
+      || curveMaximumChordSweepDegrees > 180.0d)
+    {
+      throw new ArgumentOutOfRangeException(nameof(curveMaximumChordSweepDegrees));
+    }
+
+    NodeTolerance = nodeTolerance;
+    GapTolerance = gapTolerance;
+    CurveMaximumSagitta = curveMaximumSagitta;
+    CurveMaximumChordSweepDegrees = curveMaximumChordSweepDegrees;
+  }
+
+  public double NodeTolerance { get; }
+
+  public double GapTolerance { get; }
+
+  public double CurveMaximumSagitta { get; }
+
+  public double CurveMaximumChordSweepDegrees { get; }
+
+  /// <summary>
+  /// Only the node tolerance varies here; the gap and curve limits are fixed.
+  /// </summary>
+  public static GardadexPaintMapPolicy Spike5(double nodeTolerance) =>
+    new(
+      nodeTolerance,
+      Spike5GapTolerance,
+      Spike5CurveMaximumSagitta,
+      Spike5CurveMaximumChordSweepDegrees);
+}

@@ -1,0 +1,20 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Civil3DTinSurface = Autodesk.Civil.DatabaseServices.TinSurface;
+using CivilTriangle = Autodesk.Civil.DatabaseServices.TinSurfaceTriangle;
+using SceneCoordinate = LanraLor.Gardadex.Core.Scene.ScenePoint;
+using Core = LanraLor.Gardadex.Core.Topology;
+
+namespace LanraLor.Gardadex.Plugin.Features.Gardadex.Topology.Civil3D;
+
+/// <summary>
+/// Counts of selected objects split into supported and unsupported, plus segments that were curved
+/// or could not be read as candidate segments.
+/// </summary>
+internal sealed record GardadexBarrierGeometryReadResult(
+    IReadOnlyList<Core.GardadexCandidateSegment> CandidateSegments,
+    IReadOnlyList<Core.GardadexBarrierSourceEndpoint> SourceEndpoints,
+    int SelectedObjectCount,
+    int SupportedObjectCount,
+    int UnsupportedObjectCount,
+    int CurvedOrUnsupportedSegmentCount);
