@@ -1,0 +1,13 @@
+// Stand-in for an open AutoCAD drawing (Autodesk.AutoCAD.ApplicationServices.Document): written from LanraLor's callers only.
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public sealed partial class Document
+    {
+        public Database Database { get; }
+
+        public Editor Editor { get; }
+    }
+}
