@@ -6,6 +6,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public sealed partial class Document
     {
+        public Document(Database database)
+        {
+            Database = database;
+            Editor = new Editor(this);
+        }
+
         public Database Database { get; }
 
         public Editor Editor { get; }
