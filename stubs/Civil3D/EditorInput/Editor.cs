@@ -19,5 +19,12 @@ namespace Autodesk.AutoCAD.EditorInput
 
         /// <summary>Where messages and prompts are printed.</summary>
         public static TextWriter Output { get; set; } = TextWriter.Null;
+
+        /// <summary>Prints to the command line; with parameters the message is a composite format.</summary>
+        public void WriteMessage(string message, params object[] parameter)
+        {
+            Output.Write(parameter is null || parameter.Length == 0 ? message : string.Format(message, parameter));
+            Output.Flush();
+        }
     }
 }
