@@ -48,8 +48,8 @@ internal static class GardadexPreviewSetPlanner
             }
             var plan = new GardadexTransientPreviewPlan(
                 item.Value == 1
-                    ? GardadexTransientPreviewRepresentation.Point
-                    : GardadexTransientPreviewRepresentation.Cloud,
+                    ? GardadexTransientPreviewRepresentation.FaceBatches
+                    : GardadexTransientPreviewRepresentation.TriangleMeshBatches,
                 item.Value,
                 batches);
             proposed.Add(item.Key, plan);

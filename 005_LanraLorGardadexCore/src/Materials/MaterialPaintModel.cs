@@ -10,13 +10,4 @@ namespace LanraLor.Gardadex.Core.Materials
         ReassignmentRequired = 2,
         Reassigned = 3
     }
-
-    /// <summary>
-    /// Whether preview geometry is drawn face by face or grouped into mesh batches.
-    /// </summary>
-    public enum GardadexTransientPreviewRepresentation
-    {
-        IndividualFaces = 0,
-        TriangleMeshBatches = 1
-    }
 }

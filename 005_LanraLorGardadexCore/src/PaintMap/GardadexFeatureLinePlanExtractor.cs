@@ -25,10 +25,10 @@ public static class GardadexFeatureLinePlanExtractor
         if (readBulge == null) throw new ArgumentNullException(nameof(readBulge));
         if (curveCount < 0) throw new ArgumentOutOfRangeException(nameof(curveCount));
 
-        // A last point within closureTolerance of the first counts as a repeat and is dropped.
-        // Five points ending where they began give four points, so four segments if closed, three
-        // if open.
-        var pointCount = NormalizedPointCount(piPoints, closureTolerance);
+        // On a closed line, a last point within closureTolerance of the first counts as a repeat
+        // and is dropped; an open line keeps it as the end of its real last segment. Five points
+        // ending where they began give four segments either way.
+        var pointCount = isClosed ? NormalizedPointCount(piPoints, closureTolerance) : piPoints.Count;
         var rawSegmentCount = SegmentCount(pointCount, isClosed);
         var primitives = new List<GardadexPlanPrimitive>(rawSegmentCount);
 

@@ -135,7 +135,7 @@ namespace LanraLor.Gardadex.Core.PaintMap
             return Result(span, points.Count, chord, worst, deviationTolerance, signedTurn,
                 radius, residual, residualTolerance,
                 residual <= residualTolerance
-                    ? GardadexPlanSpanCurveEvidence.CircularArcWithinTolerance
+                    ? GardadexPlanSpanCurveEvidence.CircularCurveCandidate
                     : GardadexPlanSpanCurveEvidence.NonCircularDeviation);
         }
 

@@ -36,27 +36,6 @@ public sealed record GardadexUnresolvedPlanEndpoint(
   IReadOnlyList<GardadexPlanEndpointReference> SourceReferences);
 
 /// <summary>
-/// Why a bounded plan closure was allowed, relaxed, or refused.
-/// </summary>
-public enum GardadexGapClosureType
-{
-  /// <summary>
-  /// Each closure attempt records one of these, including the refusals, so the diagnostics keep a
-  /// trace of rejected gaps.
-  /// </summary>
-  UniqueSameLevel,
-  SameLevelCurveRelaxation,
-  SameLevelLineOverrun,
-  HiddenLevelDifference,
-  /// <summary>
-  /// The two ambiguity values record closures that were refused because more than one candidate
-  /// competed.
-  /// </summary>
-  StarvedAmbiguity,
-  TravelAmbiguity
-}
-
-/// <summary>
 /// Structured evidence for one gap-closure attempt.
 /// </summary>
 public sealed record GardadexGapClosureDiagnostic(

@@ -161,21 +161,21 @@ public static class GardadexPaintMapBuilder
             .ToArray();
         var danglingEndpointCount = danglingEndpoints.Length;
         var performance = new GardadexPaintMapPerformanceDiagnostics(
-            TessellationElapsed: tessellationElapsed,
-            SegmentCandidateElapsed: noding.CandidateDiscoveryElapsed,
-            SegmentMergeAndDeduplicationElapsed: noding.MergeAndDeduplicationElapsed,
-            EndpointDiscoveryElapsed: endpointDiscoveryElapsed,
+            CurveTessellationElapsed: tessellationElapsed,
+            InitialNodingElapsed: noding.CandidateDiscoveryElapsed,
+            MergeAndDeduplicationElapsed: noding.MergeAndDeduplicationElapsed,
+            DanglingDiscoveryElapsed: endpointDiscoveryElapsed,
             EndpointEndpointClosureElapsed: endpointEndpointElapsed,
             EndpointSegmentClosureElapsed: endpointSegmentElapsed,
-            FinalNodingElapsed: finalNodingElapsed,
-            FaceTracingElapsed: faceTraceElapsed,
-            SpatialIndexBuildElapsed: spatialIndexElapsed,
+            FinalRenodingElapsed: finalNodingElapsed,
+            HalfEdgeAndCellEnumerationElapsed: faceTraceElapsed,
+            CellSpatialIndexConstructionElapsed: spatialIndexElapsed,
             TotalBuildElapsed: total.Elapsed,
-            InputPrimitiveCount: tessellation.Segments.Count,
-            FirstPassBroadPhasePairCount: noding.BroadPhasePairCount,
-            FirstPassExactIntersectionTestCount: noding.ExactIntersectionTestCount,
-            FirstPassAtomicEdgeCountBeforeDeduplication: noding.AtomicEdgeCountBeforeDeduplication,
-            FirstPassAtomicEdgeCountAfterDeduplication: noding.AtomicEdgeCountAfterDeduplication,
+            TessellatedPlanSegmentCount: tessellation.Segments.Count,
+            InitialBroadPhasePairCount: noding.BroadPhasePairCount,
+            InitialExactIntersectionTestCount: noding.ExactIntersectionTestCount,
+            InitialAtomicEdgeCountBeforeDeduplication: noding.AtomicEdgeCountBeforeDeduplication,
+            InitialAtomicEdgeCountAfterDeduplication: noding.AtomicEdgeCountAfterDeduplication,
             FinalBroadPhasePairCount: noded.BroadPhasePairCount,
             FinalExactIntersectionTestCount: noded.ExactIntersectionTestCount,
             FinalAtomicEdgeCountBeforeDeduplication: noded.AtomicEdgeCountBeforeDeduplication,
@@ -185,7 +185,7 @@ public static class GardadexPaintMapBuilder
             CoincidentAtomicEdgeDeduplicationCount: noding.CoincidentAtomicEdgeDeduplicationCount + noded.CoincidentAtomicEdgeDeduplicationCount,
             EndpointEndpointCandidateTestCount: closurePerformance.EndpointEndpointCandidateTestCount,
             EndpointSegmentCandidateTestCount: closurePerformance.EndpointSegmentCandidateTestCount,
-            CrossingEdgeTestCount: closurePerformance.CrossingEdgeTestCount);
+            ClosureCrossingEdgeTestCount: closurePerformance.CrossingEdgeTestCount);
         var diagnostics = new GardadexPaintMapDiagnostics(
             primitives.Select(item => item.Source.SourceObjectIndex).Distinct().Count(),
             primitives.Count,
