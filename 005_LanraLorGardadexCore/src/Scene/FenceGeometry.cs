@@ -170,7 +170,7 @@ public static class FenceGeometry
 
     static ScenePoint SecurityNormal(FenceSettings settings, ScenePoint direction)
     {
-        var side = settings.SecuritySide == FenceSide.Left ? 1d : -1d;
+        var side = settings.SecuritySide == FenceSecuritySide.Left ? 1d : -1d;
         return Left(direction) * side;
     }
 
@@ -229,7 +229,7 @@ public static class FenceGeometry
                 var section = containing[0];
                 // The receiving space is the stretch of the same straight section on the side the
                 // leaf rolls toward.
-                var receiving = span.Gate.RollingDirection == FenceRollingDirection.Left
+                var receiving = span.Gate.RollingDirection == FenceGateRollingDirection.Left
                     ? span.Start - section.Start
                     : section.End - span.End;
                 // The space needed is the leaf length plus one clearance. For example, clear width
@@ -287,9 +287,9 @@ public static class FenceGeometry
         // When open, the leaf slides one full opening plus a clearance, which lands it fully in
         // the receiving space checked above.
         var travel = gate.ClearWidth + settings.PostDiameter + RollingClearance(settings);
-        var closedHinge = gate.RollingDirection == FenceRollingDirection.Left ? last.Point : first.Point;
-        var opposite = closedHinge + direction * (gate.RollingDirection == FenceRollingDirection.Left ? -leafLength : leafLength);
-        var aside = direction * (gate.RollingDirection == FenceRollingDirection.Left ? -travel : travel);
+        var closedHinge = gate.RollingDirection == FenceGateRollingDirection.Left ? last.Point : first.Point;
+        var opposite = closedHinge + direction * (gate.RollingDirection == FenceGateRollingDirection.Left ? -leafLength : leafLength);
+        var aside = direction * (gate.RollingDirection == FenceGateRollingDirection.Left ? -travel : travel);
         var open = closedHinge + aside;
         var openOpposite = opposite + aside;
         AddGateLeaf(gate, open, openOpposite, settings, "GATE-ROLLING", SecurityNormal(settings, direction), add);
@@ -336,8 +336,8 @@ public static class FenceGeometry
         Math.Max(settings.PostDiameter, settings.RailDiameter * 2);
     static void AddSingleSwingGate(FenceGate gate, FenceStation first, FenceStation last, FenceSettings settings, Action<SceneMesh> add)
     {
-        var hinge = gate.HingeSide == FenceSwingSide.Left ? first : last;
-        var opposite = gate.HingeSide == FenceSwingSide.Left ? last : first;
+        var hinge = gate.HingeSide == FenceGateHingeSide.Left ? first : last;
+        var opposite = gate.HingeSide == FenceGateHingeSide.Left ? last : first;
         // The leaf is shortened by two rail diameters so it clears the posts at both ends.
         var closedLeaf = (opposite.Point - hinge.Point).Plan.Unit() * (gate.ClearWidth - settings.RailDiameter * 2);
         var path = (last.Point - first.Point).Plan.Unit();
@@ -376,7 +376,7 @@ public static class FenceGeometry
     {
         // The displayed angle is flipped when needed so the opened leaf ends up on the requested
         // swing side of the route.
-        var requestedSign = gate.EffectiveSwingSide == FenceSwingSide.Left ? 1d : -1d;
+        var requestedSign = gate.EffectiveSwingSide == FenceGateSwingSide.Left ? 1d : -1d;
         var centreOfWidthSign = Math.Sign(Rotate(closedLeaf, gate.DisplayAngleRadians).Dot(Left(path)));
         return (centreOfWidthSign == requestedSign ? 1 : -1) * gate.DisplayAngleRadians;
     }

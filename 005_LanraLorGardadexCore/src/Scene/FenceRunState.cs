@@ -176,9 +176,9 @@ public sealed record FenceRunState(
         settings = settings with
         {
             Gaps = gaps,
-            PathMode = version == 1 ? FencePathMode.LiveCentreline : (FencePathMode)r.ReadInt32(),
-            Style = version >= 5 ? (FenceStyle)r.ReadInt32() : FenceStyle.PostsRails,
-            SecuritySide = version >= 9 ? (FenceSecuritySide)r.ReadInt32() : FenceSecuritySide.Unspecified
+            PathMode = version == 1 ? FencePathMode.FollowGrade : (FencePathMode)r.ReadInt32(),
+            Style = version >= 5 ? (FenceStyle)r.ReadInt32() : FenceStyle.StandardChainLink,
+            SecuritySide = version >= 9 ? (FenceSecuritySide)r.ReadInt32() : FenceSecuritySide.Left
         };
         settings.Validate();
         return settings;
@@ -200,10 +200,10 @@ public sealed record FenceRunState(
             double width = reader.ReadDouble();
             var side = (FenceGateHingeSide)reader.ReadInt32();
             double angle = reader.ReadDouble();
-            // Versions before 6 load every gate as swinging inward; before 7 as single hinged
+            // Versions before 6 load every gate as swinging to its hinge side; before 7 as single hinged
             // rolling right.
-            var swing = (FenceGateSwingSide)(version >= 6 ? reader.ReadInt32() : (int)FenceGateSwingSide.Inward);
-            var gateType = (FenceGateType)(version >= 7 ? reader.ReadInt32() : (int)FenceGateType.SingleHinged);
+            var swing = (FenceGateSwingSide)(version >= 6 ? reader.ReadInt32() : (int)FenceGateSwingSide.LegacyFromHinge);
+            var gateType = (FenceGateType)(version >= 7 ? reader.ReadInt32() : (int)FenceGateType.SingleSwing);
             var rollingDirection = (FenceGateRollingDirection)(version >= 7 ? reader.ReadInt32() : (int)FenceGateRollingDirection.Right);
             // Version 8 stored an extra integer per gate that is read and discarded to keep the
             // stream aligned.

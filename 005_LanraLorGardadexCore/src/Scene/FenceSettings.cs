@@ -58,7 +58,7 @@ public sealed record FenceSettings
         var scalars = new[] { UnitsPerMetre, Height, Spacing, Offset, Clearance, Embedment, PostDiameter, RailDiameter };
         // Spacing must exceed 1.1 times the post diameter, rails may not be wider than posts,
         // clearance stays below the height, and at most 100 openings are accepted.
-        if (Schema != 1 || !Enum.IsDefined(typeof(FenceStyle), Style) || !Enum.IsDefined(typeof(FenceSecuritySide), SecuritySide) || (PathMode is not FencePathMode.Center and not FencePathMode.StraightBetweenPosts) || scalars.Any(v => double.IsNaN(v) || double.IsInfinity(v)) || UnitsPerMetre <= 0 || Height <= 0 || PostDiameter <= 0 || RailDiameter <= 0 || Spacing <= 1.1 * PostDiameter || Clearance < 0 || Clearance >= Height || Embedment < 0 || RailDiameter > PostDiameter || PostDiameter >= Height || Gaps is null || Gaps.Count > 100)
+        if (Schema != 1 || !Enum.IsDefined(typeof(FenceStyle), Style) || !Enum.IsDefined(typeof(FenceSecuritySide), SecuritySide) || (PathMode is not FencePathMode.FollowGrade and not FencePathMode.StraightBetweenPosts) || scalars.Any(v => double.IsNaN(v) || double.IsInfinity(v)) || UnitsPerMetre <= 0 || Height <= 0 || PostDiameter <= 0 || RailDiameter <= 0 || Spacing <= 1.1 * PostDiameter || Clearance < 0 || Clearance >= Height || Embedment < 0 || RailDiameter > PostDiameter || PostDiameter >= Height || Gaps is null || Gaps.Count > 100)
             throw new ArgumentException("Invalid fence settings or unsupported schema.");
         // Starting at -1 lets the first opening begin at distance 0; the strict comparison below
         // also rejects an opening that starts exactly where the previous one ends.

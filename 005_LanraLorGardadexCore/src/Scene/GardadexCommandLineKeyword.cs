@@ -13,13 +13,6 @@ public readonly record struct GardadexKeywordDefinition(
     string LocalName,
     string DisplayName);
 
-public enum GardadexCommandLineKeywordResultKind
-{
-    Resolved,
-    Invalid,
-    Ambiguous
-}
-
 public sealed record GardadexCommandLineKeywordResult(
     GardadexCommandLineKeywordResultKind Kind,
     string? GlobalName,

@@ -24,7 +24,7 @@ public sealed record RiprapSettings
     /// <summary>Requested detailed rock meshes.</summary>
     public bool Detailed { get; init; } = true;
     /// <summary>Population mode being requested.</summary>
-    public RiprapPopulationMode PopulationMode { get; init; } = RiprapPopulationMode.BlueNoise;
+    public RiprapPopulationMode PopulationMode { get; init; } = RiprapPopulationMode.FillMat;
     /// <summary>Requested rock count. Blue-noise interprets this as a maximum and may generate fewer.</summary>
     public int RequestedCount { get; init; }
 

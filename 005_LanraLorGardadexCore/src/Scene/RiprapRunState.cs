@@ -195,8 +195,8 @@ public sealed record RiprapRunState(string Id, RiprapInputs Inputs, RiprapSettin
    {
       var settings = new RiprapSettings { Schema = reader.ReadInt32(), UnitsPerMetre = reader.ReadDouble(), Seed = reader.ReadInt32(), MinimumDiameter = reader.ReadDouble(), MaximumDiameter = reader.ReadDouble(), Coverage = reader.ReadDouble(), EmbedmentFraction = reader.ReadDouble(), Detailed = reader.ReadBoolean(), RequestedCount = reader.ReadInt32() };
       // Geometry version 1 has no population-mode field, so the mode is inferred from the count:
-      // RequestedCount 0 gives Auto, anything else Fixed. Version 2 reads it as the trailing int.
-      settings = settings with { PopulationMode = (RiprapPopulationMode)(geometryVersion == 1 ? settings.RequestedCount == 0 ? (int)RiprapPopulationMode.Auto : (int)RiprapPopulationMode.Fixed : reader.ReadInt32()) };
+      // RequestedCount 0 gives FillMat, anything else Count. Version 2 reads it as the trailing int.
+      settings = settings with { PopulationMode = (RiprapPopulationMode)(geometryVersion == 1 ? settings.RequestedCount == 0 ? (int)RiprapPopulationMode.FillMat : (int)RiprapPopulationMode.Count : reader.ReadInt32()) };
       settings.Validate();
       return settings;
    }
