@@ -32,8 +32,8 @@ public sealed class ApprovedRootModuleDiscovery : IModuleDiscovery
             // The root is fully resolved first so that later parent comparisons are made against a
             // canonical path.
             var approvedRoot = fileSystem.GetFullPath(rootProvider.GetApprovedRoot());
-            if (!fileSystem.DirectoryExists(approvedRoot)) { issues.Add(new(DiscoveryIssueCode.MissingApprovedRoot, approvedRoot, "The approved ApplicationPlugins root does not exist.")); return new(modules, issues); }
-            if (IsReparsePoint(approvedRoot)) { issues.Add(new(DiscoveryIssueCode.ApprovedRootReparsePoint, approvedRoot, "The approved root cannot be a reparse point.")); return new(modules, issues); }
+            if (!fileSystem.DirectoryExists(approvedRoot)) { issues.Add(new(DiscoveryIssueCode.ApprovedRootUnavailable, approvedRoot, "The approved ApplicationPlugins root does not exist.")); return new(modules, issues); }
+            if (IsReparsePoint(approvedRoot)) { issues.Add(new(DiscoveryIssueCode.UnsafeApprovedRoot, approvedRoot, "The approved root cannot be a reparse point.")); return new(modules, issues); }
             // Case-insensitive sorting makes discovery order, and the order of the resulting
             // issues, independent of the file system's order.
             foreach (var candidatePath in fileSystem.EnumerateDirectories(approvedRoot).OrderBy(value => value, StringComparer.OrdinalIgnoreCase))
@@ -41,10 +41,10 @@ public sealed class ApprovedRootModuleDiscovery : IModuleDiscovery
                 // A file-system failure in one bundle is recorded and the scan moves on to the
                 // next bundle.
                 try { DiscoverBundle(approvedRoot, candidatePath, modules, issues); }
-                catch (Exception exception) when (IsFileSystemException(exception)) { issues.Add(new(DiscoveryIssueCode.FileSystemFailure, candidatePath, exception.Message)); }
+                catch (Exception exception) when (IsFileSystemException(exception)) { issues.Add(new(DiscoveryIssueCode.ManifestReadFailed, candidatePath, exception.Message)); }
             }
         }
-        catch (Exception exception) when (IsFileSystemException(exception)) { issues.Add(new(DiscoveryIssueCode.FileSystemFailure, string.Empty, exception.Message)); }
+        catch (Exception exception) when (IsFileSystemException(exception)) { issues.Add(new(DiscoveryIssueCode.ManifestReadFailed, string.Empty, exception.Message)); }
         return new(modules, issues);
     }
 
@@ -54,19 +54,19 @@ public sealed class ApprovedRootModuleDiscovery : IModuleDiscovery
         if (!IsVendorBundleName(Path.GetFileName(candidatePath))) return;
         var bundlePath = fileSystem.GetFullPath(candidatePath);
         // Guards against a candidate whose resolved path is not directly inside the approved root.
-        if (!IsImmediateChild(approvedRoot, bundlePath)) { issues.Add(new(DiscoveryIssueCode.OutsideApprovedRoot, bundlePath, "The bundle resolved outside the approved root.")); return; }
+        if (!IsImmediateChild(approvedRoot, bundlePath)) { issues.Add(new(DiscoveryIssueCode.UnsafeBundlePath, bundlePath, "The bundle resolved outside the approved root.")); return; }
         var contentsPath = Path.Combine(bundlePath, "Contents");
         var manifestPath = Path.Combine(contentsPath, "module.json");
         // Contents is only checked for a reparse point when it exists; a missing Contents folder
         // is then reported as a missing manifest.
-        if (IsReparsePoint(bundlePath) || (fileSystem.DirectoryExists(contentsPath) && IsReparsePoint(contentsPath))) { issues.Add(new(DiscoveryIssueCode.ReparsePointNotAllowed, bundlePath, "Bundle reparse points are not allowed.")); return; }
-        if (!fileSystem.FileExists(manifestPath)) { issues.Add(new(DiscoveryIssueCode.MissingModuleManifest, manifestPath, "The canonical Contents/module.json file is missing.")); return; }
-        if (IsReparsePoint(manifestPath) || IsDirectory(manifestPath)) { issues.Add(new(DiscoveryIssueCode.InvalidManifestFile, manifestPath, "The manifest must be a regular file.")); return; }
+        if (IsReparsePoint(bundlePath) || (fileSystem.DirectoryExists(contentsPath) && IsReparsePoint(contentsPath))) { issues.Add(new(DiscoveryIssueCode.ReparsePointRejected, bundlePath, "Bundle reparse points are not allowed.")); return; }
+        if (!fileSystem.FileExists(manifestPath)) { issues.Add(new(DiscoveryIssueCode.ManifestMissing, manifestPath, "The canonical Contents/module.json file is missing.")); return; }
+        if (IsReparsePoint(manifestPath) || IsDirectory(manifestPath)) { issues.Add(new(DiscoveryIssueCode.ManifestNotRegularFile, manifestPath, "The manifest must be a regular file.")); return; }
         // Checked before reading so an oversized file is never loaded into memory; the parser
         // enforces the same 65536-byte limit.
         if (fileSystem.GetFileLength(manifestPath) > 65536L)
         {
-            var tooLarge = new ManifestValidationIssue(ManifestErrorCode.ManifestTooLarge, "$", $"The manifest exceeds the {65536}-byte limit.");
+            var tooLarge = new ManifestValidationIssue(ManifestErrorCode.DocumentTooLarge, "$", $"The manifest exceeds the {65536}-byte limit.");
             issues.Add(new(DiscoveryIssueCode.ManifestInvalid, manifestPath, tooLarge.Message, tooLarge));
             return;
         }

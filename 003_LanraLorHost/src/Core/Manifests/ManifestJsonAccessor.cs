@@ -22,7 +22,7 @@ internal static class ManifestJsonAccessor
     {
         if (element.ValueKind != JsonValueKind.Object)
         {
-            issues.Add(new(ManifestErrorCode.InvalidValueKind, path, "An object is required."));
+            issues.Add(new(ManifestErrorCode.InvalidValueType, path, "An object is required."));
             return;
         }
         // Ordinal comparison makes property names case-sensitive, so "ModuleId" is reported as
@@ -31,7 +31,7 @@ internal static class ManifestJsonAccessor
         allowed.UnionWith(optionalProperties);
         foreach (var property in element.EnumerateObject())
             if (!allowed.Contains(property.Name))
-                issues.Add(new(ManifestErrorCode.UnknownProperty, path + "." + property.Name, "Property '" + property.Name + "' is not part of manifest schema V1."));
+                issues.Add(new(ManifestErrorCode.UnexpectedProperty, path + "." + property.Name, "Property '" + property.Name + "' is not part of manifest schema V1."));
         // Unknown names are reported before missing ones, so a misspelled property yields both an
         // UnknownProperty and a MissingProperty issue.
         foreach (var required in requiredProperties)
@@ -68,7 +68,7 @@ internal static class ManifestJsonAccessor
         if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(propertyName, out var element)) return null;
         if (element.ValueKind != JsonValueKind.String)
         {
-            issues.Add(new(ManifestErrorCode.InvalidValueKind, path + "." + propertyName, "A JSON string is required."));
+            issues.Add(new(ManifestErrorCode.InvalidValueType, path + "." + propertyName, "A JSON string is required."));
             return null;
         }
         var result = element.GetString();
@@ -103,7 +103,7 @@ internal static class ManifestJsonAccessor
         if (!parent.TryGetProperty(propertyName, out var element)) return null;
         if (element.ValueKind != requiredKind)
         {
-            issues.Add(new(ManifestErrorCode.InvalidValueKind, path + "." + propertyName, "A JSON " + requiredKind.ToString().ToLowerInvariant() + " is required."));
+            issues.Add(new(ManifestErrorCode.InvalidValueType, path + "." + propertyName, "A JSON " + requiredKind.ToString().ToLowerInvariant() + " is required."));
             return null;
         }
         return element;

@@ -62,7 +62,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         // The range is half-open, so the minimum must be strictly lower; 1.0 to 1.0 is rejected.
         if (minimum.CompareTo(maximum) >= 0)
         {
-            issues.Add(new(ManifestErrorCode.InvalidVersionRange, "$.hostApi", "The minimum Host API version must be lower than maximumExclusive."));
+            issues.Add(new(ManifestErrorCode.InvalidHostApiRange, "$.hostApi", "The minimum Host API version must be lower than maximumExclusive."));
             return null;
         }
         return new(minimum, maximum);
@@ -128,7 +128,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         }
         // The count uses the index, not tools.Count, so invalid tools still count toward the 1 to
         // 32 limit.
-        if (index == 0 || index > 32) issues.Add(new(ManifestErrorCode.InvalidToolCount, "$.tools", $"A module must contain between 1 and {32} tools."));
+        if (index == 0 || index > 32) issues.Add(new(ManifestErrorCode.CollectionLimitExceeded, "$.tools", $"A module must contain between 1 and {32} tools."));
         return tools;
     }
 
@@ -172,7 +172,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         // The colon check rejects drive letters such as "C:x" and other qualified forms.
         if (value is not null && (value.StartsWith("/", StringComparison.Ordinal) || value.Contains("\\") || value.Contains(":") || segments.Any(segment => segment.Length == 0 || segment == "." || segment == "..")))
         {
-            issues.Add(new(ManifestErrorCode.InvalidRelativePath, path + "." + property, "A canonical bundle-relative path using forward slashes is required."));
+            issues.Add(new(ManifestErrorCode.UnsafeRelativePath, path + "." + property, "A canonical bundle-relative path using forward slashes is required."));
             return null;
         }
         return value;

@@ -19,12 +19,12 @@ internal static class StrictJsonDocumentReader
         // never reaches the parser.
         if (content.Length == 0)
         {
-            issues.Add(new(ManifestErrorCode.EmptyContent, "$", "The manifest is empty."));
+            issues.Add(new(ManifestErrorCode.EmptyDocument, "$", "The manifest is empty."));
             return null;
         }
         if (content.Length > 65536)
         {
-            issues.Add(new(ManifestErrorCode.ManifestTooLarge, "$", $"The manifest exceeds the {65536}-byte limit."));
+            issues.Add(new(ManifestErrorCode.DocumentTooLarge, "$", $"The manifest exceeds the {65536}-byte limit."));
             return null;
         }
         try { StrictUtf8.GetCharCount(content); }

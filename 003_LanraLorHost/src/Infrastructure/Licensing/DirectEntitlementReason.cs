@@ -1,5 +1,3 @@
-using LanraLor.Host.Abstractions.Modules;
-using LanraLor.Host.Abstractions.Licensing;
 using System.Security.Cryptography;
 using System.Text.Json;
 

@@ -1,5 +1,4 @@
 using System;
-using LanraLor.Host.Abstractions.Licensing;
 
 namespace LanraLor.Host.Infrastructure.Licensing;
 

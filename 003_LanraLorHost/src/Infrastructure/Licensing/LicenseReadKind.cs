@@ -1,5 +1,3 @@
-using LanraLor.Host.Abstractions.Licensing;
-using LanraLor.Host.Abstractions.Modules;
 using LanraLor.Host.Infrastructure.Licensing.AutodeskMarketplace;
 
 namespace LanraLor.Host.Infrastructure.Licensing;

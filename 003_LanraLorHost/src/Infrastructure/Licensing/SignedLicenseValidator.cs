@@ -46,15 +46,15 @@ public sealed class SignedLicenseValidator : IEntitlementValidator
             DirectoryLicenseFileStore? directory = store as DirectoryLicenseFileStore;
             // Only the directory store can report a read failure separately from a missing file.
             // Any other store treats both as missing.
-            LicenseReadKind readResult = directory is null ? (store.TryRead(entitlementId, out byte[]? found) ? LicenseReadKind.Found : LicenseReadKind.Missing) : directory.Read(entitlementId, false, out found);
-            bool foundLicense = readResult == LicenseReadKind.Found;
+            LicenseReadKind readResult = directory is null ? (store.TryRead(entitlementId, out byte[]? found) ? LicenseReadKind.Present : LicenseReadKind.Missing) : directory.Read(entitlementId, false, out found);
+            bool foundLicense = readResult == LicenseReadKind.Present;
             DirectEntitlementOutcome legacy;
             if (readResult == LicenseReadKind.Failure) legacy = DirectEntitlementOutcome.Terminal(DirectEntitlementReason.Unavailable, "The requested licence file cannot be read safely. Repair the licence file and permissions, then retry.");
             else if (foundLicense && IsV2(found!)) { InstallationSchema = 2; legacy = terms.Evaluate(found!, entitlementId, moduleVersion, installationOnly); }
             else legacy = EvaluateLegacy(found, foundLicense, entitlementId, productDisplayName, moduleVersion);
             // A granted direct licence ends the search, and the organizational licence is never
             // read.
-            if (legacy.Kind == DirectEntitlementKind.Granted) return legacy;
+            if (legacy.Kind == DirectEntitlementKind.Grant) return legacy;
             if (directory is not null)
             {
                 LicenseReadKind enterpriseRead = directory.Read(entitlementId, true, out byte[]? enterpriseFound);
@@ -74,7 +74,7 @@ public sealed class SignedLicenseValidator : IEntitlementValidator
                 // An organizational grant wins. Otherwise a terminal direct failure takes
                 // precedence, so a corrupt direct file is not hidden by an inactive organizational
                 // one.
-                if (v2.Kind == DirectEntitlementKind.Granted) return v2; return legacy.Kind == DirectEntitlementKind.TerminalFailure ? legacy : v2;
+                if (v2.Kind == DirectEntitlementKind.Grant) return v2; return legacy.Kind == DirectEntitlementKind.TerminalFailure ? legacy : v2;
             }
             return legacy;
         }

@@ -190,8 +190,8 @@ public sealed class AutodeskMarketplaceHttpClient : IAutodeskMarketplaceClient
             }
 
             return AutodeskMarketplaceServiceResult.Create(isValid
-                ? AutodeskMarketplaceServiceStatus.Valid
-                : AutodeskMarketplaceServiceStatus.Invalid);
+                ? AutodeskMarketplaceServiceStatus.Entitled
+                : AutodeskMarketplaceServiceStatus.NotEntitled);
         }
         catch (JsonException)
         {

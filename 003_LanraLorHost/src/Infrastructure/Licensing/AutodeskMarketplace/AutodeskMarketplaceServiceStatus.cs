@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
-using LanraLor.Host.Abstractions.Licensing;
 
 namespace LanraLor.Host.Infrastructure.Licensing.AutodeskMarketplace;
 

@@ -40,7 +40,7 @@ public sealed class MarketplaceCompositeValidator : IEntitlementValidator
                     entitlementId,
                     productDisplayName,
                     moduleVersion,
-                    enforceCurrentTime: false);
+                    installationOnly: false);
                 if (directOutcome.Kind != DirectEntitlementKind.NoApplicableGrant)
                 {
                     return directOutcome.Decision;

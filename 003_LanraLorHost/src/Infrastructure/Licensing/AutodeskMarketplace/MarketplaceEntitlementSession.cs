@@ -160,7 +160,7 @@ public sealed class MarketplaceEntitlementSession : IDisposable
                     if (completed.Generation == generation && completed.Revision == lease.Revision)
                     {
                         // 有効なレスポンスのみを受け入れて、有効期限を更新する
-                        if (completed.Status == AutodeskMarketplaceServiceStatus.Valid && !backward &&
+                        if (completed.Status == AutodeskMarketplaceServiceStatus.Entitled && !backward &&
                             completed.At <= now && now - completed.At <= TimeSpan.FromSeconds(30))
                         {
                             lease.Verified = completed.At;
