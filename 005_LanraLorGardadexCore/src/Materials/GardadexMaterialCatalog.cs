@@ -351,7 +351,7 @@ public static class GardadexMaterialCatalog
             // The result is always within 10..249, so the cast never overflows; e.g. a hash
             // remainder of 235 at offset 1 gives 10 + ((235 + 37) % 240) = 42.
             var candidate = checked((short)(
-                10 + ((hash + unchecked((uint)(offset * 37))) % 240)));
+                10 + (((long)hash + offset * 37) % 240)));
             if (!usedColors.Contains(candidate))
             {
                 return candidate;
