@@ -526,8 +526,10 @@ public static class FenceGeometry
             var station = deduplicated[i].Station;
             if (result.Count == 0 || !tolerance.Coincides(result[^1], station))
                 result.Add(station);
-            if (i == deduplicated.Count - 1) continue;
-            var next = deduplicated[i + 1].Station;
+            if (i == deduplicated.Count - 1 && !isClosed) continue;
+            // On a closed route the last bay runs on to the seam station at the route length,
+            // which is not a post, so it is split like every other interval.
+            var next = i == deduplicated.Count - 1 ? stations[^1].Distance : deduplicated[i + 1].Station;
             // No fillers go between posts whose midpoint is in a gap.
             if (Inside((station + next) / 2, settings.Gaps)) continue;
             // The interval is split into equal bays no longer than the spacing. For example, 10

@@ -35,15 +35,21 @@ namespace LanraLor.Gardadex.Core.Scene
             };
             var stations = FenceGeometry.Sample(source, fence, isClosed, token);
             var beamNormals = new ScenePoint[stations.Count];
+            int last = stations.Count - 1;
+            // On a closed route the first and last stations share the seam point, so their
+            // neighbours wrap across it and the beams meet at the seam mitre like at any corner.
+            bool seam = isClosed && last > 1 && stations[0].Point == stations[last].Point;
             for (int index = 0; index < stations.Count; ++index)
             {
                 token.ThrowIfCancellationRequested();
                 // A station with ConnectPrevious false starts a new run, so the direction falls
                 // back to the next segment, or to +X for an isolated station.
-                bool hasPrevious = index > 0 && stations[index].ConnectPrevious;
-                bool hasNext = index + 1 < stations.Count && stations[index + 1].ConnectPrevious;
-                ScenePoint entering = hasPrevious ? (stations[index].Point - stations[index - 1].Point).Plan.Unit() : hasNext ? (stations[index + 1].Point - stations[index].Point).Plan.Unit() : new(1, 0, 0);
-                ScenePoint leaving = hasNext ? (stations[index + 1].Point - stations[index].Point).Plan.Unit() : entering;
+                int previous = index == 0 && seam ? last - 1 : index - 1;
+                int next = index == last && seam ? 1 : index + 1;
+                bool hasPrevious = previous >= 0 && stations[index == 0 ? last : index].ConnectPrevious;
+                bool hasNext = next <= last && stations[next].ConnectPrevious;
+                ScenePoint entering = hasPrevious ? (stations[index].Point - stations[previous].Point).Plan.Unit() : hasNext ? (stations[next].Point - stations[index].Point).Plan.Unit() : new(1, 0, 0);
+                ScenePoint leaving = hasNext ? (stations[next].Point - stations[index].Point).Plan.Unit() : entering;
                 // The join normal is the sum of the two plan directions rotated a quarter turn,
                 // divided by 1 + cos of the turn, so it scales the profile to meet the mitre; a
                 // straight run gives (−eY, eX) of unit length.
