@@ -5,6 +5,7 @@ namespace LanraLor.Host.Abstractions;
 /// </summary>
 public enum ToolCompletionClassification
 {
+    Unknown = -1,
     CompletedSuccessfully = 0,
     CompletedWithSkips = 1,
     Cancelled = 2,

@@ -1,6 +1,7 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 namespace LanraLor.Host.Plugin;
 

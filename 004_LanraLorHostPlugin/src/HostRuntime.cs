@@ -27,9 +27,9 @@ using System.Windows.Markup;
 using LanraLor.Host.Infrastructure.Licensing;
 using LanraLor.Host.Infrastructure.Licensing.AutodeskMarketplace;
 using LanraLor.Host.Infrastructure.Logging;
-using LanraLor.Host.Infrastructure.ModuleCache;
 using LanraLor.Host.Infrastructure.Settings;
 using Microsoft.Extensions.Logging;
+using Exception = System.Exception;
 
 namespace LanraLor.Host.Plugin;
 
@@ -414,13 +414,13 @@ internal sealed class HostRuntime : IDisposable
             // file alone does not change which licences are accepted.
             EmbeddedTrustAnchor.AssertMatches(anchor);
 
-            return new SignedLicenseValidator(
+            return new MarketplaceEntitlementValidator(new SignedLicenseValidator(
                 new DirectoryLicenseFileStore(Path.Combine(commonData, "Licensing")),
                 anchor,
                 OfflineLicenseState.ForCurrentUser(),
                 () => DateTimeOffset.UtcNow,
                 message => Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(
-                    Environment.NewLine + message));
+                    Environment.NewLine + message)));
         }
         catch (Exception exception) when (
             exception is IOException ||
@@ -694,7 +694,7 @@ internal sealed class NativeExecutionProgressLease : IExecutionProgressLease, IO
         // A new stage name or a changed total restarts the meter from zero, because the native
         // meter cannot change its label or limit once started.
         if (!string.Equals(stage, update.Stage, StringComparison.Ordinal) ||
-            totalUnits != update.TotalUnits)
+            totalUnits != Math.Max(1, update.TotalUnits))
         {
             ResetMeter(update);
         }

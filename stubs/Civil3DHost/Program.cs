@@ -81,7 +81,17 @@ namespace Civil3DHost
         private static void NetLoad(string path)
         {
             Assembly assembly = Assembly.LoadFrom(path.Trim('"'));
-            foreach (Type type in assembly.GetTypes().Where(type => type.IsClass && !type.IsAbstract))
+            Type?[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException exception)
+            {
+                types = exception.Types;
+            }
+
+            foreach (Type type in types.Where(type => type is not null && Loads(type) && type.IsClass && !type.IsAbstract))
             {
                 if (typeof(IExtensionApplication).IsAssignableFrom(type))
                 {
@@ -101,6 +111,19 @@ namespace Civil3DHost
                             null);
                     }
                 }
+            }
+        }
+
+        /// <summary>False for a type whose fields need an assembly Mono lacks; AutoCAD would load it, the stand-in skips it.</summary>
+        private static bool Loads(Type type)
+        {
+            try
+            {
+                return typeof(object).IsAssignableFrom(type);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
             }
         }
     }

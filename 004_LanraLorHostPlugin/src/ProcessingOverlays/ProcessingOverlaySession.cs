@@ -44,8 +44,8 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
 
         internal Abstractions.ProcessingOverlayOperation Operation => LatestSnapshot.Progress.Operation;
 
-        internal bool IsGardadexOperation => Operation == Abstractions.ProcessingOverlayOperation.GardadexAddingPoints
-            || Operation == Abstractions.ProcessingOverlayOperation.GardadexCohort;
+        internal bool IsGardadexOperation => Operation == Abstractions.ProcessingOverlayOperation.GardadexPreparingPaintMap
+            || Operation == Abstractions.ProcessingOverlayOperation.GardadexPainting;
 
         /// <summary>
         /// True once the native completion classification wins the terminal race.  The

@@ -78,7 +78,7 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
         internal static ProcessingOverlayVisual Create(double width)
         {
             // Callers that omit the operation get the Feature Lines panel.
-            return Create(width, ProcessingOverlayOperation.FeatureLines);
+            return Create(width, ProcessingOverlayOperation.Brinolor);
         }
 
         internal static ProcessingOverlayVisual Create(double width, ProcessingOverlayOperation operation)
@@ -260,10 +260,10 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
         {
             switch (classification)
             {
-                case ToolCompletionClassification.Success: return "Completed successfully";
+                case ToolCompletionClassification.CompletedSuccessfully: return "Completed successfully";
                 case ToolCompletionClassification.CompletedWithSkips: return "Completed with skips/partial work";
                 case ToolCompletionClassification.Cancelled: return "Cancelled";
-                case ToolCompletionClassification.NoWorkNoModifications: return "No work/all selected objects skipped";
+                case ToolCompletionClassification.NoWork: return "No work/all selected objects skipped";
                 default: return "Failed";
             }
         }
@@ -272,10 +272,10 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
         {
             switch (classification)
             {
-                case ToolCompletionClassification.Success: return OperationCompleteText(operation, false);
+                case ToolCompletionClassification.CompletedSuccessfully: return OperationCompleteText(operation, false);
                 case ToolCompletionClassification.CompletedWithSkips: return OperationCompleteText(operation, true);
                 case ToolCompletionClassification.Cancelled: return "Processing cancelled.";
-                case ToolCompletionClassification.NoWorkNoModifications: return "No drawing changes were made.";
+                case ToolCompletionClassification.NoWork: return "No drawing changes were made.";
                 default: return "Processing did not complete.";
             }
         }
@@ -285,13 +285,13 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
             string suffix = withSkips ? " with skips." : ".";
             switch (operation)
             {
-                case ProcessingOverlayOperation.FeatureLines: return "Feature Line processing complete" + suffix;
-                case ProcessingOverlayOperation.EscapementStateRestoration: return "Pre-Sean state restoration complete" + suffix;
+                case ProcessingOverlayOperation.Brinolor: return "Feature Line processing complete" + suffix;
+                case ProcessingOverlayOperation.RestorePreBrinolorState: return "Pre-Sean state restoration complete" + suffix;
                 case ProcessingOverlayOperation.Fence: return "Fence complete" + suffix;
                 case ProcessingOverlayOperation.Guardrail: return "Guardrail complete" + suffix;
                 case ProcessingOverlayOperation.Riprap: return "Riprap complete" + suffix;
-                case ProcessingOverlayOperation.GardadexPaintMap: return "Gardadex paint map preparation complete" + suffix;
-                case ProcessingOverlayOperation.DatabaseMesh: return "Gardadex painting complete" + suffix;
+                case ProcessingOverlayOperation.GardadexPreparingPaintMap: return "Gardadex paint map preparation complete" + suffix;
+                case ProcessingOverlayOperation.GardadexPainting: return "Gardadex painting complete" + suffix;
                 // The default branch covers every operation not listed, so a new enum value reads
                 // as elevation-point removal until it gets its own case.
                 default: return "Elevation-point removal complete" + suffix;
@@ -305,10 +305,10 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
             if (IsGardadex(progress.Operation)) return progress.Detail;
             switch (progress.Operation)
             {
-                case ProcessingOverlayOperation.FeatureLines:
+                case ProcessingOverlayOperation.Brinolor:
                     return string.Format(CultureInfo.InvariantCulture, "{0:N0} calculated • {1:N0} inserted",
                         progress.CalculatedPoints, progress.InsertedPoints);
-                case ProcessingOverlayOperation.EscapementStateRestoration:
+                case ProcessingOverlayOperation.RestorePreBrinolorState:
                     return string.Format(CultureInfo.InvariantCulture, "{0:N0} pre-Sean points restored", progress.RestoredPoints);
                 // Any non-Gardadex operation other than the two named ones reports removed elevation
                 // points.
@@ -319,10 +319,10 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
         private static bool IsGardadex(ProcessingOverlayOperation value)
         {
             // This range check depends on the enum's declaration order. Every value declared from
-            // GardadexPaintMap through Riprap takes the Gardadex mascot, motion and wording. A new value
+            // GardadexPreparingPaintMap through Riprap takes the Gardadex mascot, motion and wording. A new value
             // added inside that span becomes Gardadex without further changes, and moving a value out
             // of it changes its whole panel.
-            return value >= ProcessingOverlayOperation.GardadexPaintMap && value <= ProcessingOverlayOperation.Riprap;
+            return value >= ProcessingOverlayOperation.GardadexPreparingPaintMap && value <= ProcessingOverlayOperation.Riprap;
         }
 
         private static string GardadexPrimaryText(ProcessingOverlayOperation value)
@@ -332,7 +332,7 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
                 case ProcessingOverlayOperation.Riprap: return "Placing riprap…";
                 case ProcessingOverlayOperation.Guardrail: return "Building guardrail…";
                 case ProcessingOverlayOperation.Fence: return "Building fence…";
-                case ProcessingOverlayOperation.DatabaseMesh: return "Gardadex is painting…";
+                case ProcessingOverlayOperation.GardadexPainting: return "Gardadex is painting…";
                 default: return "Gardadex is preparing the paint map…";
             }
         }
@@ -371,7 +371,7 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
 
         private static FrameworkElement CreateGardadexMotion(ProcessingOverlayOperation value)
         {
-            return value == ProcessingOverlayOperation.DatabaseMesh ? CreatePaintingMotion() : CreatePreparingMotion();
+            return value == ProcessingOverlayOperation.GardadexPainting ? CreatePaintingMotion() : CreatePreparingMotion();
         }
 
         private static FrameworkElement CreatePreparingMotion()
