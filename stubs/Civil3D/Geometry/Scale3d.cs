@@ -1,0 +1,24 @@
+// Stand-in for AutoCAD's Autodesk.AutoCAD.Geometry.Scale3d: written from LanraLor's callers only.
+namespace Autodesk.AutoCAD.Geometry
+{
+    public readonly partial struct Scale3d
+    {
+        public Scale3d(double factor)
+            : this(factor, factor, factor)
+        {
+        }
+
+        public Scale3d(double x, double y, double z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        public double X { get; }
+
+        public double Y { get; }
+
+        public double Z { get; }
+    }
+}
