@@ -69,7 +69,7 @@ internal sealed class GardadexProcessingOverlay : IDisposable
 
     internal void HidePreparing()
     {
-        Hide(ProcessingOverlayOperation.GardadexPreparing);
+        Hide(ProcessingOverlayOperation.GardadexPreparingPaintMap);
     }
 
     internal void HidePainting()

@@ -707,7 +707,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                     // A pick on a cell edge is ambiguous between neighbouring cells, so the user
                     // must pick away from the linework.
                     if (cellLocation.Location ==
-                        GardadexPlanPointLocation.Edge)
+                        GardadexPlanPointLocation.Boundary)
                     {
                         throw new GardadexTopologyValidationException(
                             "Pick safely inside a Gardadex plan cell, away from " +
@@ -758,8 +758,8 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                             cell.Id,
                             selection.TriangleIds,
                             activeMaterial.Definition,
-                            replaceExisting: false,
-                            updatePreview: region =>
+                            confirmReassignment: false,
+                            preparePreview: region =>
                                 preview.SetRegion(
                                     editor,
                                     graph,
@@ -781,7 +781,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                 // unchanged.
                 if (paintResult.Kind ==
                     GardadexMaterialPaintKind
-                        .AlreadyPaintedSameMaterial)
+                        .Duplicate)
                 {
                     processingOverlay.HidePainting();
 
@@ -797,7 +797,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
 
                 if (paintResult.Kind ==
                     GardadexMaterialPaintKind
-                        .RequiresReassignmentConfirmation)
+                        .ReassignmentRequired)
                 {
                     processingOverlay.HidePainting();
 
@@ -827,14 +827,14 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                             activeMaterial.PreviewColor;
 
                         // The second call is made only after explicit confirmation, and it passes
-                        // replaceExisting as true so that the previous owner is overwritten.
+                        // confirmReassignment as true so that the previous owner is overwritten.
                         paintResult =
                             session.PaintResolvedCellWithPreview(
                                 cell.Id,
                                 selection.TriangleIds,
                                 activeMaterial.Definition,
-                                replaceExisting: true,
-                                updatePreview: region =>
+                                confirmReassignment: true,
+                                preparePreview: region =>
                                     preview.SetRegion(
                                         editor,
                                         graph,
@@ -893,7 +893,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
 
                 processingOverlay.HidePainting();
 
-                if (paintResult.Kind == GardadexMaterialPaintKind.Repainted)
+                if (paintResult.Kind == GardadexMaterialPaintKind.Reassigned)
                 {
                     editor.WriteMessage(
                         $"\nRegion {paintResult.Region.RegionNumber} " +
@@ -971,7 +971,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
 
             // Pressing Enter takes the List default and opens the dialog.
             if (result.Status == PromptStatus.None ||
-                (result.Status == PromptStatus.Keyword &&
+                (result.Status == PromptStatus.OK &&
                  string.Equals(
                      result.StringResult,
                      "List",
@@ -980,7 +980,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                 return SelectSurfaceFromDialog(surfaces);
             }
 
-            if (result.Status == PromptStatus.Keyword &&
+            if (result.Status == PromptStatus.OK &&
                 string.Equals(
                     result.StringResult,
                     "Pick",
@@ -1106,7 +1106,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
             PromptResult result =
                 editor.GetKeywords(options);
 
-            return result.Status == PromptStatus.Keyword &&
+            return result.Status == PromptStatus.OK &&
                    string.Equals(
                        result.StringResult,
                        "Continue",
@@ -1138,9 +1138,9 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                 return false;
             }
 
-            // Reaching this line with a non-keyword status means the prompt itself was cancelled.
+            // Reaching this line with a non-OK status means the prompt itself was cancelled.
             // This is treated as confirming the discard.
-            return result.Status != PromptStatus.Keyword ||
+            return result.Status != PromptStatus.OK ||
                    string.Equals(
                        result.StringResult,
                        "Yes",
@@ -1167,7 +1167,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
             PromptResult result =
                 editor.GetKeywords(options);
 
-            return result.Status == PromptStatus.Keyword &&
+            return result.Status == PromptStatus.OK &&
                    string.Equals(
                        result.StringResult,
                        "Continue",
@@ -1198,7 +1198,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                      GardadexSupportedObjectRejectionDiagnostics.FormatCommandLine(
                          geometry.RejectedSupportedObjectDiagnostics,
                          correlationReference,
-                         commandDisplayLimit: 10))
+                         detailLimit: 10))
             {
                 editor.WriteMessage("\n" + line);
             }
@@ -1439,7 +1439,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                      GardadexSupportedObjectRejectionDiagnostics.FormatCommandLine(
                          geometry.RejectedSupportedObjectDiagnostics,
                          correlationReference,
-                         commandDisplayLimit: 10))
+                         detailLimit: 10))
             {
                 editor.WriteMessage("\n" + line);
             }
@@ -1636,7 +1636,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
             GardadexGapClosureDiagnostic closure)
         {
             string type = closure.Type ==
-                          GardadexGapClosureType.EndpointToEndpoint
+                          GardadexGapClosureType.EndpointEndpoint
                 ? "ENDPOINT-ENDPOINT"
                 : "ENDPOINT-SEGMENT";
 
@@ -1916,7 +1916,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
             PromptResult result =
                 editor.GetKeywords(options);
 
-            return result.Status == PromptStatus.Keyword &&
+            return result.Status == PromptStatus.OK &&
                    string.Equals(
                        result.StringResult,
                        "Yes",
@@ -1943,7 +1943,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
             PromptResult result =
                 editor.GetKeywords(options);
 
-            return result.Status == PromptStatus.Keyword &&
+            return result.Status == PromptStatus.OK &&
                    string.Equals(
                        result.StringResult,
                        "Yes",

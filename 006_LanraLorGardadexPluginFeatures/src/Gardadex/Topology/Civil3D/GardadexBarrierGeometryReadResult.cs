@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 using Civil3DTinSurface = Autodesk.Civil.DatabaseServices.TinSurface;
 using CivilTriangle = Autodesk.Civil.DatabaseServices.TinSurfaceTriangle;
 using SceneCoordinate = LanraLor.Gardadex.Core.Scene.ScenePoint;
-using Core = LanraLor.Gardadex.Core.Topology;
+using CoreTopology = LanraLor.Gardadex.Core.Topology;
 
 namespace LanraLor.Gardadex.Plugin.Features.Gardadex.Topology.Civil3D;
 
@@ -12,8 +12,8 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.Topology.Civil3D;
 /// or could not be read as candidate segments.
 /// </summary>
 internal sealed record GardadexBarrierGeometryReadResult(
-    IReadOnlyList<Core.GardadexCandidateSegment> CandidateSegments,
-    IReadOnlyList<Core.GardadexBarrierSourceEndpoint> SourceEndpoints,
+    IReadOnlyList<CoreTopology.GardadexCandidateSegment> CandidateSegments,
+    IReadOnlyList<CoreTopology.GardadexBarrierSourceEndpoint> SourceEndpoints,
     int SelectedObjectCount,
     int SupportedObjectCount,
     int UnsupportedObjectCount,

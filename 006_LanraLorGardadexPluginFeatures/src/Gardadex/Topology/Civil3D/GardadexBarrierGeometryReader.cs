@@ -24,7 +24,7 @@ internal static class GardadexBarrierGeometryReader
         IReadOnlyList<ObjectId> selectedObjectIds,
         double tolerance)
     {
-        ArgumentNullException.ThrowIfNull(selectedObjectIds);
+        if (selectedObjectIds is null) throw new ArgumentNullException(nameof(selectedObjectIds));
 
         var candidates = new List<GardadexCandidateSegment>();
         var sourceEndpoints = new List<GardadexBarrierSourceEndpoint>();

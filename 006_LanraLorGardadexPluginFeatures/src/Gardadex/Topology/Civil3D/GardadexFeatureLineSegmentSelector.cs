@@ -102,8 +102,8 @@ internal static class GardadexFeatureLineSegmentSelector
             // ObjectIndex is 0 because this candidate describes a single picked object, not a
             // position in a selection list.
             candidate = new GardadexCandidateSegment(
-                ObjectIndex: 0,
-                SegmentIndex: bestSegmentIndex,
+                SourceObjectIndex: 0,
+                SourceSegmentIndex: bestSegmentIndex,
                 First: ToGardadex(first),
                 Second: ToGardadex(second),
                 ValidateElevation: true);

@@ -60,10 +60,10 @@ internal sealed class GardadexMultiMaterialTransientPreview : IDisposable
         GardadexRuntimeColor color)
     {
         ThrowIfDisposed();
-        ArgumentNullException.ThrowIfNull(editor);
-        ArgumentNullException.ThrowIfNull(graph);
-        ArgumentNullException.ThrowIfNull(region);
-        ArgumentNullException.ThrowIfNull(color);
+        if (editor is null) throw new ArgumentNullException(nameof(editor));
+        if (graph is null) throw new ArgumentNullException(nameof(graph));
+        if (region is null) throw new ArgumentNullException(nameof(region));
+        if (color is null) throw new ArgumentNullException(nameof(color));
         IReadOnlyDictionary<int, GardadexTransientPreviewPlan> plan;
         try
         {
@@ -119,7 +119,7 @@ internal sealed class GardadexMultiMaterialTransientPreview : IDisposable
                     // In face mode each batch stands for one triangle, found at the batch's
                     // offset.
                     Entity drawable = entry.Value.Representation
-                        == GardadexTransientPreviewRepresentation.SubDMesh
+                        == GardadexTransientPreviewRepresentation.TriangleMeshBatches
                         ? CreateMesh(graph, previewRegion.TriangleIds, batch, previewColor)
                         : CreateFace(graph, previewRegion.TriangleIds[batch.TriangleOffset], previewColor);
                     try
@@ -190,7 +190,7 @@ internal sealed class GardadexMultiMaterialTransientPreview : IDisposable
         PreviewFaceCount = _previewsByRegionNumber.Values.Sum(item => item.TriangleCount);
         PreviewTransientObjectCount = _previewsByRegionNumber.Values.Sum(item => item.Drawables.Count);
         PreviewMeshBatchCount = _previewsByRegionNumber.Values
-            .Where(item => item.Representation == GardadexTransientPreviewRepresentation.SubDMesh)
+            .Where(item => item.Representation == GardadexTransientPreviewRepresentation.TriangleMeshBatches)
             .Sum(item => item.Drawables.Count);
         LastConstructionMilliseconds = build.Elapsed.TotalMilliseconds;
         LastScreenRefreshMilliseconds = refresh.Elapsed.TotalMilliseconds;
@@ -199,7 +199,7 @@ internal sealed class GardadexMultiMaterialTransientPreview : IDisposable
     public void RemoveRegion(Editor editor, int regionNumber)
     {
         ThrowIfDisposed();
-        ArgumentNullException.ThrowIfNull(editor);
+        if (editor is null) throw new ArgumentNullException(nameof(editor));
         RemoveRegionCore(regionNumber);
         var refresh = Stopwatch.StartNew();
         editor.UpdateScreen();
@@ -260,7 +260,7 @@ internal sealed class GardadexMultiMaterialTransientPreview : IDisposable
         // The totals are adjusted in place, mirroring the sums worked out in SetRegion.
         PreviewFaceCount -= preview.TriangleCount;
         PreviewTransientObjectCount -= preview.Drawables.Count;
-        if (preview.Representation == GardadexTransientPreviewRepresentation.SubDMesh)
+        if (preview.Representation == GardadexTransientPreviewRepresentation.TriangleMeshBatches)
         {
             PreviewMeshBatchCount -= preview.Drawables.Count;
         }
@@ -381,7 +381,7 @@ internal sealed class GardadexMultiMaterialTransientPreview : IDisposable
         // An alpha of 96 out of 255 gives a semi-transparent overlay.
         drawable.Transparency = new Transparency(PreviewAlpha);
         // Colours not set by RGB fall back to the colour index.
-        if (color.Method == (int)ColorMethod.ByColor)
+        if (color.Method == ColorMethod.ByColor)
         {
             drawable.Color = Color.FromRgb(color.Red, color.Green, color.Blue);
         }
