@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
@@ -94,7 +93,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 entity.WriteDrawing(json);
                 entities.Add(json);
             }
-            File.WriteAllText(path, new JsonObject { ["layers"] = layers, ["entities"] = entities }.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            // One layer or entity a line, so a run reads line by line.
+            File.WriteAllText(path, "{ \"layers\": [\n  " + string.Join(",\n  ", layers.Select(layer => layer!.ToJsonString()))
+                + "\n],\n\"entities\": [\n  " + string.Join(",\n  ", entities.Select(entity => entity!.ToJsonString())) + "\n] }\n");
         }
 
         /// <summary>Reads an entity type this file does not know (the Civil 3D objects), leaving entity null when it is none of them.</summary>
