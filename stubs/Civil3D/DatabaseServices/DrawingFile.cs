@@ -86,7 +86,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     ["type"] = entity.GetType().Name,
                     ["handle"] = entity.Handle.ToString(),
                     ["layer"] = entity.Layer,
-                    ["points"] = new JsonArray(entity.DrawingPoints.Select(point => (JsonNode)new JsonArray(point.X, point.Y, point.Z)).ToArray()),
+                    ["points"] = new JsonArray(entity.DrawingPoints.Select(point => (JsonNode)new JsonArray(Number(point.X), Number(point.Y), Number(point.Z))).ToArray()),
                 };
                 if (entity is Curve { Closed: true })
                     json["closed"] = true;
@@ -106,6 +106,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             JsonArray xyz = node!.AsArray();
             return new Point3d((double)xyz[0]!, (double)xyz[1]!, xyz.Count > 2 ? (double)xyz[2]! : 0);
         }
+
+        /// <summary>The shortest text that reads back as the same double (.NET Framework's JSON writer gives 17 digits).</summary>
+        internal static JsonNode Number(double value) => JsonNode.Parse(value.ToString("R", CultureInfo.InvariantCulture))!;
 
         private static Point3dCollection Collection(IEnumerable<Point3d> points)
         {
@@ -133,7 +136,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Polyline
     {
-        internal override void WriteDrawing(JsonObject json) => json["bulges"] = new JsonArray(Bulges.Select(bulge => (JsonNode)bulge).ToArray());
+        internal override void WriteDrawing(JsonObject json) => json["bulges"] = new JsonArray(Bulges.Select(Database.Number).ToArray());
     }
 
     public partial class PolyFaceMesh
