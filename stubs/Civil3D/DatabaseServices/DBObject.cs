@@ -85,7 +85,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 object? value = field.GetValue(copy);
                 if (value is Array array)
                     field.SetValue(copy, array.Clone());
-                else if (value is IList && value.GetType().IsGenericType)
+                else if (value is ICollection && value.GetType().IsGenericType)
                     field.SetValue(copy, Activator.CreateInstance(value.GetType(), value));
             }
             return copy;
