@@ -60,46 +60,14 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {
-            while (true)
-            {
-                string? line = ReadAnswer(options);
-                if (line is null || line.Length == 0)
-                {
-                    return line is null ? new PromptDoubleResult(PromptStatus.Cancel, string.Empty, 0)
-                        : options.UseDefaultValue ? new PromptDoubleResult(PromptStatus.OK, string.Empty, options.DefaultValue)
-                        : new PromptDoubleResult(PromptStatus.None, string.Empty, 0);
-                }
-                if (options.Keywords.Match(line) is string keyword)
-                    return new PromptDoubleResult(PromptStatus.Keyword, keyword, 0);
-                if (!double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
-                    WriteMessage("\nRequires numeric value.");
-                else if (Refused(value, options.AllowZero, options.AllowNegative) is string refused)
-                    WriteMessage(refused);
-                else
-                    return new PromptDoubleResult(PromptStatus.OK, string.Empty, value);
-            }
+            (PromptStatus status, string keyword, double value) = GetNumber(options, options.UseDefaultValue, options.DefaultValue, options.AllowZero, options.AllowNegative, false);
+            return new PromptDoubleResult(status, keyword, value);
         }
 
         public PromptIntegerResult GetInteger(PromptIntegerOptions options)
         {
-            while (true)
-            {
-                string? line = ReadAnswer(options);
-                if (line is null || line.Length == 0)
-                {
-                    return line is null ? new PromptIntegerResult(PromptStatus.Cancel, string.Empty, 0)
-                        : options.UseDefaultValue ? new PromptIntegerResult(PromptStatus.OK, string.Empty, options.DefaultValue)
-                        : new PromptIntegerResult(PromptStatus.None, string.Empty, 0);
-                }
-                if (options.Keywords.Match(line) is string keyword)
-                    return new PromptIntegerResult(PromptStatus.Keyword, keyword, 0);
-                if (!int.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value))
-                    WriteMessage("\nRequires an integer value.");
-                else if (Refused(value, options.AllowZero, options.AllowNegative) is string refused)
-                    WriteMessage(refused);
-                else
-                    return new PromptIntegerResult(PromptStatus.OK, string.Empty, value);
-            }
+            (PromptStatus status, string keyword, double value) = GetNumber(options, options.UseDefaultValue, options.DefaultValue, options.AllowZero, options.AllowNegative, true);
+            return new PromptIntegerResult(status, keyword, (int)value);
         }
 
         /// <summary>The line as typed; without AllowSpaces a space ends the answer, as it does in AutoCAD.</summary>
@@ -148,16 +116,38 @@ namespace Autodesk.AutoCAD.EditorInput
             return line == "^C" ? null : line?.Trim();
         }
 
+        /// <summary>A number (a whole one when integer), a keyword, the default on Enter (else None), or Cancel.</summary>
+        private (PromptStatus Status, string Keyword, double Value) GetNumber(PromptOptions options, bool useDefault, double defaultValue, bool allowZero, bool allowNegative, bool integer)
+        {
+            while (true)
+            {
+                string? line = ReadAnswer(options);
+                if (line is null)
+                    return (PromptStatus.Cancel, string.Empty, 0);
+                if (line.Length == 0)
+                    return useDefault ? (PromptStatus.OK, string.Empty, defaultValue) : (PromptStatus.None, string.Empty, 0);
+                if (options.Keywords.Match(line) is string keyword)
+                    return (PromptStatus.Keyword, keyword, 0);
+                bool parsed = integer
+                    ? int.TryParse(line, NumberStyles.Integer, CultureInfo.InvariantCulture, out _)
+                    : double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+                double value = parsed ? double.Parse(line, NumberStyles.Float, CultureInfo.InvariantCulture) : 0;
+                if (!parsed)
+                    WriteMessage(integer ? "\nRequires an integer value." : "\nRequires numeric value.");
+                else if (value == 0 && !allowZero)
+                    WriteMessage("\nValue must be nonzero.");
+                else if (value < 0 && !allowNegative)
+                    WriteMessage("\nValue must be positive.");
+                else
+                    return (PromptStatus.OK, string.Empty, value);
+            }
+        }
+
         private static double[] Numbers(string line)
         {
             string[] parts = line.Split(',');
             double[] values = parts.Select(part => double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : double.NaN).ToArray();
             return values.Any(double.IsNaN) ? Array.Empty<double>() : values;
         }
-
-        private static string? Refused(double value, bool allowZero, bool allowNegative) =>
-            value == 0 && !allowZero ? "\nValue must be nonzero."
-            : value < 0 && !allowNegative ? "\nValue must be positive."
-            : null;
     }
 }
