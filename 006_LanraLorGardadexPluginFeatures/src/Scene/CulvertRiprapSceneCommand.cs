@@ -196,7 +196,7 @@ return new Recipe(v[0],v[1],pipe,v[3],CulvertGeometry.Describe([P(v,7),P(v,10)])
             text,
             definitions,
             "Continue",
-            allowCancel:false)
+            displayDefault:false)
         .GlobalName;
 }
     private static int NewPatternId(int current)

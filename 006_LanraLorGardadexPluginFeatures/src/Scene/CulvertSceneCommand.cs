@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using LanraLor.Host.Abstractions;
 using LanraLor.Gardadex.Core.Scene;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LanraLor.Gardadex.Plugin.Features.Scene;
 internal static class CulvertSceneCommand

@@ -170,7 +170,7 @@ internal static class FenceDrawingStore
             if (checkpoint is not null)
                 checkpoint(outputs.Count, plan.Meshes.Count);
             cancellationToken.ThrowIfCancellationRequested();
-            bool fabric = sceneMesh.Role.Contains("FABRIC", StringComparison.Ordinal);
+            bool fabric = sceneMesh.Role.Contains("FABRIC");
             string layer = sceneMesh.Role == "POST" ? "C-FENC-POST"
                 : fabric ? "C-FENC-MESH" : "C-FENC-RAIL";
             ObjectId layerId = EnsureLayer(database, transaction, layer,

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.Geometry;
 using AutoCad = Autodesk.AutoCAD.ApplicationServices;
 
 using LanraLor.Host.Abstractions;
-using LanraLor.Gardadex.Core.Runway;
 using LanraLor.Gardadex.Core.Scene;
 
 namespace LanraLor.Gardadex.Plugin.Features.Scene;
@@ -18,7 +17,7 @@ internal static class FenceSceneCommand
     private static double lastGateWidth = 4.0;
     private static FenceGateHingeSide lastGateHinge = FenceGateHingeSide.Left;
     private static FenceGateSwingSide lastGateSwing = FenceGateSwingSide.Left;
-    private static FenceGateType lastGateType = FenceGateType.Single;
+    private static FenceGateType lastGateType = FenceGateType.SingleSwing;
     private static FenceGateRollingDirection lastGateRollingDirection = FenceGateRollingDirection.Left;
 
     internal static ToolResult Run(IToolExecutionContext context)
@@ -91,7 +90,7 @@ internal static class FenceSceneCommand
                 editor.WriteMessage("\n" + loadWarning);
             var settings = Configure(editor, defaults, context.Settings);
             editor.WriteMessage($"\nFence path: {ModeName(settings)}.");
-            if (settings.PathMode == FencePathMode.Straight)
+            if (settings.PathMode == FencePathMode.StraightBetweenPosts)
                 editor.WriteMessage("\nBays follow the post-to-post chord. Ground clearance between posts can vary; grade humps may intersect the fence.");
 
             IReadOnlyList<ScenePoint> sourcePoints;
@@ -111,7 +110,7 @@ internal static class FenceSceneCommand
             var sourceChanged = existing is not null && currentSourceFingerprint != existing.SourceFingerprint;
             if (sourceChanged && Choice(editor, "Source changed. Rebuild from its current shape?", "Yes No", "No") != "Yes")
                 return ToolResult.Cancelled("Changed-source rebuild cancelled.");
-            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.SceneVisualTool, "Preparing fence preview", 1, context.CancellationToken);
+            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.Fence, "Preparing fence preview", 1, context.CancellationToken);
             // The busy scope is disposed by hand before the prompt so the working window does not
             // cover the preview while the user decides. The using block then disposes it a second
             // time when it exits.
@@ -147,7 +146,7 @@ internal static class FenceSceneCommand
                 if (FenceDrawingStore.ReadSourceFingerprint((Entity)transaction.GetObject(sourceId, OpenMode.ForRead), transaction, settings.UnitsPerMetre) != currentSourceFingerprint)
                     return ToolResult.Rejected("The source changed during preview. Start the fence command again.");
             }
-            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.SceneVisualTool, "Creating fence", 1, context.CancellationToken);
+            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.Fence, "Creating fence", 1, context.CancellationToken);
             FenceRunState state;
             using (Busy(GardadexPreviewWorkingProfile.Fence))
             {
@@ -155,7 +154,7 @@ internal static class FenceSceneCommand
                 // restores the previous drawing, so these writes must stay within one undoable
                 // operation.
                 state = FenceDrawingStore.Replace(database, sourceId, settings, id, existing, sourceChanged, context.CancellationToken,
-                    progress: (complete, total) => Report(context, "Creating fence", complete, total));
+                    checkpoint: (complete, total) => Report(context, "Creating fence", complete, total));
             }
             // Settings are remembered only after a successful build. A failure to save them only
             // warns, because the fence is already in the drawing.
@@ -338,7 +337,7 @@ internal static class FenceSceneCommand
         var gateType = GateType(editor, lastGateType);
         // Only single gates ask for a hinge side, and only rolling gates ask for a direction.
         // Other types store Left as a fixed placeholder.
-        var hinge = gateType == FenceGateType.Single ? GateHinge(editor, lastGateHinge) : FenceGateHingeSide.Left;
+        var hinge = gateType == FenceGateType.SingleSwing ? GateHinge(editor, lastGateHinge) : FenceGateHingeSide.Left;
         // Rolling types never ask about swing and carry the remembered swing unchanged.
         var swing = gateType is FenceGateType.Rolling or FenceGateType.DoubleRolling ? lastGateSwing : GateSwing(editor, lastGateSwing);
         var rollingDirection = gateType == FenceGateType.Rolling
@@ -381,7 +380,7 @@ internal static class FenceSceneCommand
         EnsureCurrent(database, state);
         var width = Number(editor, "Gate Width (clear opening between post faces)", existingGate.ClearWidth);
         var gateType = GateType(editor, existingGate.GateType);
-        var hinge = gateType == FenceGateType.Single ? GateHinge(editor, existingGate.HingeSide) : FenceGateHingeSide.Left;
+        var hinge = gateType == FenceGateType.SingleSwing ? GateHinge(editor, existingGate.HingeSide) : FenceGateHingeSide.Left;
         var swing = gateType is FenceGateType.Rolling or FenceGateType.DoubleRolling
             ? existingGate.EffectiveSwingSide
             : GateSwing(editor, existingGate.EffectiveSwingSide);
@@ -468,7 +467,7 @@ internal static class FenceSceneCommand
         using (Busy(GardadexPreviewWorkingProfile.Fence))
         {
             FenceDrawingStore.Replace(database, sourceId, state.Settings, state.Id, state, false, context.CancellationToken,
-                gates: gates, pins: pins);
+                gates: gates, pinnedPosts: pins);
         }
         afterAccept?.Invoke();
         return ToolResult.Succeeded(success);
@@ -550,17 +549,17 @@ internal static class FenceSceneCommand
             GateKeywordMenu.GateTypeDefinitions(),
             current switch
             {
-                FenceGateType.Double => "Double",
+                FenceGateType.DoubleSwing => "Double",
                 FenceGateType.Rolling => "Rolling",
                 FenceGateType.DoubleRolling => "Double Rolling",
                 _ => "Single"
             });
         return value switch
         {
-            "Double" => FenceGateType.Double,
+            "Double" => FenceGateType.DoubleSwing,
             "Rolling" => FenceGateType.Rolling,
             "Double Rolling" => FenceGateType.DoubleRolling,
-            _ => FenceGateType.Single
+            _ => FenceGateType.SingleSwing
         };
     }
 
@@ -644,12 +643,12 @@ internal static class FenceSceneCommand
                 case "Style":
                     {
                         var style = Choice(editor, "Fence style", FenceKeywordMenu.StyleDefinitions(),
-                            settings.Style == FenceStyle.Standard ? "Standard" : "Security") == "Security"
-                                ? FenceStyle.Security : FenceStyle.Standard;
+                            settings.Style == FenceStyle.StandardChainLink ? "Standard" : "Security") == "Security"
+                                ? FenceStyle.SecurityBarbedWire : FenceStyle.StandardChainLink;
                         settings = settings with
                         {
                             Style = style,
-                            Height = style == FenceStyle.Security ? 1.8 * settings.UnitsPerMetre : settings.Height
+                            Height = style == FenceStyle.SecurityBarbedWire ? 1.8 * settings.UnitsPerMetre : settings.Height
                         };
                         break;
                     }
@@ -707,8 +706,8 @@ internal static class FenceSceneCommand
                     settings = NonStyleUpdate(settings, current => current with
                     {
                         PathMode = Choice(editor, "Fence path", "Straight FollowGrade",
-                            current.PathMode == FencePathMode.Straight ? "Straight" : "FollowGrade") == "Straight"
-                                ? FencePathMode.Straight : FencePathMode.FollowGrade
+                            current.PathMode == FencePathMode.StraightBetweenPosts ? "Straight" : "FollowGrade") == "Straight"
+                                ? FencePathMode.StraightBetweenPosts : FencePathMode.FollowGrade
                     });
                     break;
                 case "Bottom":
@@ -744,10 +743,10 @@ internal static class FenceSceneCommand
     }
 
     private static string ModeName(FenceSettings settings)
-        => settings.PathMode == FencePathMode.Straight ? "Straight between posts" : "Follow grade";
+        => settings.PathMode == FencePathMode.StraightBetweenPosts ? "Straight between posts" : "Follow grade";
 
     private static string StyleName(FenceSettings settings)
-        => settings.Style == FenceStyle.Security ? "Security / Barbed Wire" : "Standard Chain Link";
+        => settings.Style == FenceStyle.SecurityBarbedWire ? "Security / Barbed Wire" : "Standard Chain Link";
 
     private static double Units(Editor editor)
     {
@@ -771,7 +770,7 @@ internal static class FenceSceneCommand
             throw new OperationCanceledException();
         var value = result.StringResult;
         if (string.IsNullOrWhiteSpace(value) || value.Length > 40 ||
-            value.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not '-' and not '_'))
+            value.Any(c => !(c < 128 && char.IsLetterOrDigit(c)) && c is not '-' and not '_'))
             throw new ArgumentException("Use a preset name of 1 to 40 letters, numbers, hyphens or underscores.");
         // The name is lowercased, so "Site-A" and "site-a" are the same preset. The v1 prefix sets
         // the names apart from other keys in the scoped store.
@@ -798,7 +797,7 @@ internal static class FenceSceneCommand
                 text,
                 definitions,
                 FenceKeywordMenu.NativeDefault(definitions, defaultValue),
-                useCurrentCommand: true)
+                displayDefault: true)
             .GlobalName;
         return FenceKeywordMenu.Dispatch(definitions, defaultValue, selected);
     }
@@ -814,7 +813,7 @@ internal static class FenceSceneCommand
                 text,
                 definitions,
                 GateKeywordMenu.NativeDefault(definitions, defaultValue),
-                useCurrentCommand: true)
+                displayDefault: true)
             .GlobalName;
         return GateKeywordMenu.Dispatch(definitions, defaultValue, selected);
     }
@@ -846,7 +845,7 @@ internal static class FenceSceneCommand
             total,
             "",
             ProcessingOverlayProgress.Scene(
-                ProcessingOverlayOperation.SceneVisualTool,
+                ProcessingOverlayOperation.Fence,
                 phase,
                 complete,
                 total,
@@ -862,6 +861,6 @@ internal static class FenceSceneCommand
             0,
             0,
             "",
-            ProcessingOverlayProgress.Hidden(ProcessingOverlayOperation.SceneVisualTool)));
+            ProcessingOverlayProgress.Hidden(ProcessingOverlayOperation.Fence)));
     }
 }

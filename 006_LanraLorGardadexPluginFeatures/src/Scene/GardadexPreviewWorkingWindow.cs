@@ -85,7 +85,7 @@ internal sealed class GardadexBusyScope : IDisposable
     internal GardadexBusyScope(TimeSpan delay, Func<IGardadexPreviewWorkingWindow> createWindow)
     {
         // A zero delay is allowed and shows the window almost at once on a pool thread.
-        ArgumentOutOfRangeException.ThrowIfLessThan(delay, TimeSpan.Zero);
+        if (delay < TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(delay));
         this.createWindow = createWindow ?? throw new ArgumentNullException(nameof(createWindow));
         // One-shot timer: infinite period means ShowIfStillBusy runs at most once.
         timer = new System.Threading.Timer(_ => ShowIfStillBusy(), null, delay, Timeout.InfiniteTimeSpan);

@@ -58,7 +58,7 @@ internal static class GuardrailSceneCommand
             changed = existing is not null && fingerprint != existing.SourceFingerprint;
             if (changed && Choice(editor,"Source changed. Rebuild from its current shape?","Yes No","No") != "Yes") return ToolResult.Cancelled("Changed-source rebuild cancelled.");
 
-            SceneOverlayGate.Begin(context.Progress,ProcessingOverlayOperation.Scene,"Preparing guardrail preview",1,context.CancellationToken);
+            SceneOverlayGate.Begin(context.Progress,ProcessingOverlayOperation.Guardrail,"Preparing guardrail preview",1,context.CancellationToken);
             using (var previewProgress = GardadexBusyScope.Begin(GardadexPreviewWorkingProfile.Guardrail, GardadexPreviewWorkingWindow.Create))
             {
                 var plan = GuardrailGeometry.Build(points, settings, closed, context.CancellationToken); var faceCount = plan.Meshes.Sum(mesh => mesh.Faces.Count);
@@ -90,7 +90,7 @@ internal static class GuardrailSceneCommand
                 if (currentFingerprint != fingerprint) return ToolResult.Rejected("The source changed during preview. Start the guardrail command again.");
             }
 
-            SceneOverlayGate.Begin(context.Progress,ProcessingOverlayOperation.Scene,"Creating guardrail",1,context.CancellationToken);
+            SceneOverlayGate.Begin(context.Progress,ProcessingOverlayOperation.Guardrail,"Creating guardrail",1,context.CancellationToken);
             GuardrailRunState state;
             using (GardadexBusyScope.Begin(GardadexPreviewWorkingProfile.Guardrail, GardadexPreviewWorkingWindow.Create))
             {
@@ -98,7 +98,7 @@ internal static class GuardrailSceneCommand
                 // previous parts of the same run; the success text says a single Undo restores the
                 // earlier drawing.
                 state = GuardrailDrawingStore.Replace(database, sourceId, settings, runId, existing, changed, context.CancellationToken,
-                    progress: (complete,total) => Report(context,"Creating guardrail",complete,total));
+                    checkpoint: (complete,total) => Report(context,"Creating guardrail",complete,total));
             }
             Report(context,"Guardrail complete",1,1);
             return ToolResult.Succeeded($"Guardrail {state.Id}: {state.Outputs.Count} parts created. One Undo restores the previous drawing state.");
@@ -182,7 +182,7 @@ internal static class GuardrailSceneCommand
             text,
             definitions,
             GuardrailKeywordMenu.NativeDefault(definitions, defaultAction),
-            caseSensitive: true);
+            displayDefault: true);
 
         // The global keyword name is dispatched, not the localised display text, so the menu does
         // not depend on the display language.
@@ -197,6 +197,6 @@ internal static class GuardrailSceneCommand
         // whole command.
         if (result.Status == PromptStatus.None) return value; if (result.Status != PromptStatus.OK) throw new OperationCanceledException(); return result.Value;
     }
-    private static void Report(IToolExecutionContext context,string phase,int complete,int total)=>context.Progress.Report(new OperationProgressUpdate(phase,complete,total,"",ProcessingOverlayProgress.Scene(ProcessingOverlayOperation.Scene,phase,complete,total,"")));
-    private static void Hide(IToolExecutionContext context)=>context.Progress.Report(new OperationProgressUpdate("Guardrail preview ready",0,0,"",ProcessingOverlayProgress.Hidden(ProcessingOverlayOperation.Scene)));
+    private static void Report(IToolExecutionContext context,string phase,int complete,int total)=>context.Progress.Report(new OperationProgressUpdate(phase,complete,total,"",ProcessingOverlayProgress.Scene(ProcessingOverlayOperation.Guardrail,phase,complete,total,"")));
+    private static void Hide(IToolExecutionContext context)=>context.Progress.Report(new OperationProgressUpdate("Guardrail preview ready",0,0,"",ProcessingOverlayProgress.Hidden(ProcessingOverlayOperation.Guardrail)));
 }

@@ -1,9 +1,5 @@
 using System;
 
-using LanraLor.Gardadex.Core.Fence;
-using LanraLor.Gardadex.Plugin.Features.Gardadex.Civil3D;
-using LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap;
-using LanraLor.Gardadex.Plugin.Features.Gardadex.Topology.Civil3D;
 
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;

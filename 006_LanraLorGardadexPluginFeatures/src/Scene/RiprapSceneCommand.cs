@@ -84,7 +84,7 @@ internal static class RiprapSceneCommand
                 Choice(editor, "Boundary, exclusions or plane changed. Rebuild using the current inputs?", "Yes No", "No") != "Yes")
                 return ToolResult.Cancelled("Changed-input riprap rebuild cancelled.");
 
-            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.Scene, "Preparing riprap preview", 1, context.CancellationToken);
+            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.Riprap, "Preparing riprap preview", 1, context.CancellationToken);
             using (var working = GardadexBusyScope.Begin(GardadexPreviewWorkingProfile.Riprap, GardadexPreviewWorkingWindow.Create))
             {
                 var plan = RiprapGeometry.Build(
@@ -120,7 +120,7 @@ internal static class RiprapSceneCommand
             // the prompt was open. Committing to a stale plan is refused.
             if (RiprapRunState.InputHash(RiprapDrawingStore.Refresh(database, inputs)) != hash)
                 return ToolResult.Rejected("Riprap sources changed during preview. Start the command again.");
-            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.Scene, "Creating riprap", 1, context.CancellationToken);
+            SceneOverlayGate.Begin(context.Progress, ProcessingOverlayOperation.Riprap, "Creating riprap", 1, context.CancellationToken);
             RiprapRunState saved;
             using (GardadexBusyScope.Begin(GardadexPreviewWorkingProfile.Riprap, GardadexPreviewWorkingWindow.Create))
                 saved = RiprapDrawingStore.Replace(database, inputs, settings, id, state, changedSource, context.CancellationToken, null,
@@ -387,8 +387,8 @@ internal static class RiprapSceneCommand
 
     private static int NewPatternId(int current) => GardadexPatternId.NextDifferentFrom(current);
     private static void Report(IToolExecutionContext context, string phase, int complete, int total)
-        => context.Progress.Report(new OperationProgressUpdate(phase, complete, total, "", ProcessingOverlayProgress.Scene(ProcessingOverlayOperation.Scene, phase, complete, total)));
+        => context.Progress.Report(new OperationProgressUpdate(phase, complete, total, "", ProcessingOverlayProgress.Scene(ProcessingOverlayOperation.Riprap, phase, complete, total, "")));
     private static void Hide(IToolExecutionContext context)
-        => context.Progress.Report(new OperationProgressUpdate("Riprap preview ready", 0, 0, "", ProcessingOverlayProgress.Hidden(ProcessingOverlayOperation.Scene)));
+        => context.Progress.Report(new OperationProgressUpdate("Riprap preview ready", 0, 0, "", ProcessingOverlayProgress.Hidden(ProcessingOverlayOperation.Riprap)));
 
 }
