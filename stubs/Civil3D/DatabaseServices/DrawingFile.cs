@@ -38,7 +38,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     });
             }
             var model = (BlockTableRecord)database.Find(SymbolUtilityServices.GetBlockModelSpaceId(database).Handle.Value)!;
-            foreach (JsonNode? node in root is JsonObject ? root["entities"]?.AsArray() ?? new JsonArray() : root!.AsArray())
+            JsonArray entities = root is JsonObject ? root["entities"]?.AsArray() ?? new JsonArray() : root!.AsArray();
+            // The file's handles are kept: objects made on the way (3D polyline vertices) take handles after them.
+            foreach (JsonNode? node in entities)
+                if (long.TryParse((string?)node!["handle"], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long fileHandle))
+                    database.nextHandle = Math.Max(database.nextHandle, fileHandle + 1);
+            foreach (JsonNode? node in entities)
             {
                 var json = (JsonObject)node!;
                 string type = (string)json["type"]!;
