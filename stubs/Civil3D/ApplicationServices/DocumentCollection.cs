@@ -39,6 +39,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Open(string? fileName)
         {
             var document = new Document(Database.OpenDrawing(fileName));
+            if (fileName != null)
+                document.Name = System.IO.Path.GetFullPath(fileName);
+            Application.SetSystemVariable("DWGTITLED", fileName == null ? (short)0 : (short)1);
             documents.Add(document);
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
             MdiActiveDocument = document;
