@@ -1,4 +1,4 @@
-// Stand-in for the AutoCAD application: written for LanraLor's start only (see shared/DESIGN.md).
+// Stand-in for the AutoCAD application, the console program that plays AutoCAD for LanraLor's runs.
 // Opens the drawing named by the first argument and reads script lines from standard input:
 // NETLOAD <path> loads a plug-in, SAVEAS <path> writes the drawing, any other word runs that command;
 // end of input quits (QuitWillStart, then Terminate of every loaded plug-in).

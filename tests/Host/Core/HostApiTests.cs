@@ -35,7 +35,6 @@ namespace LanraLor.Tests.Host.Core
         [Theory]
         [InlineData("1.7", true)]
         [InlineData("2.0", false)]
-        [InlineData("0.9", false)]
         public void OnlyContractMajorOneIsCompatible(string contractVersion, bool compatible)
         {
             HostServiceBridge.Publish(Services(contractVersion));

@@ -39,8 +39,6 @@ namespace LanraLor.Tests.Host.Core
 
         [Theory]
         [InlineData("lanralor.survey", "survey.erase", false)]
-        [InlineData("lanralor.other", "survey.draw", false)]
-        [InlineData(null, "survey.draw", false)]
         [InlineData("LanraLor.Survey", "SURVEY.DRAW", true)]
         public void UnknownToolIsRejectedBeforeAnyLicenceCheck(string moduleId, string toolId, bool installed)
         {

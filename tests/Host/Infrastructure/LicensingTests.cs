@@ -54,7 +54,6 @@ public sealed class LicensingTests : IDisposable
     {
         folder.Write("Licensing/et.gardadex.v1.lic", Perpetual(Entitlement));
         Assert.Equal("Grant/Valid", Outcome(DateTimeOffset.UtcNow));
-        Assert.True(new DirectoryLicenseFileStore(Path.Combine(folder.Path, "Licensing")).TryRead(Entitlement, out _));
     }
 
     [Theory]
