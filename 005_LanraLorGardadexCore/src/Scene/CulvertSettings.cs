@@ -63,9 +63,9 @@ namespace LanraLor.Gardadex.Core.Scene
             if (IsLegacySolid)
             { throw new InvalidOperationException(
                 "Legacy solid culverts require an explicit positive inside diameter and wall thickness before v2 persistence."); }
-            // The dimensions are returned as stored, in drawing units, with no division by
+            // The dimensions are converted from drawing units to metres by dividing by
             // UnitsPerMetre.
-            return (InsideDiameter, WallThickness);
+            return (InsideDiameter / UnitsPerMetre, WallThickness / UnitsPerMetre);
         }
 
         public void Validate()
