@@ -68,8 +68,10 @@ public static class FenceScreenRouteProjection
             throw new ArgumentException("Fence screen pick is not near the visible route. Refine the pick.", nameof(pick));
         var selected = best.Value;
         // Ties only count as ambiguous when their stations differ. Adjacent segments meeting at a
-        // shared vertex give the same station, so they pass.
-        if (winners.Exists(candidate => Math.Abs(candidate.Station - selected.Station) > 1e-7))
+        // shared vertex give the same station, so they pass, as do the start and full length that
+        // meet at a closed route's seam.
+        if (winners.Exists(candidate => Math.Abs(candidate.Station - selected.Station) > 1e-7
+            && (!closed || Math.Abs(Math.Abs(candidate.Station - selected.Station) - station) > 1e-7)))
             throw new ArgumentException("Fence screen pick is ambiguous between route locations. Refine the pick.", nameof(pick));
         return new FenceScreenRouteProjectionResult(selected.Station, selected.SegmentIndex, selected.ScreenDistance);
     }
