@@ -166,9 +166,9 @@ namespace LanraLor.Gardadex.Core.Scene
             }
             faces.Add(new[] { 0, 2 * perimeter, 3 * perimeter, perimeter });
             faces.Add(new[] { perimeter - 1, 2 * perimeter - 1, 4 * perimeter - 1, 3 * perimeter - 1 });
-            // A negative Side mirrors the profile, so every face is reversed to keep the winding
-            // outward.
-            if (settings.Side < 0)
+            // The index order winds inward for a positive Side, and a negative Side mirrors the
+            // profile, so a positive Side reverses every face to keep the winding outward.
+            if (settings.Side > 0)
             {
                 foreach (int[] face in faces)
                 {
