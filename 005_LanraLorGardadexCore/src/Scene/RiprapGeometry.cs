@@ -41,11 +41,11 @@ public static class RiprapGeometry
    // passes may cover only part of the domain.
    int visitLimit=(int)Math.Min(cells,candidateAttemptLimit-attempted);
    if(visitLimit<=0) return false;
-   int[] order=Enumerable.Range(0,visitLimit).ToArray();
+   int[] order=Enumerable.Range(0,infill?visitLimit:(int)cells).ToArray();
    // Primary passes visit cells in a Fisher-Yates shuffled order so early stops (count reached or
    // coverage met) do not bias stones toward the first rows; infill passes keep row order.
-   if(!infill)for(int i=visitLimit-1;i>0;i--){int j=random.Index(i+1);(order[i],order[j])=(order[j],order[i]);}
-   foreach(int visit in order)
+   if(!infill)for(int i=order.Length-1;i>0;i--){int j=random.Index(i+1);(order[i],order[j])=(order[j],order[i]);}
+   foreach(int visit in order.Take(visitLimit))
    {
     if(attempted>=candidateAttemptLimit)return false;
     token.ThrowIfCancellationRequested();
