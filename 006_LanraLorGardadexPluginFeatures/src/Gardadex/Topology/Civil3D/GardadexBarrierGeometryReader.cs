@@ -159,7 +159,10 @@ internal static class GardadexBarrierGeometryReader
         var points = CopyPoints(featureLine.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints));
         // The closing point is dropped before segmenting so a closed path does not get a
         // zero-length wrap segment back to its start.
-        RemoveRepeatedClosingPoint(points, tolerance);
+        if (featureLine.Closed)
+        {
+            RemoveRepeatedClosingPoint(points, tolerance);
+        }
         AddPath(
             objectIndex,
             points,
@@ -195,7 +198,10 @@ internal static class GardadexBarrierGeometryReader
             points.Add(vertex.Position);
         }
 
-        RemoveRepeatedClosingPoint(points, tolerance);
+        if (polyline.Closed)
+        {
+            RemoveRepeatedClosingPoint(points, tolerance);
+        }
         AddPath(
             objectIndex,
             points,
