@@ -77,10 +77,14 @@ internal static class GardadexFeatureLineSegmentSelector
 
         var first = points[bestSegmentIndex];
         var second = points[(bestSegmentIndex + 1) % points.Count];
-        // The bulge is looked up by the linearized segment index, which is only asked for when the
-        // line has curves.
+        // The bulge is looked up by the vertex that starts the linearized segment, which is only
+        // asked for when the line has curves.
         var selectedSegmentIsCurved = hasFeatureLineCurves
-            && Math.Abs(featureLine.GetBulge(bestSegmentIndex)) > 0;
+            && Math.Abs(featureLine.GetBulge(VertexIndexForSegment(
+                CopyPoints(featureLine.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints)),
+                points,
+                bestSegmentIndex,
+                tolerance))) > 0;
 
         GardadexCandidateSegment? candidate = null;
         string? exclusionReason = null;
@@ -135,6 +139,25 @@ internal static class GardadexFeatureLineSegmentSelector
         }
 
         return points;
+    }
+
+    private static int VertexIndexForSegment(
+        List<Autodesk.AutoCAD.Geometry.Point3d> vertices,
+        List<Autodesk.AutoCAD.Geometry.Point3d> linearized,
+        int segmentIndex,
+        double tolerance)
+    {
+        var vertexIndex = 0;
+        for (var i = 1; i <= segmentIndex; i++)
+        {
+            if (vertexIndex + 1 < vertices.Count
+                && Distance2D(linearized[i], vertices[vertexIndex + 1]) <= tolerance)
+            {
+                vertexIndex++;
+            }
+        }
+
+        return vertexIndex;
     }
 
     private static void RemoveRepeatedClosingPoint(
