@@ -56,8 +56,8 @@ internal static class CulvertRiprapSceneCommand
         if(metadata==null) throw new ArgumentException("Select a Gardadex-generated culvert solid.");
         // The metadata stores the centreline handle as hexadecimal text. A malformed value throws
         // FormatException, which Run does not catch.
-        ObjectId baseline=db.GetObjectId(false,new Handle(long.Parse(metadata.SourceHandle,NumberStyles.HexNumber,CultureInfo.InvariantCulture)),0);
-        Polyline3d? line=transaction.GetObject(baseline,OpenMode.ForRead) as Polyline3d; if(line==null||line.Closed||line.PolyType!=Poly3dType.SimplePoly) throw new ArgumentException("The Gardadex culvert centreline is missing or invalid.");
+        ObjectId baseline=db.TryGetObjectId(new Handle(long.Parse(metadata.SourceHandle,NumberStyles.HexNumber,CultureInfo.InvariantCulture)),out ObjectId found)&&!found.IsErased?found:ObjectId.Null;
+        Polyline3d? line=baseline.IsNull?null:transaction.GetObject(baseline,OpenMode.ForRead) as Polyline3d; if(line==null||line.Closed||line.PolyType!=Poly3dType.SimplePoly) throw new ArgumentException("The Gardadex culvert centreline is missing or invalid.");
         List<ScenePoint> points=[]; foreach(ObjectId id in line){Point3d point=((PolylineVertex3d)transaction.GetObject(id,OpenMode.ForRead)).Position;points.Add(new ScenePoint(point.X,point.Y,point.Z));}
         CulvertSettings settings=metadata.Settings;
         return new Recipe(run,"GARDADEX",resolved,metadata.RunId,CulvertGeometry.Describe(points),settings,end,CulvertRiprapSettings.Defaults(settings.OutsideDiameter,1));
@@ -103,7 +103,7 @@ internal static class CulvertRiprapSceneCommand
         // Entities with metadata of another length are treated as not being riprap rocks.
         string[]? v=GardadexSceneMetadata.Read((Entity)tx.GetObject(id,OpenMode.ForRead),ApplicationName); if(v==null||v.Length!=MetadataValues)throw new ArgumentException("Select a Gardadex-generated culvert-riprap rock.");
         // An empty handle means the rocks came from a fallback axis and have no linked culvert.
-        ObjectId pipe=v[2].Length==0?ObjectId.Null:db.GetObjectId(false,new Handle(long.Parse(v[2],NumberStyles.HexNumber,CultureInfo.InvariantCulture)),0);
+        ObjectId pipe=v[2].Length==0||!db.TryGetObjectId(new Handle(long.Parse(v[2],NumberStyles.HexNumber,CultureInfo.InvariantCulture)),out ObjectId found)?ObjectId.Null:found;
         RiprapSettings rocks=new(){Seed=int.Parse(v[15],CultureInfo.InvariantCulture),MinimumDiameter=N(v,16),MaximumDiameter=N(v,17),Coverage=N(v,18),Detailed=bool.Parse(v[19]),EmbedmentFraction=N(v,20),UnitsPerMetre=N(v,21)};
 // Only the outside and inside diameters are stored, so the culvert is rebuilt from them for Info
 // and fallback plans. A Gardadex rebuild replaces it.
