@@ -73,7 +73,7 @@ internal static class FenceSceneCommand
                 // The source handle is stored as a hexadecimal string. Handle "2A" becomes 42
                 // here, and an unknown or erased handle yields a null or erased id, which the next
                 // check rejects.
-                sourceId = database.GetObjectId(false, new Handle(Convert.ToInt64(existing.SourceHandle, 16)), 0);
+                database.TryGetObjectId(new Handle(Convert.ToInt64(existing.SourceHandle, 16)), out sourceId);
                 if (sourceId.IsNull || sourceId.IsErased)
                     return ToolResult.Rejected("The saved fence source is missing.");
             }
