@@ -50,7 +50,10 @@ internal static class GardadexFeatureLineSegmentSelector
 
         // Uses the same closing-point and segment-count rules as the reader so segment indices
         // agree.
-        RemoveRepeatedClosingPoint(points, tolerance);
+        if (featureLine.Closed)
+        {
+            RemoveRepeatedClosingPoint(points, tolerance);
+        }
         var segmentCount = SegmentCount(points.Count, featureLine.Closed);
         if (segmentCount == 0)
         {
