@@ -48,7 +48,7 @@ internal static class CulvertSceneCommand
                 // The centreline is stored as a hex handle string, parsed here back to an object
                 // id in the same database; an unparsable string throws before the erased check
                 // runs.
-                sourceId = database.GetObjectId(false, new Handle(long.Parse(existing.SourceHandle, NumberStyles.HexNumber, CultureInfo.InvariantCulture)), 0);
+                database.TryGetObjectId(new Handle(long.Parse(existing.SourceHandle, NumberStyles.HexNumber, CultureInfo.InvariantCulture)), out sourceId);
                 // A rebuild needs the original centreline, so a missing or erased one rejects
                 // before any settings are asked for.
                 if (sourceId.IsNull || sourceId.IsErased) return ToolResult.Rejected("The saved culvert centreline is missing.");

@@ -463,7 +463,9 @@ internal static class FenceSceneCommand
         }
         // This call never regenerates the source: sourceChanged is passed as false and the stored
         // settings are reused. Only the gates or pins change.
-        sourceId = database.GetObjectId(false, new Handle(Convert.ToInt64(state.SourceHandle, 16)), 0);
+        database.TryGetObjectId(new Handle(Convert.ToInt64(state.SourceHandle, 16)), out sourceId);
+        if (sourceId.IsNull || sourceId.IsErased)
+            return ToolResult.Rejected("The saved fence source is missing.");
         using (Busy(GardadexPreviewWorkingProfile.Fence))
         {
             FenceDrawingStore.Replace(database, sourceId, state.Settings, state.Id, state, false, context.CancellationToken,

@@ -39,7 +39,7 @@ internal static class GuardrailSceneCommand
                 if (!GuardrailDrawingStore.MatchesDrawing(database, existing)) return ToolResult.Rejected("Guardrail parts were edited or removed. Protected rebuild refused.");
                 // The saved source handle is stored as hexadecimal text, so it is parsed in base
                 // 16 before it is resolved back to an object id.
-                sourceId = database.GetObjectId(false, new Handle(Convert.ToInt64(existing.SourceHandle,16)), 0);
+                database.TryGetObjectId(new Handle(Convert.ToInt64(existing.SourceHandle,16)), out sourceId);
                 if (sourceId.IsNull || sourceId.IsErased) return ToolResult.Rejected("The saved guardrail source is missing.");
             }
             // A rebuild starts from the settings stored with the run; a new run asks for the
