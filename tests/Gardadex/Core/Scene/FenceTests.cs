@@ -113,6 +113,14 @@ public class FenceTests
     }
 
     [Fact]
+    public void AScreenPickAtAClosedRoutesSeamIsOneLocation()
+    {
+        var screen = Square5.Select(p => new FenceScreenPoint(p.X, p.Y)).ToArray();
+
+        Assert.Equal(0, FenceScreenRouteProjection.Resolve(Square5, screen, true, new FenceScreenPoint(-1, -1)).Station);
+    }
+
+    [Fact]
     public void ClosedSecurityFenceCarriesArmsAndStrandsRoundTheSeam()
     {
         var plan = FenceGeometry.Build(Square5, Metres with { Style = FenceStyle.SecurityBarbedWire }, true);

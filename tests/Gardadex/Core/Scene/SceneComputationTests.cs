@@ -22,6 +22,8 @@ public class SceneComputationTests
         Assert.Equal(
             new[] { (0d, 0.05, 0.44), (0d, 0.13, 0.518), (0d, 0.05, 0.595), (0d, 0.13, 0.672), (0d, 0.05, 0.75) },
             plan.Meshes.First(m => m.Role == "GUARDRAIL-BEAM").Vertices.Take(5).Select(Rounded));
+        // Post and beam faces wind outward, so each mesh encloses a positive signed volume.
+        Assert.All(plan.Meshes.Take(3), mesh => Assert.True(SignedVolume(mesh) > 0, mesh.Role));
     }
 
     [Fact]
@@ -39,8 +41,11 @@ public class SceneComputationTests
     public void GuardrailBeamSideMustBeLeftOrRight() =>
         Assert.Throws<ArgumentException>(() => GuardrailGeometry.Build(Square4, GuardrailSettings.InUnits(1) with { Side = 0 }));
 
-    private static RiprapPlan Riprap(RiprapSettings settings) =>
-        RiprapGeometry.Build(new RiprapInputs(Square4, Array.Empty<ScenePoint[]>(), new RiprapSupportPlane(new ScenePoint(0, 0, 0), 0, 0), Array.Empty<RiprapSourceIdentity>()).Domain(),
+    private static double SignedVolume(SceneMesh mesh) =>
+        mesh.Faces.Sum(face => Enumerable.Range(1, face.Length - 2).Sum(i => mesh.Vertices[face[0]].Dot(mesh.Vertices[face[i]].Cross(mesh.Vertices[face[i + 1]])))) / 6;
+
+    private static RiprapPlan Riprap(RiprapSettings settings, ScenePoint[]? outline = null) =>
+        RiprapGeometry.Build(new RiprapInputs(outline ?? Square4, Array.Empty<ScenePoint[]>(), new RiprapSupportPlane(new ScenePoint(0, 0, 0), 0, 0), Array.Empty<RiprapSourceIdentity>()).Domain(),
             settings, (x, y) => 0);
 
     [Fact]
@@ -49,6 +54,9 @@ public class SceneComputationTests
         var plan = Riprap(RiprapSettings.InUnits(1) with { Seed = 42 });
 
         Assert.Equal((542, 20_000, 0.553, 17_344), (plan.Placements.Count, plan.AttemptedCells, Math.Round(plan.DiskCoverage, 3), plan.TriangleCount));
+        // A strip from (0,0) to (60,60) has more lattice cells in its bounds than the attempt budget; rocks still reach its far end.
+        var strip = new ScenePoint[] { new(0, 0, 0), new(1, 0, 0), new(60, 59, 0), new(60, 60, 0), new(59, 60, 0), new(0, 1, 0) };
+        Assert.True(Riprap(RiprapSettings.InUnits(1), strip).Placements.Max(p => p.Centre.Y) > 55);
     }
 
     [Fact]

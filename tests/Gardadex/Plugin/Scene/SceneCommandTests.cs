@@ -208,6 +208,10 @@ namespace LanraLor.Tests.Gardadex.Plugin.Scene
             ToolResult info = Run(CulvertRiprapSceneCommand.Run, ModuleIdentity.CulvertRiprapToolId, "I", rebuilt[0].Handle);
             Assert.Equal(ToolOutcome.NoChange, info.Outcome);
             Assert.Contains("; End; OD 1", info.UserMessage);
+
+            Erase("B1");
+            ToolResult orphaned = Run(CulvertRiprapSceneCommand.Run, ModuleIdentity.CulvertRiprapToolId, "R", rebuilt[0].Handle);
+            Assert.Equal((ToolOutcome.Rejected, "The Gardadex culvert centreline is missing or invalid."), (orphaned.Outcome, orphaned.UserMessage));
         }
 
         [Fact]
