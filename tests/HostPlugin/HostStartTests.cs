@@ -35,9 +35,9 @@ namespace LanraLor.Tests.HostPlugin
         {
             string contents = Path.Combine(root, "Autodesk", "ApplicationPlugins", "LanraLor.Gardadex.bundle", "Contents");
             Directory.CreateDirectory(contents);
-            File.Copy(RepositoryFile("006_LanraLorGardadexPluginFeatures/module.json"), Path.Combine(contents, "module.json"));
+            File.Copy(RepositoryFile("LanraLor.Gardadex.Plugin/module.json"), Path.Combine(contents, "module.json"));
             Directory.CreateDirectory(Path.GetDirectoryName(AnchorPath)!);
-            File.Copy(RepositoryFile("003_LanraLorHost/Licensing/trusted-public-key.json"), AnchorPath, true);
+            File.Copy(RepositoryFile("LanraLor.Host/Licensing/trusted-public-key.json"), AnchorPath, true);
             Environment.CurrentDirectory = root;
             Editor.Output = output;
             if (Application.DocumentManager.MdiActiveDocument is null)
@@ -53,7 +53,7 @@ namespace LanraLor.Tests.HostPlugin
             HostApi.ResetForTesting();
             Editor.Output = TextWriter.Null;
             Environment.CurrentDirectory = previousDirectory;
-            File.Copy(RepositoryFile("003_LanraLorHost/Licensing/trusted-public-key.json"), AnchorPath, true);
+            File.Copy(RepositoryFile("LanraLor.Host/Licensing/trusted-public-key.json"), AnchorPath, true);
             Directory.Delete(root, true);
         }
 

@@ -112,8 +112,8 @@ public sealed class LicensingTests : IDisposable
     public void TheShippedKeyFileMatchesTheEmbeddedAnchorAndAnotherKeyDoesNot()
     {
         string? directory = AppDomain.CurrentDomain.BaseDirectory;
-        while (directory is not null && !Directory.Exists(Path.Combine(directory, "003_LanraLorHost"))) directory = Path.GetDirectoryName(directory);
-        EmbeddedTrustAnchor.AssertMatches(TrustedPublicKeyFileLoader.Load(Path.Combine(directory!, "003_LanraLorHost", "Licensing", "trusted-public-key.json")));
+        while (directory is not null && !Directory.Exists(Path.Combine(directory, "LanraLor.Host"))) directory = Path.GetDirectoryName(directory);
+        EmbeddedTrustAnchor.AssertMatches(TrustedPublicKeyFileLoader.Load(Path.Combine(directory!, "LanraLor.Host", "Licensing", "trusted-public-key.json")));
 
         RSAParameters key = signer.ExportParameters(false);
         string other = folder.Write("other.json", Encoding.UTF8.GetBytes($"{{\"schemaVersion\":1,\"algorithm\":\"RS256\",\"modulus\":\"{Convert.ToBase64String(key.Modulus!)}\",\"exponent\":\"{Convert.ToBase64String(key.Exponent!)}\"}}"));
