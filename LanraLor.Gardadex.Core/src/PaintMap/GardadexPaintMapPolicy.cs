@@ -4,17 +4,17 @@ using LanraLor.Gardadex.Core.Classification;
 namespace LanraLor.Gardadex.Core.PaintMap;
 
 /// <summary>
-/// Names the Spike 5 topology and curve limits.
+/// Names the paint map's topology and curve limits.
 /// </summary>
 public sealed class GardadexPaintMapPolicy
 {
   /// <summary>
-  /// Used by Spike5 together with a caller-chosen node tolerance; that tolerance must stay below
+  /// Used by Default together with a caller-chosen node tolerance; that tolerance must stay below
   /// 0.25 or the constructor throws.
   /// </summary>
-  public const double Spike5GapTolerance = 0.25d;
-  public const double Spike5CurveMaximumSagitta = 0.01d;
-  public const double Spike5CurveMaximumChordSweepDegrees = 10.0d;
+  public const double DefaultGapTolerance = 0.25d;
+  public const double DefaultCurveMaximumSagitta = 0.01d;
+  public const double DefaultCurveMaximumChordSweepDegrees = 10.0d;
 
   public GardadexPaintMapPolicy(
     double nodeTolerance,
@@ -57,10 +57,10 @@ public sealed class GardadexPaintMapPolicy
   /// <summary>
   /// Only the node tolerance varies here; the gap and curve limits are fixed.
   /// </summary>
-  public static GardadexPaintMapPolicy Spike5(double nodeTolerance) =>
+  public static GardadexPaintMapPolicy Default(double nodeTolerance) =>
     new(
       nodeTolerance,
-      Spike5GapTolerance,
-      Spike5CurveMaximumSagitta,
-      Spike5CurveMaximumChordSweepDegrees);
+      DefaultGapTolerance,
+      DefaultCurveMaximumSagitta,
+      DefaultCurveMaximumChordSweepDegrees);
 }

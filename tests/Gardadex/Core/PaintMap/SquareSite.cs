@@ -34,7 +34,7 @@ internal static class SquareSite
             .ToArray();
     }
 
-    public static GardadexPaintMapPolicy Policy => GardadexPaintMapPolicy.Spike5(1e-6);
+    public static GardadexPaintMapPolicy Policy => GardadexPaintMapPolicy.Default(1e-6);
 
     public static GardadexPoint3 P(double x, double y, double z = 0d) => new(x, y, z);
 

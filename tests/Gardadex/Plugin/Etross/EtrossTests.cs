@@ -94,7 +94,7 @@ namespace LanraLor.Tests.Gardadex.Plugin.Etross
             Editor.Input = new StringReader(string.Join("\n", lines) + "\n");
             var tool = new InstalledTool("et.gardadex", "et.gardadex.paint-materials", "ETROSS", "et.gardadex", new Version(1, 0));
             using var lease = new NativeExecutionProgressLease(tool.ModuleId, tool.ToolId, "corr-etross", null);
-            return GardadexSpike5Command.RunProduction(
+            return GardadexPaintMapCommand.RunProduction(
                 new ToolExecutionContext(tool, "corr-etross", NullLogger.Instance, null, lease.Progress, lease.CancellationToken));
         }
 

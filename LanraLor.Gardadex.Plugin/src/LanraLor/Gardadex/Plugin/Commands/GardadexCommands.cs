@@ -106,7 +106,7 @@ public sealed class GardadexCommands
             HostApi.Current.ToolExecutor.Execute(
                 ModuleIdentity.ModuleId,
                 ModuleIdentity.PaintMaterialsToolId,
-                GardadexSpike5Command.RunProduction);
+                GardadexPaintMapCommand.RunProduction);
         }
         catch (HostApiUnavailableException exception)
         {

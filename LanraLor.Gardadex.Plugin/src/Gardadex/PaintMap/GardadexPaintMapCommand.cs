@@ -18,7 +18,7 @@ using LanraLor.Gardadex.Plugin.Features.Gardadex.Topology.Civil3D;
 
 namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
 {
-    internal static class GardadexSpike5Command
+    internal static class GardadexPaintMapCommand
     {
         /// <summary>
         /// Development entry point. It has no host context, so there is no logging or progress and
@@ -107,7 +107,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                     // The paint-map node tolerance comes from the TIN read tolerance. Because of
                     // this, the surface has to be read before the linework.
                     GardadexPaintMapPolicy policy =
-                        GardadexPaintMapPolicy.Spike5(graphRead.Tolerance);
+                        GardadexPaintMapPolicy.Default(graphRead.Tolerance);
 
                     GardadexPaintMapGeometryReadResult paintMapGeometry =
                         GardadexPaintMapGeometryReader.Read(
