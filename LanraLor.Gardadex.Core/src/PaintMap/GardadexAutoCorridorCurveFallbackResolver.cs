@@ -102,7 +102,7 @@ public static class GardadexAutoCorridorCurveFallbackResolver
         // invokes readBulge.
         int maxBulgeCalls = nativeCurveSpans.Sum(candidate =>
             sourceMapping.Spans[candidate.PiSegmentIndex].ElevationPointCount + 1);
-        if (maxBulgeCalls > 64)
+        if (maxBulgeCalls > GardadexFeatureLineBoundedBulgeResolver.MaximumGetBulgeCalls)
             return Failed("BOUNDED_GETBULGE_CALL_CAP_EXCEEDED:" + maxBulgeCalls + ">64", nativeCurveSpans.Length, radiusCalls);
 
         var authoritative = new List<(NativeCurveSpan Span, int ApiIndex, double Bulge)>();
@@ -140,7 +140,7 @@ public static class GardadexAutoCorridorCurveFallbackResolver
         if (!reconciliation.Succeeded)
             return Failed("AUTHORITATIVE_RADIUS_RECONCILIATION_FAILED:" + reconciliation.FailureReason, nativeCurveSpans.Length, radiusCalls, bulgeCalls);
 
-        var curveRadiiBySpan = new double[sourceMapping.PiSegmentCount];
+        var piSegmentBulges = new double[sourceMapping.PiSegmentCount];
         for (int index = 0; index < authoritative.Count; index++)
         {
             (NativeCurveSpan span, _, double bulge) = authoritative[index];
@@ -159,13 +159,13 @@ public static class GardadexAutoCorridorCurveFallbackResolver
                 return Failed("NATIVE_SAMPLE_GEOMETRY_MISMATCH_IN_PI_SPAN_" + span.PiSegmentIndex, nativeCurveSpans.Length, radiusCalls, bulgeCalls);
             // This array holds the bulge, not a radius, at each curved span's PI index. Spans
             // without a curve stay 0.
-            curveRadiiBySpan[span.PiSegmentIndex] = bulge;
+            piSegmentBulges[span.PiSegmentIndex] = bulge;
         }
 
         return new GardadexAutoCorridorCurveFallbackResolution(
             true,
             null,
-            curveRadiiBySpan,
+            piSegmentBulges,
             nativeCurveSpans.Length,
             radiusCalls,
             bulgeCalls);

@@ -7,7 +7,7 @@ public static class GardadexExplodedPolylineCurveCandidateLocator
 {
     /// <summary>Reconciles exploded polyline parts to AllPoints-owned PI spans.</summary>
     /// <param name="explodedPathVertices">Ordered XY vertices from one curve-free polyline part.</param>
-    /// <param name="allPoints">Ordered XY GeoAlignment AllPoints without any closing repeat.</param>
+    /// <param name="allPoints">Ordered XY FeatureLine AllPoints without any closing repeat.</param>
     /// <param name="pointMapping">Verified one-to-one PI-to-AllPoint topology.</param>
     /// <param name="isClosed">Whether AllPoints is a closed cycle.</param>
     /// <param name="tolerance">Finite positive XY tolerance in the same units.</param>
@@ -43,7 +43,7 @@ public static class GardadexExplodedPolylineCurveCandidateLocator
         if (explodedPathVertices.Count < 2 || !MatchesXy(explodedPathVertices[0], allPointSequence[0], tolerance))
             return Failed("EXPLODED_PATH_ORIGIN_MISMATCH");
 
-        var candidatePi = new List<int>();
+        var candidateApi = new List<int>();
         var explodedParts = new List<int>(apiSegmentCount);
         // nextAllPoint is the start index of the span being walked; partVertices counts distinct
         // vertices since that span's start; subdivisionStart is the path index of that start.
@@ -74,7 +74,7 @@ public static class GardadexExplodedPolylineCurveCandidateLocator
                     if (subdivided is null) return Failed("EXPLODED_SUBDIVISION_INCONSISTENT");
                     // Intermediate vertices that leave the chord by more than tolerance mark the
                     // span as a circular candidate.
-                    if (!subdivided.Value) candidatePi.Add(nextAllPoint);
+                    if (!subdivided.Value) candidateApi.Add(nextAllPoint);
                 }
                 nextAllPoint++;
                 partVertices = 0;
@@ -90,15 +90,15 @@ public static class GardadexExplodedPolylineCurveCandidateLocator
         if (nextAllPoint != apiSegmentCount || partVertices != 0)
             return Failed("EXPLODED_PATH_DID_NOT_RECONCILE_TO_ALLPOINTS");
 
-        // Several PI spans may map to the same API span, so owners are deduplicated and sorted
+        // Several API spans may map to the same PI span, so owners are deduplicated and sorted
         // into a stable order.
-        int[] candidateApi = candidatePi
+        int[] candidatePi = candidateApi
             .Select(index => pointMapping.ApiSegmentOwners[index])
             .Distinct()
             .OrderBy(index => index)
             .ToArray();
         return new GardadexExplodedPolylineCurveCandidates(
-            true, null, candidateApi, candidatePi, explodedParts);
+            true, null, candidatePi, candidateApi, explodedParts);
     }
 
     private static GardadexExplodedPolylineCurveCandidates Failed(string reason) =>

@@ -43,9 +43,9 @@ public static class GardadexFeatureLineBulgeGeometryReconciler
         var span = pointMapping.Spans[candidate.PiSegmentIndex];
         // The span covers its start point, every elevation point, and the end point. With zero
         // elevation points it yields the single chord end.
-        var elevationCount = span.ElevationPointCount + 1;
+        var stepCount = span.ElevationPointCount + 1;
         var curvePoints = new List<GardadexPoint3> { strippedPoints[span.ApiSegmentIndex] };
-        for (var i = 0; i < elevationCount; i++)
+        for (var i = 0; i < stepCount; i++)
         {
             var point = strippedPoints[(span.ApiSegmentIndex + i + 1) % strippedPoints.Count];
             // Points within tolerance of the last kept point are skipped in plan, so coincident
@@ -130,17 +130,17 @@ public static class GardadexFeatureLineBulgeGeometryReconciler
     private static bool TryFitCircle(GardadexPoint3 first, GardadexPoint3 middle, GardadexPoint3 last,
         out double centerX, out double centerY, out double radius)
     {
-        var first1 = middle.X - first.X; var first2 = middle.Y - first.Y;
-        var second1 = last.X - first.X; var second2 = last.Y - first.Y;
+        var firstDx = middle.X - first.X; var firstDy = middle.Y - first.Y;
+        var secondDx = last.X - first.X; var secondDy = last.Y - first.Y;
         // This is twice the cross product of the two edge vectors. Near zero means the points are
         // collinear and no circle exists.
-        var determinant = 2.0 * (first1 * second2 - second1 * first2);
+        var determinant = 2.0 * (firstDx * secondDy - secondDx * firstDy);
         if (Math.Abs(determinant) <= 1e-18) { centerX = centerY = radius = 0.0; return false; }
-        var firstSquare = first1 * first1 + first2 * first2;
-        var secondSquare = second1 * second1 + second2 * second2;
+        var firstLengthSquared = firstDx * firstDx + firstDy * firstDy;
+        var secondLengthSquared = secondDx * secondDx + secondDy * secondDy;
         // Circumcentre offset relative to the first point, by Cramer's rule.
-        var offsetX = (firstSquare * second2 - secondSquare * first2) / determinant;
-        var offsetY = (first1 * secondSquare - second1 * firstSquare) / determinant;
+        var offsetX = (firstLengthSquared * secondDy - secondLengthSquared * firstDy) / determinant;
+        var offsetY = (firstDx * secondLengthSquared - secondDx * firstLengthSquared) / determinant;
         centerX = first.X + offsetX; centerY = first.Y + offsetY;
         radius = Math.Sqrt((first.X - centerX) * (first.X - centerX) + (first.Y - centerY) * (first.Y - centerY));
         return IsFinitePositive(radius);

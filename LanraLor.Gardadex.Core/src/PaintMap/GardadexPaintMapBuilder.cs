@@ -333,10 +333,10 @@ public static class GardadexPaintMapBuilder
         // = 2·acos(1 − s/r). Example: r = 1 and s = 0.01 give about 0.284 rad (16.3°), so a
         // semicircle needs ceil(π/0.284) = 12 chords. A ratio of 2 or more means any chord meets
         // the sagitta limit, so the step is capped at π. The clamp keeps Acos inside its domain.
-        var clampedSagittaRatio = (policy.CurveMaximumSagitta / radius);
-        var maximumStepBySagitta = clampedSagittaRatio >= 2
+        var sagittaRatio = (policy.CurveMaximumSagitta / radius);
+        var maximumStepBySagitta = sagittaRatio >= 2
             ? Math.PI
-            : 2 * Math.Acos(Math.Max(-1, Math.Min(1, 1 - clampedSagittaRatio)));
+            : 2 * Math.Acos(Math.Max(-1, Math.Min(1, 1 - sagittaRatio)));
         var maximumStep = Math.Min(maximumStepByAngle, maximumStepBySagitta);
         if (!GardadexPlanGeometry.IsFinitePositive(maximumStep))
         {
@@ -703,16 +703,16 @@ public static class GardadexPaintMapBuilder
                 crossingRejectedCandidateCount++;
                 continue;
             }
-            var orderedEndpoints = CanonicalEndpoint(candidate.First);
+            var firstEndpoint = CanonicalEndpoint(candidate.First);
             var secondEndpoint = CanonicalEndpoint(candidate.Second);
-            var edgeId = graph.AddEdge(candidate.First.Id, candidate.Second.Id, orderedEndpoints.Source, false, true);
+            var edgeId = graph.AddEdge(candidate.First.Id, candidate.Second.Id, firstEndpoint.Source, false, true);
             // New closure edges must enter the index, or later crossing checks would not see them.
             // A merged duplicate returns an id that is already indexed, and AddIfNeeded ignores
             // it.
             edgeIndex.AddIfNeeded(edgeId);
             consumed.Add(candidate.First.Id); consumed.Add(candidate.Second.Id);
             closures.Add(new GardadexGapClosureDiagnostic(
-                closures.Count + 1, GardadexGapClosureType.EndpointEndpoint, orderedEndpoints, secondEndpoint,
+                closures.Count + 1, GardadexGapClosureType.EndpointEndpoint, firstEndpoint, secondEndpoint,
                 secondEndpoint.Source, candidate.Second.Position, candidate.Distance,
                 Math.Max(candidateCounts.TryGetValue(candidate.First.Id, out var firstCount) ? firstCount : 0,
                         candidateCounts.TryGetValue(candidate.Second.Id, out var secondCount) ? secondCount : 0),
@@ -1040,14 +1040,14 @@ public static class GardadexPaintMapBuilder
             // The paintable area is the outer area minus its direct holes. Example: a ring of area
             // 100 with holes of 30 and 20 gives 50. Cells whose holes leave no more than
             // tolerance² are dropped, and cell ids stay consecutive.
-            var holeArea = outer.Area - holeRings.Sum(item => item.Area);
-            if (holeArea <= tolerance * tolerance) { continue; }
+            var netArea = outer.Area - holeRings.Sum(item => item.Area);
+            if (netArea <= tolerance * tolerance) { continue; }
             cells.Add(new GardadexPlanCell(
                 cells.Count + 1,
                 new GardadexPlanRing(outer.Points) { BoundaryEdges = outer.BoundaryEdges },
                 holeRings.Select(item =>
                     new GardadexPlanRing(item.Points) { BoundaryEdges = item.BoundaryEdges }).ToArray(),
-                holeArea));
+                netArea));
         }
         return cells;
     }
@@ -1490,11 +1490,10 @@ public static class GardadexPaintMapBuilder
         {
             if (_searchMode == CandidateSearchMode.BruteForce)
             {
-                IReadOnlyList<int> bruteForceResult = _graph.ActiveEdges
+                return _graph.ActiveEdges
                 .Select(edge => edge.Id)
                 .OrderBy(id => id)
                 .ToArray();
-                return bruteForceResult;
             }
             return _spatialIndex!.Query(envelope);
         }

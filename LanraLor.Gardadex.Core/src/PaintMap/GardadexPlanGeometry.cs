@@ -246,13 +246,13 @@ internal static class GardadexPlanGeometry
 
     private static bool IsOnSegment(GardadexPoint2 point, GardadexPoint2 first, GardadexPoint2 second)
     {
-        double px = second.X - first.X;
-        double py = second.Y - first.Y;
-        double cross = ((point.Y - first.Y) * px) - ((point.X - first.X) * py);
+        double dx = second.X - first.X;
+        double dy = second.Y - first.Y;
+        double cross = ((point.Y - first.Y) * dx) - ((point.X - first.X) * dy);
         // The cross product grows with edge length, so the tolerance is scaled by the larger edge
         // extent, but never below 1e-9 for short edges. For an edge spanning 1000 units the
         // allowed cross value is 1e-6.
-        double scale = Math.Max(1.0, Math.Max(Math.Abs(px), Math.Abs(py)));
+        double scale = Math.Max(1.0, Math.Max(Math.Abs(dx), Math.Abs(dy)));
         if (Math.Abs(cross) > 1e-9 * scale)
         {
             return false;

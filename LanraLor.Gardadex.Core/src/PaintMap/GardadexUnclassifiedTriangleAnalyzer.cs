@@ -96,11 +96,11 @@ namespace LanraLor.Gardadex.Core.PaintMap
                 .ThenBy(item => item.ClosureNumber).ToArray();
 
             // A triangle is on the TIN boundary if any of its edges lacks a second triangle.
-            bool hasBoundaryTriangle = sourceTriangle.EdgeIds.Any(id => !graph.Edges[id].Triangle2Id.HasValue);
+            bool touchesTinPerimeter = sourceTriangle.EdgeIds.Any(id => !graph.Edges[id].Triangle2Id.HasValue);
             // The result is false for interior triangles and null for boundary triangles that
             // touch no cell; it is true only when a perimeter edge midpoint falls strictly inside
             // a touched cell.
-            bool? cutsIntendedCell = hasBoundaryTriangle
+            bool? cutsIntendedCell = touchesTinPerimeter
                 ? !overlaps.All(item => !item.TouchesTriangle)
                     ? sourceTriangle.EdgeIds.Select(id => graph.Edges[id]).Where(edge => !edge.Triangle2Id.HasValue).Any(edge => PerimeterCutsIntendedCell(graph, edge, map, overlaps))
                     : (bool?)null
@@ -114,7 +114,7 @@ namespace LanraLor.Gardadex.Core.PaintMap
                 perimeter.OrderBy(item => item.DistanceFromCentroid).ThenBy(item => item.EdgeId).FirstOrDefault(),
                 perimeter.Where(item => item.DistanceToTriangle <= neighborhood).OrderBy(item => item.DistanceToTriangle)
                     .ThenBy(item => item.EdgeId).ToArray(), danglingEndpoints, closures, neighborhood,
-                hasBoundaryTriangle, cutsIntendedCell);
+                touchesTinPerimeter, cutsIntendedCell);
         }
 
         private static GardadexPoint2[] Points(GardadexTriangle triangle) => new[]
