@@ -24,7 +24,7 @@ internal static class GardadexPreviewSetPlanner
         // Summed as long so that many large counts cannot overflow int before the 2097152 triangle
         // check.
         var proposedTriangles = proposedRegionTriangleCounts.Values.Sum(count => (long)count);
-        if (proposedTriangles > 2097152L)
+        if (proposedTriangles > GardadexTransientPreviewPlanner.MaximumPreviewTriangleCount)
             throw new InvalidOperationException(
                 "The exact Gardadex preview exceeds the verified triangle limit. The previous preview and classifications were retained.");
 
@@ -38,12 +38,12 @@ internal static class GardadexPreviewSetPlanner
             // gives (0,4096), (4096,4096), (8192,1808).
             for (var start = 0;
                 start < item.Value;
-                start += 4096)
+                start += GardadexTransientPreviewPlanner.MeshTrianglesPerBatch)
             {
                 batches.Add(new GardadexTransientPreviewBatch(
                     start,
                     Math.Min(
-                        4096,
+                        GardadexTransientPreviewPlanner.MeshTrianglesPerBatch,
                         item.Value - start)));
             }
             var plan = new GardadexTransientPreviewPlan(
@@ -67,7 +67,7 @@ internal static class GardadexPreviewSetPlanner
             }
         }
 
-        if (proposedObjects > 1024L)
+        if (proposedObjects > GardadexTransientPreviewPlanner.MaximumTransientObjectCount)
             throw new InvalidOperationException(
                 $"The exactly compacted Gardadex preview requires {proposedObjects} objects; " +
                 "the verified limit is 1024. " +
@@ -77,9 +77,9 @@ internal static class GardadexPreviewSetPlanner
         // The in-flight budget counts the current active set plus the newly added work, since both
         // exist until the swap: 1536 objects and 4194304 triangles.
         if (activeObjects + addedObjects
-                > 1536L
+                > GardadexTransientPreviewPlanner.MaximumInFlightTransientObjectCount
             || activeTriangles + addedTriangles
-                > 4194304L)
+                > GardadexTransientPreviewPlanner.MaximumInFlightPreviewTriangleCount)
             throw new InvalidOperationException(
                 "The exact preview replacement exceeds the verified in-flight limit. The previous preview and classifications were retained.");
         return proposed;

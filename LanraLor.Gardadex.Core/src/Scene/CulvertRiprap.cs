@@ -124,7 +124,7 @@ public static class CulvertRiprapGeometry
         // A fixed seed makes the main passes repeatable. All draws come from this one stream, in
         // loop order.
         var random = new Random(settings.Rocks.Seed);
-        var templates = Enumerable.Range(0, 8)
+        var templates = Enumerable.Range(0, RiprapGeometry.VariantCount)
             .Select(variant => RiprapGeometry.Template(variant, settings.Rocks.Detailed)).ToArray();
         var placements = new List<RockPlacement>();
         double diameter = culvert.OutsideDiameter;
@@ -188,7 +188,7 @@ public static class CulvertRiprapGeometry
             var centre = Point(forward, lateral, elevation.Value + layerOffset);
             if (requireOpeningClear && !OpeningClear(centre, transformedExtent)) return false;
             // If maximum coverage cannot fit, fail deterministically rather than returning a partial treatment.
-            if (placements.Count >= 5000) throw new ArgumentException(
+            if (placements.Count >= RiprapGeometry.MaximumRocks) throw new ArgumentException(
                 "Culvert riprap exceeds 5,000 rocks.");
             placements.Add(new RockPlacement(variant, centre, target,
                 source.NextDouble() * 2 * Math.PI));
@@ -273,7 +273,7 @@ public static class CulvertRiprapGeometry
             solidFootprint / ((baseApronLength + rear) * half * 2), 0);
         // The triangle limit is checked only after all rocks are placed. Exceeding it throws, so
         // no partial plan is returned.
-        if (plan.TriangleCount > 200000)
+        if (plan.TriangleCount > RiprapGeometry.MaximumTriangles)
             throw new ArgumentException("Culvert riprap exceeds 200,000 triangles.");
         return plan;
     }

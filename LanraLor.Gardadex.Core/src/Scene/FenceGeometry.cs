@@ -681,7 +681,7 @@ public static class FenceGeometry
         // an ordered list. Both ends of each gap become forced posts so the fence ends on a post
         // at every opening.
         var total = cum[^1]; var previousEnd = -1d; foreach (var g in settings.Gaps) { if (double.IsNaN(g.Start) || double.IsNaN(g.End) || g.Start < 0 || g.End > total || g.End <= g.Start || g.Start <= previousEnd) throw new ArgumentException("Gaps must be ordered, disjoint intervals within source length."); previousEnd = g.End; mandatory.Add((g.Start, true)); mandatory.Add((g.End, true)); }
-        if (total / settings.Spacing > 20_000) throw new ArgumentException("Post count exceeds limit.");
+        if (total / settings.Spacing > MaximumStations) throw new ArgumentException("Post count exceeds limit.");
         // These are evenly spaced filler candidates. With spacing 3 on a 10-unit route they fall
         // at 3, 6 and 9.
         for (var station = settings.Spacing; station < total; station += settings.Spacing) mandatory.Add((station, false));

@@ -105,7 +105,7 @@ public sealed record FenceRunState(
         if (reader.ReadString() != "GARDADEX-FENCE") throw new InvalidDataException("Unsupported fence metadata version.");
         int version = Version(reader);
         var id = reader.ReadString(); var handle = reader.ReadString(); var hash = reader.ReadString();
-        int pointCount = Count(reader, 20_000);
+        int pointCount = Count(reader, FenceGeometry.MaximumStations);
         var points = new ScenePoint[pointCount];
         for (int i = 0; i < pointCount; i++) points[i] = new ScenePoint(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
         // Versions before 3 carry no closed flag and load as open paths; the short-circuit keeps
@@ -220,7 +220,7 @@ public sealed record FenceRunState(
 
     private static FencePinnedPost[] ReadPinnedPosts(BinaryReader reader, FenceSettings settings)
     {
-        int count = Count(reader, 20_000);
+        int count = Count(reader, FenceGeometry.MaximumStations);
         var pins = new FencePinnedPost[count];
         try
         {
@@ -239,7 +239,7 @@ public sealed record FenceRunState(
     private static FencePinnedPost[] ValidatePinnedPosts(IReadOnlyList<FencePinnedPost>? pins, FenceSettings settings)
     {
         var array = (pins ?? Array.Empty<FencePinnedPost>()).ToArray();
-        if (array.Length > 20_000) throw new ArgumentException("Pinned post count exceeds the fence station bound.", nameof(pins));
+        if (array.Length > FenceGeometry.MaximumStations) throw new ArgumentException("Pinned post count exceeds the fence station bound.", nameof(pins));
         if (array.Any(pin => pin is null)) throw new ArgumentException("Pinned post metadata cannot contain null records.", nameof(pins));
         if (array.Select(pin => pin.Id).Distinct(StringComparer.Ordinal).Count() != array.Length) throw new ArgumentException("Duplicate fence pin ID.", nameof(pins));
         var tolerance = FenceStationTolerance.For(settings);

@@ -119,7 +119,7 @@ namespace LanraLor.Gardadex.Core.Scene
             string sourceFingerprint = reader.ReadString();
             // Counts are capped before allocating arrays, so a corrupt length cannot request a
             // huge allocation.
-            int count = Count(reader, 20000);
+            int count = Count(reader, GuardrailGeometry.MaximumStations);
             var points = new ScenePoint[count];
             for (int i = 0; i < count; i++) points[i] = new ScenePoint(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
             // Version 1 records have no SourceClosed byte; the short-circuit skips the read and

@@ -55,7 +55,7 @@ public sealed record RiprapRunState(string Id, RiprapInputs Inputs, RiprapSettin
       // Arguments are evaluated left to right, which matches the write order in Serialize. The
       // caps here (5000 outputs, 8 definitions) only bound allocation; Validate then requires at
       // least one output and exactly eight definitions.
-      var result = new RiprapRunState(reader.ReadString(), ReadInputs(reader), ReadSettings(reader, version), ReadIdentities(reader, 5000), ReadIdentities(reader, 8));
+      var result = new RiprapRunState(reader.ReadString(), ReadInputs(reader), ReadSettings(reader, version), ReadIdentities(reader, RiprapGeometry.MaximumRocks), ReadIdentities(reader, RiprapGeometry.VariantCount));
       // Any bytes left after the last field are rejected, so a longer payload with a valid
       // checksum still fails.
       if(stream.Position != stream.Length) throw new InvalidDataException("Unexpected trailing riprap metadata.");
@@ -108,8 +108,8 @@ public sealed record RiprapRunState(string Id, RiprapInputs Inputs, RiprapSettin
       Text(Id, 128);
       ValidateInputs(Inputs);
       Settings.Validate();
-      ValidateIdentities(Outputs, 1, 5000);
-      ValidateIdentities(Definitions, 8, 8);
+      ValidateIdentities(Outputs, 1, RiprapGeometry.MaximumRocks);
+      ValidateIdentities(Definitions, RiprapGeometry.VariantCount, RiprapGeometry.VariantCount);
       // Outputs and definitions share one handle space, compared case-insensitively because hex
       // handles such as "1A" and "1a" name the same object.
       if(Outputs.Concat(Definitions).Select(item => item.Handle).Distinct(StringComparer.OrdinalIgnoreCase).Count() != Outputs.Count + Definitions.Count)
