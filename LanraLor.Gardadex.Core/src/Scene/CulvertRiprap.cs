@@ -151,14 +151,14 @@ public static class CulvertRiprapGeometry
         }
         bool OpeningClear(ScenePoint centre, double transformedExtent)
         {
-            double length = Math.Max(diameter * 0.85, transformedExtent + diameter * 0.3);
-            double width = Math.Max(diameter * 0.55, transformedExtent + diameter * 0.2);
+            double behindClearance = Math.Max(diameter * 0.85, transformedExtent + diameter * 0.3);
+            double aheadClearance = Math.Max(diameter * 0.55, transformedExtent + diameter * 0.2);
             var delta = centre - mouth;
             double forward = delta.Dot(outward);
             // A rock is clear if its extent lies wholly behind the opening region or wholly ahead
             // of it along the axis. Otherwise it must sit radially outside the pipe opening plus a
             // small margin.
-            if (forward + transformedExtent < -length || forward - transformedExtent > width) return true;
+            if (forward + transformedExtent < -behindClearance || forward - transformedExtent > aheadClearance) return true;
             double radial = (delta - outward * forward).Length;
             return radial > openingRadius + transformedExtent + diameter * 0.04;
         }
@@ -205,7 +205,7 @@ public static class CulvertRiprapGeometry
                     Add(random, forward, lateral, 0, true);
             }
         }
-        int basementCount = placements.Count;
+        int baseLayerCount = placements.Count;
         // Raised rocks flanking the mouth on both sides.
         int flankCount = Math.Max(14, (int)Math.Ceiling((settings.ApronLength + rear) / max * (2 + 8 * c)));
         for (int index = 0; index < flankCount; index++) {
@@ -221,13 +221,13 @@ public static class CulvertRiprapGeometry
             Add(random, forward, lateral, diameter * (0.75 + random.NextDouble() * 0.75), true);
         }
         // Further rocks stacked on top of the raised rocks.
-        int stackCount = Math.Max(12, (int)Math.Ceiling((placements.Count - basementCount) * c * 1.2));
+        int stackCount = Math.Max(12, (int)Math.Ceiling((placements.Count - baseLayerCount) * c * 1.2));
         // Stacking needs at least one raised rock to sit on. If the flank and mouth passes placed
         // nothing, the loop ends at once.
-        for (int index = 0; index < stackCount && placements.Count > basementCount; index++) {
+        for (int index = 0; index < stackCount && placements.Count > baseLayerCount; index++) {
             // Only rocks placed after the base grid are chosen as supports, so stacked rocks rise
             // above the flank, mouth or earlier stacked rocks.
-            var below = placements[basementCount + random.Next(placements.Count - basementCount)];
+            var below = placements[baseLayerCount + random.Next(placements.Count - baseLayerCount)];
             var offset = below.Centre - treatmentOrigin;
             double forward = offset.Dot(outward) + (random.NextDouble() - 0.5) * max;
             double lateral = offset.Dot(side) + (random.NextDouble() - 0.5) * max;

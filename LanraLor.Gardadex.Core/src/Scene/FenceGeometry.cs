@@ -305,11 +305,11 @@ public static class FenceGeometry
         Action<SceneMesh> add)
     {
         // The wheel diameter is at least 0.15 m or four rail diameters, whichever is larger.
-        var radius = Math.Max(settings.RailDiameter * 4, 0.150 * settings.UnitsPerMetre);
+        var wheelDiameter = Math.Max(settings.RailDiameter * 4, 0.150 * settings.UnitsPerMetre);
         var side = Left(path).Unit() * (settings.RailDiameter * 2);
         foreach (var t in new[] { 0.25d, 0.75d }) {
-            var center = leafStart + (leafEnd - leafStart) * t + new ScenePoint(0, 0, radius / 2);
-            add(Tube(center - side * .5, center + side * .5, radius, rolePrefix + "-WHEEL", gate.CentreStation));
+            var center = leafStart + (leafEnd - leafStart) * t + new ScenePoint(0, 0, wheelDiameter / 2);
+            add(Tube(center - side * .5, center + side * .5, wheelDiameter, rolePrefix + "-WHEEL", gate.CentreStation));
         }
     }
     static double RollingLeafLength(FenceGate gate, FenceSettings settings) =>
@@ -320,12 +320,12 @@ public static class FenceGeometry
         var closedHinge = (first.Point + last.Point) * .5;
         var leafLength = DoubleRollingLeafLength(gate, settings);
         // Each half-leaf slides half the opening plus a clearance on its own side.
-        var aside = gate.ClearWidth / 2 + settings.PostDiameter / 2 + RollingClearance(settings);
+        var travel = gate.ClearWidth / 2 + settings.PostDiameter / 2 + RollingClearance(settings);
         foreach (var sign in new[] { -1, 1 }) {
             var opposite = closedHinge + direction * (sign * leafLength);
-            var z = direction * (sign * aside);
-            var open = closedHinge + z;
-            var oppositeOpen = opposite + z;
+            var aside = direction * (sign * travel);
+            var open = closedHinge + aside;
+            var oppositeOpen = opposite + aside;
             AddGateLeaf(gate, open, oppositeOpen, settings, "GATE-DOUBLE-ROLLING", SecurityNormal(settings, direction), add);
             AddRollingWheels(gate, open, oppositeOpen, direction, settings, "GATE-DOUBLE-ROLLING", add);
         }
@@ -652,8 +652,8 @@ public static class FenceGeometry
         // The closed route's first vertex is appended so the closing segment is sampled like any
         // other.
         var effective = source.ToList(); if (isClosed) effective.Add(source[0]); var tol = 1e-8 * settings.UnitsPerMetre;
-        var cum = new double[effective.Count]; var main = new ScenePoint[effective.Count];
-        var mandatory = new List<(double Station, bool Mandatory)>();
+        var cum = new double[effective.Count]; var offsetVertices = new ScenePoint[effective.Count];
+        var candidates = new List<(double Station, bool Mandatory)>();
         for (var i = 0; i < effective.Count; i++) {
             cancellationToken.ThrowIfCancellationRequested();
             var p = effective[i]; if (new[] { p.X, p.Y, p.Z }.Any(v => double.IsInfinity(v) || double.IsNaN(v))) throw new ArgumentException("Non-finite source coordinates.");
@@ -675,21 +675,21 @@ public static class FenceGeometry
             // Forced posts go at the route start, at an open route's end, and at every vertex
             // turning more than 10° (cos π/18). The closing duplicate vertex of a closed route is
             // excluded by the i < Count - 1 test.
-            main[i] = p + bend * settings.Offset; if (i == 0 || (!isClosed && i == effective.Count - 1) || (i < effective.Count - 1 && tIn.Dot(tOut) < Math.Cos(Math.PI / 18))) mandatory.Add((cum[i], true));
+            offsetVertices[i] = p + bend * settings.Offset; if (i == 0 || (!isClosed && i == effective.Count - 1) || (i < effective.Count - 1 && tIn.Dot(tOut) < Math.Cos(Math.PI / 18))) candidates.Add((cum[i], true));
         }
         // Gaps must be sorted, non-overlapping and within [0, total], because later steps assume
         // an ordered list. Both ends of each gap become forced posts so the fence ends on a post
         // at every opening.
-        var total = cum[^1]; var previousEnd = -1d; foreach (var g in settings.Gaps) { if (double.IsNaN(g.Start) || double.IsNaN(g.End) || g.Start < 0 || g.End > total || g.End <= g.Start || g.Start <= previousEnd) throw new ArgumentException("Gaps must be ordered, disjoint intervals within source length."); previousEnd = g.End; mandatory.Add((g.Start, true)); mandatory.Add((g.End, true)); }
+        var total = cum[^1]; var previousEnd = -1d; foreach (var g in settings.Gaps) { if (double.IsNaN(g.Start) || double.IsNaN(g.End) || g.Start < 0 || g.End > total || g.End <= g.Start || g.Start <= previousEnd) throw new ArgumentException("Gaps must be ordered, disjoint intervals within source length."); previousEnd = g.End; candidates.Add((g.Start, true)); candidates.Add((g.End, true)); }
         if (total / settings.Spacing > MaximumStations) throw new ArgumentException("Post count exceeds limit.");
         // These are evenly spaced filler candidates. With spacing 3 on a 10-unit route they fall
         // at 3, 6 and 9.
-        for (var station = settings.Spacing; station < total; station += settings.Spacing) mandatory.Add((station, false));
-        mandatory.Sort((a, b) => a.Station.CompareTo(b.Station)); var physical = new List<(double Station, bool Mandatory)>();
+        for (var station = settings.Spacing; station < total; station += settings.Spacing) candidates.Add((station, false));
+        candidates.Sort((a, b) => a.Station.CompareTo(b.Station)); var physical = new List<(double Station, bool Mandatory)>();
         // A filler may not sit closer than a quarter spacing to a forced post. For example, with
         // spacing 3 a filler within 0.75 of a corner gives way to the corner post.
-        var radius = settings.PostDiameter * 1.1; var mandatoryRadius = Math.Max(radius, settings.Spacing / 4);
-        foreach (var candidate in mandatory) {
+        var minimumPostSeparation = settings.PostDiameter * 1.1; var fillerClearance = Math.Max(minimumPostSeparation, settings.Spacing / 4);
+        foreach (var candidate in candidates) {
             if (Inside(candidate.Station, settings.Gaps)) continue;
             if (physical.Count == 0) { physical.Add(candidate); continue; }
             var previous = physical[^1]; var distance = candidate.Station - previous.Station;
@@ -697,10 +697,10 @@ public static class FenceGeometry
             if (distance <= tol) { if (candidate.Mandatory) physical[^1] = candidate; continue; }
             // A filler and a forced post that lie too close keep only the forced post, whichever
             // came first.
-            if (distance < mandatoryRadius && candidate.Mandatory != previous.Mandatory) { if (candidate.Mandatory) physical[^1] = candidate; continue; }
+            if (distance < fillerClearance && candidate.Mandatory != previous.Mandatory) { if (candidate.Mandatory) physical[^1] = candidate; continue; }
             // Posts nearer than 1.1 post diameters conflict. Fillers give way, but two forced
             // posts cannot both move, so the layout is rejected.
-            if (distance < radius) { if (!candidate.Mandatory) continue; if (!previous.Mandatory) { physical[^1] = candidate; continue; } throw new ArgumentException("Mandatory corner/endpoint/gap posts overlap; revise the gap or source."); }
+            if (distance < minimumPostSeparation) { if (!candidate.Mandatory) continue; if (!previous.Mandatory) { physical[^1] = candidate; continue; } throw new ArgumentException("Mandatory corner/endpoint/gap posts overlap; revise the gap or source."); }
             physical.Add(candidate);
         }
         // Every source vertex distance is merged in so the fence still bends at corners that carry
@@ -710,15 +710,15 @@ public static class FenceGeometry
         for (var k = 0; k < stations.Count; k++) {
             cancellationToken.ThrowIfCancellationRequested(); var s = stations[k]; if (lastStation >= 0 && s - lastStation <= tol) continue;
             while (seg + 1 < cum.Length - 1 && s > cum[seg + 1]) seg++; var f = (s - cum[seg]) / (cum[seg + 1] - cum[seg]);
-            var g = s == cum[seg] ? main[seg] : s == cum[seg + 1] ? main[seg + 1] : main[seg] + (main[seg + 1] - main[seg]) * f;
+            var point = s == cum[seg] ? offsetVertices[seg] : s == cum[seg + 1] ? offsetVertices[seg + 1] : offsetVertices[seg] + (offsetVertices[seg + 1] - offsetVertices[seg]) * f;
             // An offset segment that shrinks to nothing or points against its source segment means
             // the offset folded the path, so it is rejected.
-            if (last is { } prev) { var delta = g - prev; var d = delta.Plan; if (d.Length <= tol || d.Dot((effective[seg + 1] - effective[seg]).Plan) <= 0) throw new ArgumentException("Offset creates a collapsed or reversed segment."); cumulative += d.Length; }
+            if (last is { } prev) { var delta = point - prev; var d = delta.Plan; if (d.Length <= tol || d.Dot((effective[seg + 1] - effective[seg]).Plan) <= 0) throw new ArgumentException("Offset creates a collapsed or reversed segment."); cumulative += d.Length; }
             while (post < physical.Count && physical[post].Station < s - tol) post++;
             // Stations inside a gap are dropped. A bay connects only when its midpoint lies
             // outside every gap, which leaves gap ends as posts with no bay between them.
-            var accepted = post < physical.Count && Math.Abs(physical[post].Station - s) <= tol; if (!Inside(s, settings.Gaps)) { if (accepted) { if (lastPost is { } prior) { var layout = (g - prior).Plan; if (layout.Length < radius) throw new ArgumentException("Physical posts overlap in plan."); } lastPost = g; } result.Add(new FenceStation(s, g, accepted, result.Count > 0 && !Inside((s + result[^1].Distance) / 2, settings.Gaps), cumulative)); }
-            last = g; lastStation = s;
+            var accepted = post < physical.Count && Math.Abs(physical[post].Station - s) <= tol; if (!Inside(s, settings.Gaps)) { if (accepted) { if (lastPost is { } prior) { var layout = (point - prior).Plan; if (layout.Length < minimumPostSeparation) throw new ArgumentException("Physical posts overlap in plan."); } lastPost = point; } result.Add(new FenceStation(s, point, accepted, result.Count > 0 && !Inside((s + result[^1].Distance) / 2, settings.Gaps), cumulative)); }
+            last = point; lastStation = s;
         }
         if (!result.Any(r => r.ConnectPrevious)) throw new ArgumentException("No fence bay remains outside the gaps.");
         return result;

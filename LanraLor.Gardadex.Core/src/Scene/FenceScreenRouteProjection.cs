@@ -39,8 +39,8 @@ public static class FenceScreenRouteProjection
         double station = 0;
         // Stations run along the source geometry, not the screen, so the result is in route units
         // whatever the view. For example, a source segment (0,0) to (3,4) spans stations 0 to 5.
-        int seg = closed ? source.Count : source.Count - 1;
-        for (int i = 0; i < seg; i++)
+        int segmentCount = closed ? source.Count : source.Count - 1;
+        for (int i = 0; i < segmentCount; i++)
         {
             var delta = source[(i + 1) % source.Count] - source[i];
             double nextStation = station + delta.Length;

@@ -3,7 +3,7 @@ namespace LanraLor.Gardadex.Core.Scene;
 /// <summary>Applies fence option mutations without exposing type-specific styles to neutral callers.</summary>
 public static class FenceSettingsMutation
 {
-    /// <summary>Applies a setting change while keeping the active Rip Rap/Guardrail style.</summary>
+    /// <summary>Applies a setting change while keeping the active fence style and security side.</summary>
     public static FenceSettings ApplyPreservingStyle(FenceSettings current, Func<FenceSettings, FenceSettings> change)
     {
         if (current is null) throw new ArgumentNullException(nameof(current));

@@ -115,7 +115,7 @@ namespace LanraLor.Gardadex.Core.Scene
             if (version != 1 && version != 2)
                 throw new InvalidDataException("Unsupported guardrail metadata version.");
             string id = reader.ReadString();
-            string source = reader.ReadString();
+            string sourceHandle = reader.ReadString();
             string sourceFingerprint = reader.ReadString();
             // Counts are capped before allocating arrays, so a corrupt length cannot request a
             // huge allocation.
@@ -133,7 +133,7 @@ namespace LanraLor.Gardadex.Core.Scene
             // blank.
             if (stream.Position != stream.Length || points.Length < 2 || string.IsNullOrWhiteSpace(id))
                 throw new InvalidDataException("Invalid guardrail run record.");
-            return new GuardrailRunState(id, source, sourceFingerprint, points, settings, outputs, closed);
+            return new GuardrailRunState(id, sourceHandle, sourceFingerprint, points, settings, outputs, closed);
         }
 
         public static string SourceHash(IReadOnlyList<ScenePoint> points)

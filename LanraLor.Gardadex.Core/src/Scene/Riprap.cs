@@ -9,7 +9,7 @@ public sealed record RiprapSettings
 {
     /// <summary>Persisted schema version.</summary>
     public int Schema { get; init; } = 1;
-    /// <summary>Metres represented by one drawing unit.</summary>
+    /// <summary>Drawing units in one metre.</summary>
     public double UnitsPerMetre { get; init; } = 1;
     /// <summary>Explicit random seed, persisted with the settings.</summary>
     public int Seed { get; init; } = Environment.TickCount;

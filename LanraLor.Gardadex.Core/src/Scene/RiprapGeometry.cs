@@ -15,9 +15,9 @@ public static class RiprapGeometry
   int candidateAttemptLimit=fillMat?MaximumFillCandidateAttempts:MaximumCandidateCells;
   // Hex packing: a disk of diameter d on a hex lattice of spacing s covers pi*d^2/(2*sqrt(3)*s^2),
   // so s = d*sqrt(pi/(2*sqrt(3)*coverage)); e.g. coverage 0.6 gives s about 1.23*d.
-  double diameter=(fillMat?EffectiveDiameter(settings):settings.MaximumDiameter)*Math.Sqrt(Math.PI/(2.0*Math.Sqrt(3.0)*settings.Coverage));
-  double yStep=diameter*Math.Sqrt(3.0)/2.0;
-  double maximumColumns=Math.Max(1,Math.Ceiling((domain.MaxX-domain.MinX)/diameter));
+  double latticeSpacing=(fillMat?EffectiveDiameter(settings):settings.MaximumDiameter)*Math.Sqrt(Math.PI/(2.0*Math.Sqrt(3.0)*settings.Coverage));
+  double yStep=latticeSpacing*Math.Sqrt(3.0)/2.0;
+  double maximumColumns=Math.Max(1,Math.Ceiling((domain.MaxX-domain.MinX)/latticeSpacing));
   double maximumRows=Math.Max(1,Math.Ceiling((domain.MaxY-domain.MinY)/yStep));
   double maximumCells=maximumColumns*maximumRows;
   // The bound is checked in double before any int arithmetic so huge or degenerate areas fail here
@@ -53,10 +53,10 @@ public static class RiprapGeometry
     int row=visit/columns,column=visit%columns;
     // Odd rows shift half a spacing to form the hex lattice; rows step by spacing*sqrt(3)/2.
     double x=domain.MinX+(column+.5+((row%2)*.5))*passSpacing,y=domain.MinY+(row+.5)*yPass;
-    double minimumDiameter=infill?settings.MinimumDiameter:settings.MaximumDiameter;
+    double upperDiameter=infill?settings.MinimumDiameter:settings.MaximumDiameter;
     // Primary passes draw diameters in [Minimum, Maximum]; infill passes collapse the range so
     // every infill stone has the minimum diameter.
-    double diameter=settings.MinimumDiameter+random.Next()*(minimumDiameter-settings.MinimumDiameter);
+    double diameter=settings.MinimumDiameter+random.Next()*(upperDiameter-settings.MinimumDiameter);
     int variant=random.Index(VariantCount);double yaw=random.Next()*2*Math.PI;
     var centre=new ScenePoint(x,y,0);if(!domain.FitsDisk(centre,diameter/2))continue;
     // Buckets are MaximumDiameter wide, so two touching stones (centre gap under MaximumDiameter)
@@ -68,7 +68,7 @@ public static class RiprapGeometry
       if(buckets.TryGetValue((bx+neighbourX,by+neighbourY),out var others))
        overlaps=others.Any(other=>{var offset=(other.Centre-centre).Plan;return offset.Length<(other.Diameter+diameter)/2;});
     if(overlaps)continue;
-    double lower=double.NegativeInfinity,minimumTop=double.PositiveInfinity,maximumTop=double.NegativeInfinity;
+    double baseElevation=double.NegativeInfinity,minimumGround=double.PositiveInfinity,maximumGround=double.NegativeInfinity;
     bool sampled=true;
     foreach(var raw in templates[variant].Vertices)
     {
@@ -77,15 +77,15 @@ public static class RiprapGeometry
      if(ground is not {} value||double.IsNaN(value)||double.IsInfinity(value)){sampled=false;break;}
      // The stone is lifted until no scaled vertex is below the ground under it: the highest
      // ground-minus-vertex-offset across all vertices sets the base.
-     lower=Math.Max(lower,value-rotated.Z);
-     minimumTop=Math.Min(minimumTop,value);maximumTop=Math.Max(maximumTop,value);
+     baseElevation=Math.Max(baseElevation,value-rotated.Z);
+     minimumGround=Math.Min(minimumGround,value);maximumGround=Math.Max(maximumGround,value);
     }
     // Rejects stones whose footprint samples a missing or non-finite height, or whose ground
     // relief under the vertices exceeds the stone diameter.
-    if(!sampled||maximumTop-minimumTop>diameter){terrainRejected++;continue;}
+    if(!sampled||maximumGround-minimumGround>diameter){terrainRejected++;continue;}
     // Checked before adding, so the plan never holds more than MaximumRocks placements.
     if(placements.Count==MaximumRocks)throw new ArgumentException("Mat exceeds5,000 rocks; split the area or reduce density.");
-    var placement=new RockPlacement(variant,centre.Up(lower-settings.EmbedmentFraction*diameter),diameter,yaw);
+    var placement=new RockPlacement(variant,centre.Up(baseElevation-settings.EmbedmentFraction*diameter),diameter,yaw);
     placements.Add(placement);if(!buckets.TryGetValue((bx,by),out var bucket))buckets.Add((bx,by),bucket=[]);bucket.Add(placement);
     diskArea+=Math.PI*diameter*diameter/4;
     // Count mode ends the whole build as soon as the requested count is placed; a shortfall is
@@ -99,7 +99,7 @@ public static class RiprapGeometry
   }
   // The first pass uses the lattice spacing derived above; its result is ignored because the
   // infill loop re-checks the budget itself.
-  Pass(diameter,false);
+  Pass(latticeSpacing,false);
   if(fillMat&&diskArea/domain.Area<settings.Coverage-FillCoverageTolerance)
   {
    double minimumCellSize=settings.MinimumDiameter*Math.Sqrt(Math.PI/(2.0*Math.Sqrt(3.0)*settings.Coverage));

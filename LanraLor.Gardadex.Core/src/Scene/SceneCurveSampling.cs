@@ -9,12 +9,12 @@ public static class SceneCurveSampling
         if (!Finite(chordLength) || chordLength <= 0 || !Finite(bulge) || !Finite(maximumSagitta) || maximumSagitta <= 0)
             throw new ArgumentException("Invalid curved source or sampling tolerance.");
         if (bulge == 0) return 1;
-        var curvature = Math.Abs(bulge); var sweep = 4 * Math.Atan(curvature);
+        var absoluteBulge = Math.Abs(bulge); var sweep = 4 * Math.Atan(absoluteBulge);
         // A sweep of 5° or less whose flat-chord deviation stays within tolerance needs no
         // subdivision.
-        if (sweep <= Math.PI/36 && curvature <= 2 * maximumSagitta / chordLength) return 1;
+        if (sweep <= Math.PI/36 && absoluteBulge <= 2 * maximumSagitta / chordLength) return 1;
         // This is the radius from bulge: a bulge of 1 (a semicircle) on chord 2 gives radius 1.
-        var radius = chordLength / 4 * (curvature + 1 / curvature);
+        var radius = chordLength / 4 * (absoluteBulge + 1 / absoluteBulge);
         if (!Finite(radius) || radius <= 0) throw new ArgumentException("Curved source radius is outside supported precision.");
         // Each step is capped at 5° and also sized so its sagitta stays within tolerance.
         var step = Math.Min(Math.PI/36, 4*Math.Asin(Math.Sqrt(Math.Min(1,maximumSagitta/radius/2))));
