@@ -16,13 +16,13 @@ internal static class BollardDrawingMetadata
         stored = null;
         // Only eight-, ten- and twelve-value records are accepted. The point always sits in the
         // last three slots, at index 5, 7 or 9 respectively.
-        if (values == null || values.Length is not (8 or 10 or 12) || string.IsNullOrWhiteSpace(values[0]) || values[1] is not ("BOLLARD" or "FOUNDATION")) return false;
+        if (values == null || values.Length is not (CurrentValueCount or 10 or 12) || string.IsNullOrWhiteSpace(values[0]) || values[1] is not ("BOLLARD" or "FOUNDATION")) return false;
         try
         {
             // The fourth settings argument is fixed at 1 because it is not stored. Out-of-range
             // stored values fail Validate and make TryRead return false instead of throwing.
             var settings = new BollardSettings(Number(values[2]), Number(values[3]), Number(values[4]), 1); settings.Validate();
-            var index = values.Length == 8 ? 5 : values.Length == 10 ? 7 : 9;
+            var index = values.Length == CurrentValueCount ? 5 : values.Length == 10 ? 7 : 9;
             var grade = new ScenePoint(Number(values[index]), Number(values[index + 1]), Number(values[index + 2])); if (!Finite(grade.X) || !Finite(grade.Y) || !Finite(grade.Z)) return false;
             stored = new BollardStoredPart(values[0], values[1], settings, grade); return true;
         }

@@ -161,9 +161,9 @@ internal static class BollardSceneCommand
     /// Zero is allowed only when the zero flag is true, which is used for embedment. Negative
     /// values are never accepted. Pressing Enter keeps the current value.
     /// </summary>
-    private static double Number(Editor editor, string text, double value, bool zero = false)
+    private static double Number(Editor editor, string text, double value, bool allowZero = false)
     {
-        var options = new PromptDoubleOptions("\n" + text + " <" + value.ToString("G6", CultureInfo.InvariantCulture) + ">: ") { AllowNone = true, DefaultValue = value, UseDefaultValue = true, AllowNegative = false, AllowZero = zero };
+        var options = new PromptDoubleOptions("\n" + text + " <" + value.ToString("G6", CultureInfo.InvariantCulture) + ">: ") { AllowNone = true, DefaultValue = value, UseDefaultValue = true, AllowNegative = false, AllowZero = allowZero };
         var result = editor.GetDouble(options);
         if (result.Status == PromptStatus.None) return value;
         if (result.Status != PromptStatus.OK) throw new OperationCanceledException();

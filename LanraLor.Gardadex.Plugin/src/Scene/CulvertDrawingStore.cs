@@ -18,8 +18,8 @@ internal static class CulvertDrawingStore
         // The sweep needs an open simple polyline, so fitted, spline or closed polylines are
         // rejected before any geometry is made.
         if (transaction.GetObject(sourceId, OpenMode.ForRead) is not Polyline3d polyline || polyline.Closed || polyline.PolyType != Poly3dType.SimplePoly) throw new ArgumentException("Select an open native simple 3D polyline.");
-        var summaries = new List<ScenePoint>(); foreach (ObjectId id in polyline) { var point = ((PolylineVertex3d)transaction.GetObject(id, OpenMode.ForRead)).Position; summaries.Add(new ScenePoint(point.X, point.Y, point.Z)); }
-        var summary = CulvertGeometry.Describe(summaries);
+        var vertices = new List<ScenePoint>(); foreach (ObjectId id in polyline) { var point = ((PolylineVertex3d)transaction.GetObject(id, OpenMode.ForRead)).Position; vertices.Add(new ScenePoint(point.X, point.Y, point.Z)); }
+        var summary = CulvertGeometry.Describe(vertices);
         var model = (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForWrite);
         // The profile circle is centred on the first vertex with its normal along the start
         // tangent, so the sweep starts square to the path.

@@ -56,8 +56,8 @@ internal static class CulvertRiprapSceneCommand
         if(metadata==null) throw new ArgumentException("Select a Gardadex-generated culvert solid.");
         // The metadata stores the centreline handle as hexadecimal text. A malformed value throws
         // FormatException, which Run does not catch.
-        ObjectId baseline=db.TryGetObjectId(new Handle(long.Parse(metadata.SourceHandle,NumberStyles.HexNumber,CultureInfo.InvariantCulture)),out ObjectId found)&&!found.IsErased?found:ObjectId.Null;
-        Polyline3d? line=baseline.IsNull?null:transaction.GetObject(baseline,OpenMode.ForRead) as Polyline3d; if(line==null||line.Closed||line.PolyType!=Poly3dType.SimplePoly) throw new ArgumentException("The Gardadex culvert centreline is missing or invalid.");
+        ObjectId centrelineId=db.TryGetObjectId(new Handle(long.Parse(metadata.SourceHandle,NumberStyles.HexNumber,CultureInfo.InvariantCulture)),out ObjectId found)&&!found.IsErased?found:ObjectId.Null;
+        Polyline3d? line=centrelineId.IsNull?null:transaction.GetObject(centrelineId,OpenMode.ForRead) as Polyline3d; if(line==null||line.Closed||line.PolyType!=Poly3dType.SimplePoly) throw new ArgumentException("The Gardadex culvert centreline is missing or invalid.");
         List<ScenePoint> points=[]; foreach(ObjectId id in line){Point3d point=((PolylineVertex3d)transaction.GetObject(id,OpenMode.ForRead)).Position;points.Add(new ScenePoint(point.X,point.Y,point.Z));}
         CulvertSettings settings=metadata.Settings;
         return new Recipe(run,"GARDADEX",resolved,metadata.RunId,CulvertGeometry.Describe(points),settings,end,CulvertRiprapSettings.Defaults(settings.OutsideDiameter,1));
@@ -107,8 +107,8 @@ internal static class CulvertRiprapSceneCommand
         RiprapSettings rocks=new(){Seed=int.Parse(v[15],CultureInfo.InvariantCulture),MinimumDiameter=N(v,16),MaximumDiameter=N(v,17),Coverage=N(v,18),Detailed=bool.Parse(v[19]),EmbedmentFraction=N(v,20),UnitsPerMetre=N(v,21)};
 // Only the outside and inside diameters are stored, so the culvert is rebuilt from them for Info
 // and fallback plans. A Gardadex rebuild replaces it.
-CulvertSettings auditCulvert=CulvertSettings.FromLegacyOutsideAndInside(N(v,5),N(v,6),1);
-return new Recipe(v[0],v[1],pipe,v[3],CulvertGeometry.Describe([P(v,7),P(v,10)]),auditCulvert,int.Parse(v[4],CultureInfo.InvariantCulture),new CulvertRiprapSettings(N(v,13),N(v,14),rocks));
+CulvertSettings storedCulvert=CulvertSettings.FromLegacyOutsideAndInside(N(v,5),N(v,6),1);
+return new Recipe(v[0],v[1],pipe,v[3],CulvertGeometry.Describe([P(v,7),P(v,10)]),storedCulvert,int.Parse(v[4],CultureInfo.InvariantCulture),new CulvertRiprapSettings(N(v,13),N(v,14),rocks));
     }
     /// <summary>
     /// Ground elevation is flat at the chosen end. For a Gardadex culvert the axis is lowered by
@@ -207,6 +207,6 @@ return new Recipe(v[0],v[1],pipe,v[3],CulvertGeometry.Describe([P(v,7),P(v,10)])
     /// Pressing Enter keeps the current value. Negatives are never accepted, and zero only when the
     /// flag is set. Escape cancels the whole command.
     /// </summary>
-    private static double Number(Editor e,string text,double value,bool zero=false){PromptDoubleOptions options=new("\n"+text+" <"+value.ToString("G6",CultureInfo.InvariantCulture)+">: "){AllowNone=true,DefaultValue=value,UseDefaultValue=true,AllowNegative=false,AllowZero=zero};PromptDoubleResult r=e.GetDouble(options);if(r.Status==PromptStatus.None)return value;if(r.Status!=PromptStatus.OK)throw new OperationCanceledException();return r.Value;}
+    private static double Number(Editor e,string text,double value,bool allowZero=false){PromptDoubleOptions options=new("\n"+text+" <"+value.ToString("G6",CultureInfo.InvariantCulture)+">: "){AllowNone=true,DefaultValue=value,UseDefaultValue=true,AllowNegative=false,AllowZero=allowZero};PromptDoubleResult r=e.GetDouble(options);if(r.Status==PromptStatus.None)return value;if(r.Status!=PromptStatus.OK)throw new OperationCanceledException();return r.Value;}
     private sealed record Recipe(string Run,string Kind,ObjectId Pipe,string PipeRun,CulvertAxis Axis,CulvertSettings Culvert,int End,CulvertRiprapSettings Settings);
 }

@@ -55,10 +55,10 @@ internal static class CulvertSceneCommand
             }
             // Prompts run after the read transaction has closed, so no transaction is open while
             // the user answers.
-            var settings2 = Configure(editor, existing.Settings);
+            var rebuildSettings = Configure(editor, existing.Settings);
             // Passing the existing run id and the picked solid lets the store replace that solid
             // instead of adding a second one.
-            CulvertDrawingStore.Replace(database, sourceId, settings2, existing.RunId, pick.ObjectId, existing);
+            CulvertDrawingStore.Replace(database, sourceId, rebuildSettings, existing.RunId, pick.ObjectId, existing);
             return ToolResult.Succeeded("Gardadex culvert rebuilt. The centreline was preserved; one Undo restores the previous drawing state.");
         }
         catch (OperationCanceledException) { return ToolResult.Cancelled("Culvert cancelled. No drawing changes were made."); }
@@ -88,9 +88,9 @@ internal static class CulvertSceneCommand
         // of it: an outside diameter of 1.0 gives inside 0.8 and wall 0.1.
         var inside = current.IsLegacySolid ? current.OutsideDiameter * .8 : current.InsideDiameter;
         var wall = current.IsLegacySolid ? current.OutsideDiameter * .1 : current.WallThickness;
-        var dInside = Number(editor, "Culvert Diameter (inside)", inside);
+        var insideDiameter = Number(editor, "Culvert Diameter (inside)", inside);
         var wallThickness = Number(editor, "Wall Thickness", wall);
-        return CulvertSettings.FromInsideAndWall(dInside, wallThickness, current.UnitsPerMetre);
+        return CulvertSettings.FromInsideAndWall(insideDiameter, wallThickness, current.UnitsPerMetre);
     }
     private static string Choice(Editor editor, string text, string choices, string value) =>
         GardadexCommandLineKeywordPrompt.Ask(editor, text, choices.Split(' '), value);

@@ -100,8 +100,8 @@ internal static class FenceDrawingStore
             }
             // Two saved handles that resolve to the same object would make the mesh be erased
             // twice, so duplicates are rejected here.
-            var handles = new HashSet<ObjectId>(oldOutputs);
-            if (handles.Count != oldOutputs.Count)
+            var ownedIds = new HashSet<ObjectId>(oldOutputs);
+            if (ownedIds.Count != oldOutputs.Count)
                 throw new InvalidOperationException("Duplicate output identity in run metadata.");
             // Any entity in model space that carries this run id but is not one of the saved
             // outputs, such as a copy, blocks the rebuild. Otherwise it would be left behind as an
@@ -110,7 +110,7 @@ internal static class FenceDrawingStore
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 if (transaction.GetObject(id, OpenMode.ForRead) is Entity candidate
-                    && ReadRunId(candidate) == runId && !handles.Contains(id))
+                    && ReadRunId(candidate) == runId && !ownedIds.Contains(id))
                     throw new InvalidOperationException(
                         "Copied or unexpected fence output exists; rebuild refused.");
             }
@@ -185,12 +185,11 @@ internal static class FenceDrawingStore
             transaction.AddNewlyCreatedDBObject(output, true);
             foreach (ScenePoint point in sceneMesh.Vertices)
             {
-                var vertex = new PolyFaceMeshVertex(
+                using var vertex = new PolyFaceMeshVertex(
                     new Point3d(point.X, point.Y, point.Z));
                 vertex.LayerId = layerId;
-                using var tracked = vertex;
-                output.AppendVertex(tracked);
-                transaction.AddNewlyCreatedDBObject(tracked, true);
+                output.AppendVertex(vertex);
+                transaction.AddNewlyCreatedDBObject(vertex, true);
             }
             foreach (int[] face in sceneMesh.Faces)
             {
@@ -198,15 +197,14 @@ internal static class FenceDrawingStore
                 // by one. A fourth index of 0 marks a triangle. The checked casts throw instead of
                 // wrapping once a mesh needs more than 32,767 vertices, so a large mesh fails the
                 // rebuild rather than producing faces that point at the wrong vertices.
-                var faceRecord = new FaceRecord(
+                using var faceRecord = new FaceRecord(
                     checked((short)(face[0] + 1)),
                     checked((short)(face[1] + 1)),
                     checked((short)(face[2] + 1)),
                     face.Length == 4 ? checked((short)(face[3] + 1)) : (short)0);
                 faceRecord.LayerId = layerId;
-                using var tracked = faceRecord;
-                output.AppendFaceRecord(tracked);
-                transaction.AddNewlyCreatedDBObject(tracked, true);
+                output.AppendFaceRecord(faceRecord);
+                transaction.AddNewlyCreatedDBObject(faceRecord, true);
             }
             // The order of the 1000 values is fixed: run id, then role, then an optional gate id.
             // ReadTag reads them by position, indexes 0, 1 and 2.
@@ -375,7 +373,7 @@ internal static class FenceDrawingStore
                     start.DistanceTo(end),
                     planar.GetBulgeAt(index),
                     0.01 * unitsPerMetre);
-                if (points.Count + count > 20000)
+                if (points.Count + count > FenceGeometry.MaximumStations)
                     throw new InvalidOperationException(
                         "Curved source exceeds 20,000 sampled points; split the run.");
                 for (int i = 1; i < count; i++)
@@ -466,12 +464,12 @@ internal static class FenceDrawingStore
         // rebuilt from the saved inputs and indexed by that ordinal. Single throws if the same
         // handle appears twice. DefaultIfEmpty turns a handle that is not found into -1.
         int ordinal = state.Outputs
-            .Select((output, current) => new { output, current })
+            .Select((output, index) => new { output, index })
             .Where(value => string.Equals(
                 value.output.Handle,
                 selected.Handle.ToString(),
                 StringComparison.OrdinalIgnoreCase))
-            .Select(value => value.current)
+            .Select(value => value.index)
             .DefaultIfEmpty(-1)
             .Single();
         if (ordinal < 0)

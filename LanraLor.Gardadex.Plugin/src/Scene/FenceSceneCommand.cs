@@ -128,9 +128,9 @@ internal static class FenceSceneCommand
                 // The preview is cleared before the choice is acted on. If clearing fails, nothing
                 // is written, because transient geometry left on screen would look like real fence
                 // parts.
-                var clearAttempted = preview.Clear();
+                var cleared = preview.Clear();
                 editor.UpdateScreen();
-                if (!clearAttempted)
+                if (!cleared)
                     return ToolResult.Rejected("The fence preview could not be fully cleared. No fence was created; regenerate the display.");
                 GardadexPreviewPrompt.Remember(choice, "Fence");
                 if (!choice.Accept)
@@ -450,9 +450,9 @@ internal static class FenceSceneCommand
                 // the using block disposes it again on exit.
                 busy.Dispose();
                 var choice = GardadexPreviewPrompt.Ask(editor, "Fence", previewTitle);
-                var clearAttempted = preview.Clear();
+                var cleared = preview.Clear();
                 editor.UpdateScreen();
-                if (!clearAttempted)
+                if (!cleared)
                     return ToolResult.Rejected("The gate preview could not be fully cleared. No drawing changes were made.");
                 GardadexPreviewPrompt.Remember(choice, "Fence");
                 if (!choice.Accept)
@@ -657,8 +657,7 @@ internal static class FenceSceneCommand
                 case "Save":
                     {
                         var name = PresetName(editor);
-                        byte[] existingPreset = Array.Empty<byte>();
-                        if (presets.TryRead(name, out existingPreset) &&
+                        if (presets.TryRead(name, out _) &&
                             Choice(editor, "Replace this saved preset?", "Yes No", "No") != "Yes")
                             break;
                         presets.WriteAtomically(name, FenceRunState.SerializePreset(settings));

@@ -186,7 +186,7 @@ internal static class GuardrailDrawingStore
                 int count = SceneCurveSampling.SegmentCount(start.DistanceTo(polyline.GetPoint3dAt(next)), polyline.GetBulgeAt(segment), 0.01d * unitsPerMetre);
                 // The point limit is checked before a segment's samples are added, so a run never
                 // grows past 20,000 points.
-                if (points.Count + count > 20000) throw new InvalidOperationException("Curved source exceeds 20,000 sampled points; split the run.");
+                if (points.Count + count > GuardrailGeometry.MaximumStations) throw new InvalidOperationException("Curved source exceeds 20,000 sampled points; split the run.");
                 // Parameter segment + step/count lies on the arc or line of that segment. Step 0
                 // is the vertex added above, and step count is the next vertex, so neither is
                 // added twice.

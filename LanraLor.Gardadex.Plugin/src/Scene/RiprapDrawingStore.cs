@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LanraLor.Gardadex.Core.Scene;
-using EsciAcad = Autodesk.AutoCAD.Runtime.Exception;
+using AcadException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace LanraLor.Gardadex.Plugin.Features.Scene;
 
@@ -114,7 +114,7 @@ internal static class RiprapDrawingStore
         {
             return false;
         }
-        catch (EsciAcad)
+        catch (AcadException)
         {
             return false;
         }
@@ -199,18 +199,17 @@ internal static class RiprapDrawingStore
         for (int index = 0; index < plan.Templates.Count; index++)
         {
             token.ThrowIfCancellationRequested();
-            BlockTableRecord dictionary = new()
+            using BlockTableRecord definition = new()
             {
                 Name = "ET_RIPRAP_" + nameNonce + "_" + index.ToString(CultureInfo.InvariantCulture)
             };
-            using BlockTableRecord ownedDictionary = dictionary;
-            ObjectId id = blocks.Add(ownedDictionary);
-            tr.AddNewlyCreatedDBObject(ownedDictionary, true);
+            ObjectId id = blocks.Add(definition);
+            tr.AddNewlyCreatedDBObject(definition, true);
             variants.Add(id);
-            AddTemplate(database, tr, ownedDictionary, plan.Templates[index]);
+            AddTemplate(database, tr, definition, plan.Templates[index]);
             definitions.Add(new RiprapObjectIdentity(
-                ownedDictionary.Handle.ToString(),
-                DefinitionFingerprint(ownedDictionary, tr)));
+                definition.Handle.ToString(),
+                DefinitionFingerprint(definition, tr)));
         }
 
         BlockTableRecord modelSpace = (BlockTableRecord)tr.GetObject(

@@ -28,13 +28,13 @@ internal static class GardadexThreeDFaceWriter
         var layers = (LayerTable)transaction.GetObject(document.Database.LayerTableId, OpenMode.ForRead);
         // Case-insensitive, matching how AutoCAD treats layer names, so regions that differ only
         // in case check the layer once.
-        var createdLayers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var ensuredLayers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var classified in triangles)
         {
             // Example: region "swale" gives layer "GARDADEX_SWALE".
             var layerName = "GARDADEX_" + classified.RegionName.ToUpperInvariant();
-            if (createdLayers.Add(layerName))
+            if (ensuredLayers.Add(layerName))
             {
                 EnsureLayer(layers, transaction, layerName);
             }

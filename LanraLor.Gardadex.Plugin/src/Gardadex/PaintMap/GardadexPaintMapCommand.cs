@@ -215,7 +215,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                     }
 
                     processingOverlay.ShowPreparing(
-                        4,
+                        GardadexProcessingOverlay.PreparationStepCount,
                         paintMap.Diagnostics.BoundedCellCount +
                         " paintable regions ready");
 
@@ -1198,7 +1198,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                      GardadexSupportedObjectRejectionDiagnostics.FormatCommandLine(
                          geometry.RejectedSupportedObjectDiagnostics,
                          correlationReference,
-                         detailLimit: 10))
+                         detailLimit: GardadexSupportedObjectRejectionDiagnostics.CommandLineDetailLimit))
             {
                 editor.WriteMessage("\n" + line);
             }
@@ -1439,7 +1439,7 @@ namespace LanraLor.Gardadex.Plugin.Features.Gardadex.PaintMap
                      GardadexSupportedObjectRejectionDiagnostics.FormatCommandLine(
                          geometry.RejectedSupportedObjectDiagnostics,
                          correlationReference,
-                         detailLimit: 10))
+                         detailLimit: GardadexSupportedObjectRejectionDiagnostics.CommandLineDetailLimit))
             {
                 editor.WriteMessage("\n" + line);
             }

@@ -28,8 +28,8 @@ internal static class GardadexBarrierGeometryReader
 
         var candidates = new List<GardadexCandidateSegment>();
         var sourceEndpoints = new List<GardadexBarrierSourceEndpoint>();
-        var objectCount = 0;
-        var acceptedObjectCount = 0;
+        var supportedObjectCount = 0;
+        var unsupportedObjectCount = 0;
         var unsupportedSegmentCount = 0;
 
         // An open-close transaction is used for read-only access; it is committed even though
@@ -41,7 +41,7 @@ internal static class GardadexBarrierGeometryReader
             switch (dbObject)
             {
                 case CivilDatabase.FeatureLine featureLine:
-                    objectCount++;
+                    supportedObjectCount++;
                     ReadFeatureLine(
                         featureLine,
                         objectIndex,
@@ -54,7 +54,7 @@ internal static class GardadexBarrierGeometryReader
                 // Only simple 3D polylines have straight vertex-to-vertex segments; other types
                 // fall to the next case.
                 case Polyline3d polyline3d when polyline3d.PolyType == Poly3dType.SimplePoly:
-                    objectCount++;
+                    supportedObjectCount++;
                     ReadPolyline3d(
                         transaction,
                         polyline3d,
@@ -66,16 +66,16 @@ internal static class GardadexBarrierGeometryReader
                     break;
 
                 // A non-simple 3D polyline is counted as one unsupported segment and tallied in
-                // acceptedObjectCount, not objectCount.
+                // unsupportedObjectCount, not supportedObjectCount.
                 case Polyline3d:
-                    acceptedObjectCount++;
+                    unsupportedObjectCount++;
                     unsupportedSegmentCount++;
                     break;
 
                 // Polyline is the lightweight 2D polyline; Polyline2d is not matched here and
                 // lands in default.
                 case Polyline polyline2d:
-                    objectCount++;
+                    supportedObjectCount++;
                     ReadPolyline(
                         polyline2d,
                         objectIndex,
@@ -88,7 +88,7 @@ internal static class GardadexBarrierGeometryReader
                 // Elevation validation is off for lines and 2D polylines, on for feature lines and
                 // 3D polylines.
                 case Line line:
-                    objectCount++;
+                    supportedObjectCount++;
                     // Endpoints are recorded only when the line itself survives the length check,
                     // so a degenerate line contributes no endpoints.
                     if (AddSegment(
@@ -119,10 +119,10 @@ internal static class GardadexBarrierGeometryReader
 
                     break;
 
-                // Unsupported object types are tallied in acceptedObjectCount without adding to
-                // objectCount or unsupported segments.
+                // Unsupported object types are tallied in unsupportedObjectCount without adding to
+                // supportedObjectCount or unsupported segments.
                 default:
-                    acceptedObjectCount++;
+                    unsupportedObjectCount++;
                     break;
             }
         }
@@ -132,8 +132,8 @@ internal static class GardadexBarrierGeometryReader
             candidates,
             sourceEndpoints,
             selectedObjectIds.Count,
-            objectCount,
-            acceptedObjectCount,
+            supportedObjectCount,
+            unsupportedObjectCount,
             unsupportedSegmentCount);
     }
 

@@ -33,8 +33,7 @@ internal static class GardadexDrawingReader
         using var transaction = database.TransactionManager.StartOpenCloseTransaction();
         var surface = (TinSurface)transaction.GetObject(surfaceId, OpenMode.ForRead);
 
-        // The false argument asks for triangles without filtering out hidden ones, so each
-        // triangle the surface holds is read.
+        // The false argument leaves hidden triangles out, so only the visible ones are read.
         foreach (TinSurfaceTriangle triangle in surface.GetTriangles(false))
         {
             triangles.Add(new GardadexTriangle(
