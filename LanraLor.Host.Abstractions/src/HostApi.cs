@@ -52,7 +52,7 @@ public static class HostApi
             Version contractVersion = current.Version.ContractVersion;
             // Only major 1 passes; the Minor < 0 test never fails because a Version minor is never
             // negative.
-            if (contractVersion.Major != 1 || contractVersion.Minor < 0)
+            if (contractVersion.Major != HostContract.SupportedMajor || contractVersion.Minor < 0)
             {
                 throw new HostApiIncompatibleException(
                     $"The installed LanraLor Host API {contractVersion} is incompatible with Host API {HostContract.SupportedMajor}.x. Update or repair LanraLor and try again.");

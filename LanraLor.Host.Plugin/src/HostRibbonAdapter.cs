@@ -218,9 +218,8 @@ internal sealed class HostRibbonAdapter
             return;
         }
 
-        string error;
         // Store failures are ignored, so the tab still toggles and only the saved choice is lost.
-        this.visibilityStore.TryWriteHidden(!tab.IsVisible, out error);
+        this.visibilityStore.TryWriteHidden(!tab.IsVisible, out _);
     }
 
     private static RibbonButton CreateButton(RibbonButtonModel model)

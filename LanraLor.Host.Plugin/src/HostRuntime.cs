@@ -391,7 +391,7 @@ internal sealed class HostRuntime : IDisposable
 
     private static Version CurrentHostApiVersion()
     {
-        return new Version(1, 0);
+        return new Version(HostContract.SupportedMajor, HostContract.CurrentMinor);
     }
 
     private static IEntitlementValidator CreateEntitlementValidator(

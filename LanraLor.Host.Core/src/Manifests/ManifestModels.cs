@@ -18,7 +18,7 @@ namespace LanraLor.Host.Core.Manifests
             IEnumerable<ToolManifest> tools)
         {
             // Only schema version 1 is ever produced by this constructor.
-            SchemaVersion = 1;
+            SchemaVersion = ManifestLimits.SchemaVersion;
             ModuleId = moduleId;
             DisplayName = displayName;
             ModuleVersion = moduleVersion;

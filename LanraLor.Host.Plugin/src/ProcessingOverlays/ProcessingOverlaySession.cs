@@ -68,8 +68,8 @@ namespace LanraLor.Host.Plugin.ProcessingOverlays
         {
             get
             {
-                ProcessingOverlayWindow snapshot = Volatile.Read(ref window);
-                return snapshot == null ? IntPtr.Zero : snapshot.NativeHandle;
+                ProcessingOverlayWindow currentWindow = Volatile.Read(ref window);
+                return currentWindow == null ? IntPtr.Zero : currentWindow.NativeHandle;
             }
         }
 

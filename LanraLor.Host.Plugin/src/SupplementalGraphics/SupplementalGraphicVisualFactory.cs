@@ -121,7 +121,7 @@ namespace LanraLor.Host.Plugin.SupplementalGraphics
                 5.5,
                 starters);
 
-            return WrapPanel(root);
+            return WrapInCard(root);
         }
 
         private static Border BuildRestore(List<Action> starters)
@@ -177,7 +177,7 @@ namespace LanraLor.Host.Plugin.SupplementalGraphics
                 280,
                 starters);
 
-            return WrapPanel(root);
+            return WrapInCard(root);
         }
 
         private static Border BuildNuke(List<Action> starters)
@@ -228,7 +228,7 @@ namespace LanraLor.Host.Plugin.SupplementalGraphics
                 170,
                 starters);
 
-            return WrapPanel(root);
+            return WrapInCard(root);
         }
 
         private static Border BuildSnowflakeCleanup(List<Action> starters)
@@ -250,7 +250,7 @@ namespace LanraLor.Host.Plugin.SupplementalGraphics
             AddDuplicateCleanupGroup(canvas, new Point(218, 77), "104.0", 260, starters);
             AddDuplicateCleanupGroup(canvas, new Point(311, 88), "106.0", 330, starters);
 
-            return WrapPanel(root);
+            return WrapInCard(root);
         }
 
         private static void AddContour(
@@ -391,7 +391,7 @@ namespace LanraLor.Host.Plugin.SupplementalGraphics
             return root;
         }
 
-        private static Border WrapPanel(UIElement content)
+        private static Border WrapInCard(UIElement content)
         {
             return new Border
             {

@@ -168,8 +168,7 @@ namespace LanraLor.Host.Plugin.SupplementalGraphics
         private void OnCommandFinished(object sender, CommandEventArgs eventArgs)
         {
             Document document = sender as Document;
-            SupplementalGraphicRegistration registration;
-            if (document == null || !catalog.TryGet(eventArgs.GlobalCommandName, out registration)) return;
+            if (document == null || !catalog.TryGet(eventArgs.GlobalCommandName, out _)) return;
             TryDecorativeAction("command-finished", () => overlay.CancelIfOwnedBy(document, "command-finished"));
         }
 

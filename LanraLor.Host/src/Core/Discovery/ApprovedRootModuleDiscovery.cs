@@ -64,9 +64,9 @@ public sealed class ApprovedRootModuleDiscovery : IModuleDiscovery
         if (IsReparsePoint(manifestPath) || IsDirectory(manifestPath)) { issues.Add(new(DiscoveryIssueCode.ManifestNotRegularFile, manifestPath, "The manifest must be a regular file.")); return; }
         // Checked before reading so an oversized file is never loaded into memory; the parser
         // enforces the same 65536-byte limit.
-        if (fileSystem.GetFileLength(manifestPath) > 65536L)
+        if (fileSystem.GetFileLength(manifestPath) > ManifestLimits.MaximumBytes)
         {
-            var tooLarge = new ManifestValidationIssue(ManifestErrorCode.DocumentTooLarge, "$", $"The manifest exceeds the {65536}-byte limit.");
+            var tooLarge = new ManifestValidationIssue(ManifestErrorCode.DocumentTooLarge, "$", $"The manifest exceeds the {ManifestLimits.MaximumBytes}-byte limit.");
             issues.Add(new(DiscoveryIssueCode.ManifestInvalid, manifestPath, tooLarge.Message, tooLarge));
             return;
         }

@@ -33,7 +33,7 @@ internal static class ManifestJsonAccessor
             if (!allowed.Contains(property.Name))
                 issues.Add(new(ManifestErrorCode.UnexpectedProperty, path + "." + property.Name, "Property '" + property.Name + "' is not part of manifest schema V1."));
         // Unknown names are reported before missing ones, so a misspelled property yields both an
-        // UnknownProperty and a MissingProperty issue.
+        // UnexpectedProperty and a MissingProperty issue.
         foreach (var required in requiredProperties)
             if (!element.TryGetProperty(required, out _))
                 issues.Add(new(ManifestErrorCode.MissingProperty, path + "." + required, "Required property '" + required + "' is missing."));

@@ -38,7 +38,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         ManifestJsonAccessor.RequireExactProperties(root, "$", RootProperties, issues);
         ValidateSchemaVersion(ManifestJsonAccessor.GetInt32(root, "schemaVersion", "$", issues), issues);
         var moduleId = ReadIdentifier(root, "moduleId", "$", issues);
-        var displayName = ManifestJsonAccessor.GetString(root, "displayName", "$", 128, issues);
+        var displayName = ManifestJsonAccessor.GetString(root, "displayName", "$", ManifestLimits.MaximumDisplayTextLength, issues);
         var moduleVersion = ReadVersion(root, "moduleVersion", "$", true, issues);
         var entitlementId = ReadIdentifier(root, "entitlementId", "$", issues);
         var hostApi = ReadHostApi(root, issues);
@@ -97,7 +97,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         if (value is null) return null;
         ManifestJsonAccessor.RequireExactProperties(value.Value, "$.panel", PanelProperties, issues);
         var identifier = ReadIdentifier(value.Value, "id", "$.panel", issues);
-        var title = ManifestJsonAccessor.GetString(value.Value, "title", "$.panel", 128, issues);
+        var title = ManifestJsonAccessor.GetString(value.Value, "title", "$.panel", ManifestLimits.MaximumDisplayTextLength, issues);
         var order = ReadOrder(value.Value, "order", "$.panel", issues);
         return identifier is not null && title is not null && order is not null ? new(identifier, title, order.Value) : null;
     }
@@ -108,15 +108,14 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         if (values is null) return null;
         // A tool that fails any field is left out of the list, but its issues still make the
         // overall parse fail.
-        var enumerator = values.Value.EnumerateArray();
         var tools = new List<ToolManifest>();
         var index = 0;
-        foreach (var value in enumerator)
+        foreach (var value in values.Value.EnumerateArray())
         {
             var path = $"$.tools[{index}]";
             ManifestJsonAccessor.RequireProperties(value, path, ToolProperties, OptionalToolProperties, issues);
             var toolId = ReadIdentifier(value, "toolId", path, issues);
-            var title = ManifestJsonAccessor.GetString(value, "title", path, 128, issues);
+            var title = ManifestJsonAccessor.GetString(value, "title", path, ManifestLimits.MaximumDisplayTextLength, issues);
             var command = ReadCommand(value, path, issues);
             var order = ReadOrder(value, "order", path, issues);
             var smallImage = ReadRelativePath(value, "smallImage", path, issues);
@@ -128,13 +127,13 @@ public sealed class ModuleManifestParser : IModuleManifestParser
         }
         // The count uses the index, not tools.Count, so invalid tools still count toward the 1 to
         // 32 limit.
-        if (index == 0 || index > 32) issues.Add(new(ManifestErrorCode.CollectionLimitExceeded, "$.tools", $"A module must contain between 1 and {32} tools."));
+        if (index == 0 || index > ManifestLimits.MaximumButtonsPerPanel) issues.Add(new(ManifestErrorCode.CollectionLimitExceeded, "$.tools", $"A module must contain between 1 and {ManifestLimits.MaximumButtonsPerPanel} tools."));
         return tools;
     }
 
     private static string? ReadIdentifier(JsonElement parent, string property, string path, ICollection<ManifestValidationIssue> issues)
     {
-        var value = ManifestJsonAccessor.GetString(parent, property, path, 128, issues);
+        var value = ManifestJsonAccessor.GetString(parent, property, path, ManifestLimits.MaximumIdentifierLength, issues);
         if (value is not null && !IdentifierPattern.IsMatch(value))
         {
             issues.Add(new(ManifestErrorCode.InvalidIdentifier, path + "." + property, "A lowercase, dot-namespaced identifier is required."));
@@ -144,7 +143,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
     }
     private static string? ReadOptionalIdentifier(JsonElement parent, string property, string path, ICollection<ManifestValidationIssue> issues)
     {
-        var value = ManifestJsonAccessor.GetOptionalString(parent, property, path, 128, issues);
+        var value = ManifestJsonAccessor.GetOptionalString(parent, property, path, ManifestLimits.MaximumIdentifierLength, issues);
         if (value is not null && !IdentifierPattern.IsMatch(value))
         {
             issues.Add(new(ManifestErrorCode.InvalidIdentifier, path + "." + property, "A lowercase, dot-namespaced identifier is required."));
@@ -154,7 +153,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
     }
     private static string? ReadCommand(JsonElement parent, string path, ICollection<ManifestValidationIssue> issues)
     {
-        var value = ManifestJsonAccessor.GetString(parent, "command", path, 64, issues);
+        var value = ManifestJsonAccessor.GetString(parent, "command", path, ManifestLimits.MaximumCommandLength, issues);
         if (value is not null && !CommandPattern.IsMatch(value))
         {
             issues.Add(new(ManifestErrorCode.InvalidCommand, path + ".command", "A vendor-prefixed uppercase command beginning with ET is required."));
@@ -165,7 +164,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
 
     private static string? ReadRelativePath(JsonElement parent, string property, string path, ICollection<ManifestValidationIssue> issues)
     {
-        var value = ManifestJsonAccessor.GetString(parent, property, path, 260, issues);
+        var value = ManifestJsonAccessor.GetString(parent, property, path, ManifestLimits.MaximumRelativePathLength, issues);
         // Empty segments catch "//" and a trailing slash; "." and ".." segments are rejected so
         // the path cannot leave the bundle.
         var segments = value?.Split('/') ?? [];
@@ -181,7 +180,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
     private static int? ReadOrder(JsonElement parent, string property, string path, ICollection<ManifestValidationIssue> issues)
     {
         var value = ManifestJsonAccessor.GetInt32(parent, property, path, issues);
-        if (value is not null && (value < 0 || value > 10_000))
+        if (value is not null && (value < ManifestLimits.MinimumOrder || value > ManifestLimits.MaximumOrder))
         {
             issues.Add(new(ManifestErrorCode.InvalidValue, path + "." + property, $"Order must be between 0 and 10000."));
             return null;
@@ -208,7 +207,7 @@ public sealed class ModuleManifestParser : IModuleManifestParser
 
     private static void ValidateSchemaVersion(int? version, ICollection<ManifestValidationIssue> issues)
     {
-        if (version.HasValue && version.Value != 1) issues.Add(new(ManifestErrorCode.UnsupportedSchemaVersion, "$.schemaVersion", $"Only manifest schema version {1} is supported."));
+        if (version.HasValue && version.Value != ManifestLimits.SchemaVersion) issues.Add(new(ManifestErrorCode.UnsupportedSchemaVersion, "$.schemaVersion", $"Only manifest schema version {ManifestLimits.SchemaVersion} is supported."));
     }
 
     private static HashSet<string> PropertySet(params string[] values) => new(values, StringComparer.Ordinal);

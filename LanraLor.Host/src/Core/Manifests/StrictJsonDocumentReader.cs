@@ -22,9 +22,9 @@ internal static class StrictJsonDocumentReader
             issues.Add(new(ManifestErrorCode.EmptyDocument, "$", "The manifest is empty."));
             return null;
         }
-        if (content.Length > 65536)
+        if (content.Length > ManifestLimits.MaximumBytes)
         {
-            issues.Add(new(ManifestErrorCode.DocumentTooLarge, "$", $"The manifest exceeds the {65536}-byte limit."));
+            issues.Add(new(ManifestErrorCode.DocumentTooLarge, "$", $"The manifest exceeds the {ManifestLimits.MaximumBytes}-byte limit."));
             return null;
         }
         try { StrictUtf8.GetCharCount(content); }
@@ -41,7 +41,7 @@ internal static class StrictJsonDocumentReader
             // Stops at the first duplicate; the document is not parsed once any issue has been
             // recorded.
             if (issues.Count != 0) return null;
-            return JsonDocument.Parse(content, new JsonDocumentOptions { AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow, MaxDepth = 16 });
+            return JsonDocument.Parse(content, new JsonDocumentOptions { AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow, MaxDepth = ManifestLimits.MaximumJsonDepth });
         }
         catch (JsonException exception)
         {
@@ -54,7 +54,7 @@ internal static class StrictJsonDocumentReader
     {
         // The options match the document options, so both passes accept and reject the same
         // inputs.
-        var reader = new Utf8JsonReader(content, new JsonReaderOptions { AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow, MaxDepth = 16 });
+        var reader = new Utf8JsonReader(content, new JsonReaderOptions { AllowTrailingCommas = false, CommentHandling = JsonCommentHandling.Disallow, MaxDepth = ManifestLimits.MaximumJsonDepth });
         var stack = new Stack<HashSet<string>>();
         while (reader.Read())
         {
