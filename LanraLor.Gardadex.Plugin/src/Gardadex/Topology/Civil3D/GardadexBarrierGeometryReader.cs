@@ -159,10 +159,7 @@ internal static class GardadexBarrierGeometryReader
         var points = CopyPoints(featureLine.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints));
         // The closing point is dropped before segmenting so a closed path does not get a
         // zero-length wrap segment back to its start.
-        if (featureLine.Closed)
-        {
-            RemoveRepeatedClosingPoint(points, tolerance);
-        }
+        RemoveRepeatedClosingPoint(points, featureLine.Closed, tolerance);
         AddPath(
             objectIndex,
             points,
@@ -198,10 +195,7 @@ internal static class GardadexBarrierGeometryReader
             points.Add(vertex.Position);
         }
 
-        if (polyline.Closed)
-        {
-            RemoveRepeatedClosingPoint(points, tolerance);
-        }
+        RemoveRepeatedClosingPoint(points, polyline.Closed, tolerance);
         AddPath(
             objectIndex,
             points,
@@ -436,12 +430,12 @@ internal static class GardadexBarrierGeometryReader
     }
 
     /// <summary>
-    /// Treats a last point within tolerance of the first in XY as a duplicate of it and removes it,
-    /// leaving a path whose closure is carried only by the Closed flag.
+    /// On a closed path, treats a last point within tolerance of the first in XY as a duplicate of it
+    /// and removes it, leaving a path whose closure is carried only by the Closed flag.
     /// </summary>
-    private static void RemoveRepeatedClosingPoint(List<Point3d> points, double tolerance)
+    private static void RemoveRepeatedClosingPoint(List<Point3d> points, bool isClosed, double tolerance)
     {
-        if (points.Count < 2)
+        if (!isClosed || points.Count < 2)
         {
             return;
         }

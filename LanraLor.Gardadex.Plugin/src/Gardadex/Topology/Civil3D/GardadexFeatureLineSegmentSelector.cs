@@ -50,10 +50,7 @@ internal static class GardadexFeatureLineSegmentSelector
 
         // Uses the same closing-point and segment-count rules as the reader so segment indices
         // agree.
-        if (featureLine.Closed)
-        {
-            RemoveRepeatedClosingPoint(points, tolerance);
-        }
+        RemoveRepeatedClosingPoint(points, featureLine.Closed, tolerance);
         var segmentCount = SegmentCount(points.Count, featureLine.Closed);
         if (segmentCount == 0)
         {
@@ -165,9 +162,10 @@ internal static class GardadexFeatureLineSegmentSelector
 
     private static void RemoveRepeatedClosingPoint(
         List<Autodesk.AutoCAD.Geometry.Point3d> points,
+        bool isClosed,
         double tolerance)
     {
-        if (points.Count < 2)
+        if (!isClosed || points.Count < 2)
         {
             return;
         }
